@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace JaltaBex.App.Views;
+
+public partial class LiveView : UserControl
+{
+    public LiveView()
+    {
+        InitializeComponent();
+    }
+}

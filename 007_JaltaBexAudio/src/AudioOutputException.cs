@@ -1,0 +1,6 @@
+namespace JaltaBex.Audio;
+
+
+
+/// <summary>Falha na saída de áudio.</summary>
+public sealed class AudioOutputException(string message) : InvalidOperationException(message);
