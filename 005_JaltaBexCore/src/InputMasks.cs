@@ -3,9 +3,6 @@ using System.Text;
 
 namespace JaltaBex.Core;
 
-/// <summary>Which structure a masked field has. Decides separator, group lengths, and upper bound.</summary>
-public enum MaskKind { Date, Time, TimeSeconds, TimeList }
-
 /// <summary>
 /// Pure formatting/validation behind the date and time boxes: operators type "24072026" and the box must
 /// show "24/07/2026". Kept free of any UI framework so the editing rules are unit-testable.

@@ -30,7 +30,7 @@ public static class RecordingPlan
     /// </summary>
     public static RecordingStatus Evaluate(RecordingMode mode, IReadOnlyCollection<RecordingSlot> windows, DateTime nowLocal)
     {
-        if (mode == RecordingMode.Continuous)
+        if (mode == RecordingMode.Always)
             return new RecordingStatus(true, null);
 
         // Starting a day early catches an overnight window from yesterday still running now; nine
@@ -103,7 +103,7 @@ public static class RecordingPlan
     /// </summary>
     public static double HoursPerWeek(RecordingMode mode, IReadOnlyCollection<RecordingSlot> windows)
     {
-        if (mode == RecordingMode.Continuous) return 168;
+        if (mode == RecordingMode.Always) return 168;
 
         // 1 Jan 2024 is a Monday; any fixed Monday works, since only weekdays matter, not the
         // date.
@@ -123,7 +123,7 @@ public static class RecordingPlan
     public static string Describe(RecordingSlot w) => $"{DescribeDays(w.Days)} {w.Start:HH\\:mm}–{w.End:HH\\:mm}";
 
     public static string Describe(RecordingMode mode, IReadOnlyCollection<RecordingSlot> windows) =>
-        mode == RecordingMode.Continuous ? "Grava 24 h"
+        mode == RecordingMode.Always ? "Grava 24 h"
         : windows.Count == 0 ? "Sem faixas: não grava"
         : string.Join(" · ", windows.OrderBy(w => w.SortOrder).Select(Describe));
 

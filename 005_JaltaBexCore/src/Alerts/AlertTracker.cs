@@ -57,9 +57,9 @@ namespace JaltaBex.Core.Alerts
             // can read state.
             if (!_states.TryGetValue(snap.InputId, out var state)) _states[snap.InputId] = state = new State();
 
-            // Unknown health is handled like unmonitored: an open alert closes rather than waiting
+            // Ignored health is handled like unmonitored: an open alert closes rather than waiting
             // for a verdict.
-            if (!monitored || snap.Health == InputHealth.Unknown)
+            if (!monitored || snap.Health == InputHealth.Ignored)
             {
                 if (!state.Open)
                     return null;
@@ -98,7 +98,7 @@ namespace JaltaBex.Core.Alerts
                 if (settings.RepeatMinutes > 0 && !quiet && nowUtc - state.LastSmsUtc >= TimeSpan.FromMinutes(settings.RepeatMinutes))
                 {
                     state.LastSmsUtc = nowUtc;
-                    return new AlertAction(snap.InputId, AlertActionKind.Repeat, state.Reason, state.StartedUtc);
+                    return new AlertAction(snap.InputId, AlertActionKind.Remind, state.Reason, state.StartedUtc);
                 }
 
                 return null;
