@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace JaltaBex.Data;
 
-public sealed record LoginResult(AccessSession? Session, string? Error)
+public sealed record LoginResult(AccessSession? Session, string? Error = null)
 {
     /// <summary>
     /// Success depends only on Session being present, regardless of Error.

@@ -64,7 +64,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         {
             // This runs on every call while the mismatch lasts. Each state read while tampered
             // adds one AccessReenabled event, until a login or recovery writes the database back.
-            await AddEventAsync(db, AccessEventKind.AccessReenabled, null, "", file.Status == AccessGuardReadStatus.Unreadable
+            await AddEventAsync(db, AccessEventKind.TamperDetected, null, "", file.Status == AccessGuardReadStatus.Unreadable
                 ? "arquivo de proteção ilegível"
                 : "banco com o login desligado, arquivo de proteção ligado", ct);
         }
@@ -203,7 +203,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         settings.AutoLockMinutes = minutes;
         await db.SaveChangesAsync(ct);
 
-        await AddEventAsync(db, AccessEventKind.LockSettingChanged, actor.UserId, actor.Login, $"bloqueio automático: {minutes} min", ct);
+        await AddEventAsync(db, AccessEventKind.SettingsChanged, actor.UserId, actor.Login, $"bloqueio automático: {minutes} min", ct);
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -246,7 +246,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
                 int minutes = Math.Min(MaxLockMinutes, 1 << factor);
                 user.LockedUntilUtc = Now.AddMinutes(minutes);
                 await db.SaveChangesAsync(ct);
-                await AddEventAsync(db, AccessEventKind.LoginLocked, user.Id, user.Login, $"{user.FailedAttempts} senhas erradas: espera de {minutes} min", ct);
+                await AddEventAsync(db, AccessEventKind.LoginLockedOut, user.Id, user.Login, $"{user.FailedAttempts} senhas erradas: espera de {minutes} min", ct);
                 return new LoginResult(null, LockedMessage(user.LockedUntilUtc!.Value));
             }
             await db.SaveChangesAsync(ct);
@@ -269,7 +269,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         await db.SaveChangesAsync(ct);
         if (healed) WriteGuard(mySettings);
 
-        await AddEventAsync(db, AccessEventKind.Login, user.Id, user.Login, healed ? "login religado no banco" : "", ct);
+        await AddEventAsync(db, AccessEventKind.LoginOk, user.Id, user.Login, healed ? "login religado no banco" : "", ct);
         return new LoginResult(await SessionForAsync(db, user.Id, ct));
     }
 
@@ -390,7 +390,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         await db.SaveChangesAsync(ct);
         WriteGuard(settings);
 
-        await AddEventAsync(db, AccessEventKind.RecoveryCodeUsed, user.Id, user.Login,
+        await AddEventAsync(db, AccessEventKind.RecoveryUsed, user.Id, user.Login,
             "senha redefinida pelo código de recuperação; código novo gerado", ct);
         Changed?.Invoke(this, EventArgs.Empty);
 
@@ -473,7 +473,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         await db.SaveChangesAsync(ct);
 
         if (changes.Count > 0)
-            await AddEventAsync(db, AccessEventKind.UserUpdated, actor.UserId, actor.Login, $"{user.Login}: " + string.Join(", ", changes), ct);
+            await AddEventAsync(db, AccessEventKind.UserChanged, actor.UserId, actor.Login, $"{user.Login}: " + string.Join(", ", changes), ct);
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -563,7 +563,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         role.Permissions.AddRange(keys.Select(k => new AccessRolePermission { Permission = k }));
         await db.SaveChangesAsync(ct);
 
-        await AddEventAsync(db, roleId is null ? AccessEventKind.RoleCreated : AccessEventKind.RoleUpdated, actor.UserId, actor.Login,
+        await AddEventAsync(db, roleId is null ? AccessEventKind.RoleCreated : AccessEventKind.RoleChanged, actor.UserId, actor.Login,
             $"{role.Name}: {keys.Count} permissão(ões)", ct);
         Changed?.Invoke(this, EventArgs.Empty);
         return role.Id;
@@ -762,14 +762,3 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
 /// <param name="LoginRequired">Login ligado: o banco ou o arquivo de proteção manda o login.</param>
 /// <param name="Tampered">Sinal da adulteração: banco desligado E arquivo ligado.</param>
 public record AccessState(bool LoginRequired, bool Tampered, bool HasActiveUser, int AutoLockMinutes);
-
-/// <summary>
-/// Error is null on success. On failure Session is null and Error holds the text to show.
-/// </summary>
-public record LoginResult(AccessSession? Session, string? Error = null);
-
-/// <summary>
-/// <see cref="NewCode"/> é o código de recuperação gerado agora — mostrado uma
-/// única vez; <see cref="AccessSettings"/> guarda só o hash.
-/// </summary>
-public record RecoveryResult(AccessSession Session, string NewCode);

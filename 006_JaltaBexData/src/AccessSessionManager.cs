@@ -179,7 +179,7 @@ public sealed class AccessSessionManager
         IsLocked = true;
         PendingPasswordChange = null;
         Changed?.Invoke(this, EventArgs.Empty);
-        await _access.LogEventAsync(AccessEventKind.Lock, _session, reason, ct);
+        await _access.LogEventAsync(AccessEventKind.Locked, _session, reason, ct);
     }
 
     public async Task SignOutAsync(CancellationToken ct = default)
@@ -235,7 +235,7 @@ public sealed class AccessSessionManager
         var state = await _access.GetStateAsync(ct);
         LoginRequired = state.LoginRequired;
         Tampered = state.Tampered;
-        HasUsers = state.HasUsers;
+        HasUsers = state.HasActiveUser;
         // Replaces the constructor default of 15 with the stored value.
         AutoLockMinutes = state.AutoLockMinutes;
     }

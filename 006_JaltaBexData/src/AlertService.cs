@@ -121,7 +121,7 @@ public class AlertService
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         return await db.AlertEvents.AsNoTracking()
-            .Where(x => x.EndedUtc == null && x.Kind == AlertEventKind.Loss)
+            .Where(x => x.EndedUtc == null && x.Kind == AlertKind.NoSignal)
             .ToListAsync(ct);
     }
 
@@ -159,7 +159,7 @@ public class AlertService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         return await db.AlertMessages.AsNoTracking()
             .Where(x => x.ProviderId != null && x.SentUtc >= from
-                     && (x.Status == SmsStatus.Accepted || x.Status == SmsStatus.Delivered || x.Status == SmsStatus.Undeliverable))
+                     && (x.Status == SmsStatus.Sent || x.Status == SmsStatus.Delivered || x.Status == SmsStatus.Error))
             .ToListAsync(ct);
     }
 

@@ -52,10 +52,10 @@ public class AuditorDbContext(DbContextOptions<AuditorDbContext> options) : DbCo
             // A member name longer than the column length will not fit.
             e.Property(x => x.ChannelMode).HasConversion<string>().HasMaxLength(10);
             // With a database default and no sentinel, a SourceType equal to the enum's CLR
-            // default is not sent on insert, and the stored value becomes Device. The same applies
+            // default is not sent on insert, and the stored value becomes Capture. The same applies
             // to RecordingMode, VideoMode, Transcription and MediaKind.
-            e.Property(x => x.SourceType).HasConversion<string>().HasMaxLength(10).HasDefaultValue(AudioSourceType.Device);
-            e.Property(x => x.RecordingMode).HasConversion<string>().HasMaxLength(10).HasDefaultValue(RecordingMode.Continuous);
+            e.Property(x => x.SourceType).HasConversion<string>().HasMaxLength(10).HasDefaultValue(AudioSourceType.Capture);
+            e.Property(x => x.RecordingMode).HasConversion<string>().HasMaxLength(10).HasDefaultValue(RecordingMode.Always);
             e.Ignore(x => x.ShouldRecord);
             e.Ignore(x => x.DisplayName);
             e.Ignore(x => x.IsCaptureCard);
@@ -63,7 +63,7 @@ public class AuditorDbContext(DbContextOptions<AuditorDbContext> options) : DbCo
             e.Ignore(x => x.RecordsVideo);
             e.Property(x => x.VideoDevice).HasMaxLength(200);
             e.Property(x => x.CaptureAudioDevice).HasMaxLength(200);
-            e.Property(x => x.VideoMode).HasConversion<string>().HasMaxLength(12).HasDefaultValue(VideoMode.VideoOnly);
+            e.Property(x => x.VideoMode).HasConversion<string>().HasMaxLength(12).HasDefaultValue(VideoMode.Faithful);
             e.HasOne(x => x.StreamSource).WithMany().HasForeignKey(x => x.StreamSourceId).OnDelete(DeleteBehavior.Restrict);
             e.HasMany(x => x.RecordingSlots).WithOne().HasForeignKey(x => x.AudioInputId).OnDelete(DeleteBehavior.Cascade);
         });
@@ -98,10 +98,10 @@ public class AuditorDbContext(DbContextOptions<AuditorDbContext> options) : DbCo
             // column out of the INSERT, so an explicit 0 would be replaced by the database
             // default. Making -1 the sentinel means any real value, 0 included, is written. Only
             // -1 itself now falls back to P360.
-            e.Property(x => x.YouTubeQuality).HasDefaultValue(YouTubeQuality.P360).HasSentinel((YouTubeQuality)(-1));
+            e.Property(x => x.YouTubeQuality).HasDefaultValue(YouTubeQuality.Medium360).HasSentinel((YouTubeQuality)(-1));
             // Same sentinel rule as YouTubeQuality. An explicit 0 is stored as given, and only -1
             // lets the database default P720 apply.
-            e.Property(x => x.VideoQuality).HasDefaultValue(StreamVideoQuality.P720).HasSentinel((StreamVideoQuality)(-1));
+            e.Property(x => x.VideoQuality).HasDefaultValue(StreamVideoQuality.UpTo720).HasSentinel((StreamVideoQuality)(-1));
         });
         b.Entity<RecordingSlot>(e => { e.ToTable("RecordingSlots"); e.HasIndex(x => x.AudioInputId); });
         b.Entity<Segment>(e =>

@@ -42,12 +42,12 @@ public class InputService(IDbContextFactory<AuditorDbContext> dbFactory, IRecord
 
         // Slots are kept only in Scheduled mode; any other mode saves an empty slot list even if
         // the caller sent some.
-        var slots = input.RecordingMode == RecordingMode.Scheduled
+        var slots = input.RecordingMode == RecordingMode.Slots
             ? input.RecordingSlots.Select((w, i) => new RecordingSlot { Days = w.Days, Start = w.Start, End = w.End, SortOrder = i }).ToList()
             : new List<RecordingSlot>();
 
         // a fonte de transmissão (em streaming) é um vínculo — normaliza o DeviceId a partir dele
-        if (input.SourceType != AudioSourceType.Streaming)
+        if (input.SourceType != AudioSourceType.Stream)
         {
             input.StreamSourceId = null;
         }
@@ -193,7 +193,7 @@ public class InputService(IDbContextFactory<AuditorDbContext> dbFactory, IRecord
     {
         var e = new List<string>();
         if (string.IsNullOrWhiteSpace(input.Name)) e.Add("Informe o nome da entrada.");
-        if (input.SourceType == AudioSourceType.Streaming)
+        if (input.SourceType == AudioSourceType.Stream)
         {
             // fonte de transmissão: só o vínculo — a conexão (host, porta, senha) mora em StreamSources
             if (input.StreamSourceId is null) e.Add("Escolha a fonte de streaming.");
@@ -210,7 +210,7 @@ public class InputService(IDbContextFactory<AuditorDbContext> dbFactory, IRecord
         }
         if (!RecordingFormat.IsValid(input.SampleRate, input.BitrateKbps))
             e.Add("Combinação de taxa de amostragem e bitrate não suportada pelo MP3.");
-        if (input.RecordingMode == RecordingMode.Scheduled)
+        if (input.RecordingMode == RecordingMode.Slots)
         {
             if (input.RecordingSlots.Count == 0)
                 e.Add("Adicione pelo menos uma faixa de horário, ou escolha gravar 24 h.");

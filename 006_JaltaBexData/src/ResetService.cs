@@ -21,4 +21,4 @@ public record ResetPlan(IReadOnlyList<ResetFolder> Folders, long DatabaseBytes, 
 /// na hora de apagar, mais o erro geral, se houver.
 /// </summary>
 public record ResetOutcome(IReadOnlyList<string> ClearedFolders, IReadOnlyList<string> SkippedFolders,
-    IReadOnlyList<string> Failed, string? Error);
+    IReadOnlyList<string> Failed, string? Error = null);

@@ -175,7 +175,7 @@ public class ScheduleService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         return await db.ScheduleItems.AsNoTracking()
             .Include(x => x.Spot).Include(x => x.AudioInput).ThenInclude(i => i.StreamSource)
-            .Where(x => x.Result == null && x.ScheduledUtc <= utc && x.Source != ScheduleSource.OffAir)
+            .Where(x => x.Result == null && x.ScheduledUtc <= utc && x.Source != ScheduleSource.Open)
             .OrderBy(x => x.ScheduledUtc).ToListAsync(ct);
     }
 
@@ -274,9 +274,9 @@ public class ScheduleService
         var result = await db.AuditResults.FirstOrDefaultAsync(r => r.ScheduleItemId == scheduleItemId, ct);
         // When there is no result, the call returns without doing anything and raises no Changed.
         if (result is null) return;
-        // Only Error and NoFile results can be removed. Once removed, the item has Result == null
+        // Only Error and NoRecording results can be removed. Once removed, the item has Result == null
         // again, so GetPendingBeforeAsync will pick it up for a new audit.
-        if (result.Status is not (AuditStatus.Error or AuditStatus.NoFile))
+        if (result.Status is not (AuditStatus.Error or AuditStatus.NoRecording))
             throw new InvalidOperationException("Só resultados com erro ou sem gravação podem ser auditados de novo.");
         db.AuditResults.Remove(result);
         await db.SaveChangesAsync(ct);

@@ -1,3 +1,4 @@
+using JaltaBex.Core;
 using JaltaBex.Core.Entities;
 using JaltaBex.Core.Integrity;
 using Microsoft.EntityFrameworkCore;
@@ -51,7 +52,7 @@ public sealed class SealProofService
             .AsNoTracking()
             .Where(s => s.AudioInputId == inputId
                         && s.ChainHash != null && s.Sha256 != null
-                        && s.Status == SegmentStatus.Finished
+                        && s.Status == SegmentStatus.Available
                         && s.EndUtc > fromUtc && s.StartUtc < toUtc)
             .OrderBy(s => s.StartUtc).ThenBy(s => s.Id)
             .Select(s => new SealedMinute(s.Id, s.AudioInputId, s.AudioInput.FolderName, s.StartUtc, s.EndUtc,
