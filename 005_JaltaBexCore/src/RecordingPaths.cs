@@ -37,7 +37,7 @@ public static class RecordingPaths
         var minute = localStart.ToString("HH-mm", CultureInfo.InvariantCulture);
         // Index 0 and 1 both give the bare name, so the first duplicate to get a suffix is 2:
         // 07:15, 07:15_2, 07:15_3.
-        if (duplicateIndex > 0) minute += "_" + duplicateIndex.ToString(CultureInfo.InvariantCulture);
+        if (duplicateIndex > 1) minute += "_" + duplicateIndex.ToString(CultureInfo.InvariantCulture);
         return Path.Combine(inputFolder, DayFolder(localStart), minute + ".mp3");
     }
 
@@ -47,7 +47,7 @@ public static class RecordingPaths
         // Same minute-only naming and suffix rule as the audio segment, so audio and video for one
         // minute share a base name.
         var minute = localMinute.ToString("HH-mm", CultureInfo.InvariantCulture);
-        if (duplicateIndex > 0) minute += "_" + duplicateIndex.ToString(CultureInfo.InvariantCulture);
+        if (duplicateIndex > 1) minute += "_" + duplicateIndex.ToString(CultureInfo.InvariantCulture);
         return Path.Combine(inputFolder, DayFolder(localMinute), VideoFolder, minute + ".ts");
     }
 
