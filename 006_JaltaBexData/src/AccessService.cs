@@ -11,7 +11,7 @@ namespace JaltaBex.Data;
 ///
 /// <para>O estado do login fica no banco e no arquivo de proteção. Se o arquivo exige
 /// login e o banco diz "desligado", <see cref="GetStateAsync"/> trata o login como
-/// ligado e grava o evento <c>AccessReenabled</c>.</para>
+/// ligado e grava o evento <c>TamperDetected</c>.</para>
 /// </summary>
 public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAccessGuard guard, TimeProvider? clock = null)
 {
@@ -63,7 +63,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         if (tampered)
         {
             // This runs on every call while the mismatch lasts. Each state read while tampered
-            // adds one AccessReenabled event, until a login or recovery writes the database back.
+            // adds one TamperDetected event, until a login or recovery writes the database back.
             await AddEventAsync(db, AccessEventKind.TamperDetected, null, "", file.Status == AccessGuardReadStatus.Unreadable
                 ? "arquivo de proteção ilegível"
                 : "banco com o login desligado, arquivo de proteção ligado", ct);
@@ -86,7 +86,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
     /// </summary>
     public async Task<RecoveryResult> EnableLoginAsync(string name, string login, string password, CancellationToken ct = default)
     {
-        // GetStateAsync may itself log an AccessReenabled event before this check throws.
+        // GetStateAsync may itself log a TamperDetected event before this check throws.
         if ((await GetStateAsync(ct)).LoginRequired)
             throw new InvalidOperationException("O login já está ligado.");
         // Even with login off, an existing active admin blocks a second "first" admin. That case

@@ -97,7 +97,7 @@ public class AlertService
     /// Só os campos que o alarme realmente mudou: o fim da queda e o último lembrete. O resto
     /// permanece intacto.
     /// </summary>
-    public async Task UpdateEventAsync(long id, DateTime? endedUtc, string? endNote, DateTime? lastReminderUtc,
+    public async Task UpdateEventAsync(long id, DateTime? endedUtc = null, string? endNote = null, DateTime? lastReminderUtc = null,
         CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
