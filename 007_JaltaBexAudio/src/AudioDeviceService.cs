@@ -12,9 +12,9 @@ public class AudioDeviceService
         // active right now.
         using var enumerator = new MMDeviceEnumerator();
         var result = new List<CaptureDeviceInfo>();
-        Add(enumerator, DataFlow.Capture, AudioSourceType.Microphone, result);
+        Add(enumerator, DataFlow.Capture, AudioSourceType.Capture, result);
         // Loopback captures whatever is being rendered — listed as "system output".
-        Add(enumerator, DataFlow.Render, AudioSourceType.SystemOutput, result);
+        Add(enumerator, DataFlow.Render, AudioSourceType.Loopback, result);
         return result;
     }
 
@@ -22,7 +22,7 @@ public class AudioDeviceService
     {
         using var enumerator = new MMDeviceEnumerator();
         var result = new List<CaptureDeviceInfo>();
-        Add(enumerator, DataFlow.Render, AudioSourceType.Microphone, result);
+        Add(enumerator, DataFlow.Render, AudioSourceType.Capture, result);
         return result;
     }
 

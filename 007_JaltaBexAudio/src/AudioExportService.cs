@@ -27,7 +27,7 @@ public class AudioExportService(IDbContextFactory<AuditorDbContext> dbFactory, S
 
         await using AuditorDbContext db = await dbFactory.CreateDbContextAsync(ct);
         var rows = await db.Segments.AsNoTracking()
-            .Where(s => s.AudioInputId == inputId && s.Status == SegmentStatus.Normal
+            .Where(s => s.AudioInputId == inputId && s.Status == SegmentStatus.Available
                 && s.StartUtc < toUtc && s.EndUtc > fromUtc)
             .OrderBy(s => s.StartUtc)
             .Select(s => new { s.StartUtc, s.EndUtc })
@@ -94,7 +94,7 @@ public class AudioExportService(IDbContextFactory<AuditorDbContext> dbFactory, S
 
         await using AuditorDbContext db = await dbFactory.CreateDbContextAsync(ct);
         List<Segment> segments = await db.Segments.AsNoTracking()
-            .Where(s => s.AudioInputId == inputId && s.Status == SegmentStatus.Normal
+            .Where(s => s.AudioInputId == inputId && s.Status == SegmentStatus.Available
                 && s.StartUtc < endUtc && s.EndUtc > startUtc)
             .OrderBy(s => s.StartUtc)
             .ToListAsync(ct);

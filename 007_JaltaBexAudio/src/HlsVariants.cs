@@ -78,9 +78,9 @@ public static class HlsVariants
             // all are taller. Example: heights 1080, 720, 480 with P720 give 720.
             selected = quality switch
             {
-                StreamVideoQuality.Auto => muxed.OrderByDescending(v => v.Height)
+                StreamVideoQuality.Best => muxed.OrderByDescending(v => v.Height)
                     .ThenByDescending(v => v.Bandwidth).First(),
-                StreamVideoQuality.Min => Lowest(muxed),
+                StreamVideoQuality.Lowest => Lowest(muxed),
                 _ => muxed.Where(v => v.Height <= (int)quality)
                     .OrderByDescending(v => v.Height)
                     .ThenByDescending(v => v.Bandwidth)
@@ -96,8 +96,8 @@ public static class HlsVariants
             List<HlsVariant> ordered = vod.OrderBy(v => v.Bandwidth).ToList();
             selected = quality switch
             {
-                StreamVideoQuality.Auto => ordered[^1],
-                StreamVideoQuality.Min => ordered[0],
+                StreamVideoQuality.Best => ordered[^1],
+                StreamVideoQuality.Lowest => ordered[0],
                 _ => ordered.LastOrDefault(v => v.Bandwidth <= EstimatedMaxBandwidth(quality)) ?? ordered[0]
             };
         }
@@ -113,7 +113,7 @@ public static class HlsVariants
     }
 
     private static long EstimatedMaxBandwidth(StreamVideoQuality quality) =>
-        quality == StreamVideoQuality.P360 ? 1_200_000 : 3_500_000;
+        quality == StreamVideoQuality.UpTo360 ? 1_200_000 : 3_500_000;
 
     public static bool IsPlaylistUrl(Uri uri) => uri.AbsolutePath.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase);
     private static HlsVariant Lowest(List<HlsVariant> video) =>

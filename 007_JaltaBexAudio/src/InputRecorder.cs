@@ -445,7 +445,7 @@ public sealed class InputRecorder
     {
         StreamSource source = Input.StreamSource ?? throw new InvalidOperationException("A fonte de streaming desta entrada não foi encontrada.");
         DeviceFormat = "Conectando ao stream…";
-        bool youTubeAudioOnly = source.IsYouTube && Input.VideoMode == VideoMode.AudioOnly;
+        bool youTubeAudioOnly = source.IsYouTube && Input.VideoMode == VideoMode.Off;
 
         string url;
         string? audioUrl;
@@ -462,8 +462,8 @@ public sealed class InputRecorder
         // YouTube audio-only never opens video; other sources open it when their kind says so or
         // when video was seen on an earlier connection.
         bool hasVideo = youTubeVideo
-            || (!youTubeAudioOnly && (source.MediaKind is StreamMediaKind.VideoOnly or StreamMediaKind.AudioVideo || _streamVideoSeen));
-        bool videoOnly = !source.IsYouTube && source.MediaKind == StreamMediaKind.VideoOnly;
+            || (!youTubeAudioOnly && (source.MediaKind is StreamMediaKind.Video or StreamMediaKind.AudioVideo || _streamVideoSeen));
+        bool videoOnly = !source.IsYouTube && source.MediaKind == StreamMediaKind.Video;
 
         string? videoMap = null;
         string? audioMap = null;
@@ -484,7 +484,7 @@ public sealed class InputRecorder
         // Only YouTube with video delays the picture by the buffer time, so the image stays in
         // step with the delayed live audio.
         LiveSession? live = hasVideo ? StartLiveVideo(youTubeVideo ? TimeSpan.FromSeconds(source.BufferSeconds) : default) : null;
-        VideoSegmentWriter? video = hasVideo && Input.VideoMode != VideoMode.AudioOnly && _videoSink is not null
+        VideoSegmentWriter? video = hasVideo && Input.VideoMode != VideoMode.Off && _videoSink is not null
             ? new VideoSegmentWriter(Input, _recordingsRoot, _videoSink, _time)
             : null;
 
@@ -494,7 +494,7 @@ public sealed class InputRecorder
         try
         {
             IReadOnlyList<string>? encoderArguments = null;
-            if (video is not null && Input.VideoMode != VideoMode.Copy)
+            if (video is not null && Input.VideoMode != VideoMode.Faithful)
             {
                 string encoder = await VideoDevices.DetectEncoderAsync().ConfigureAwait(false)
                     ?? throw new IOException("Nenhum encoder de vídeo H.264 funcionou neste computador: escolha \"Fiel\" (cópia, sem recodificar) na entrada.");
@@ -668,7 +668,7 @@ public sealed class InputRecorder
     /// <summary>Imagem ao vivo da entrada, enquanto há vídeo.</summary>
     public LiveVideoFeed? LiveVideo => _live?.Feed;
 
-    public (VideoProblem, DateTime?) VideoHealth =>
+    public (VideoProblem Problem, DateTime? SinceUtc) VideoHealth =>
         _live?.Feed.Health(Input.AlertNoImage, Input.AlertBlack, Input.AlertFrozen) ?? (VideoProblem.None, (DateTime?)null);
 
     /// <summary>Inicia a imagem ao vivo, exibida com o atraso dado.</summary>

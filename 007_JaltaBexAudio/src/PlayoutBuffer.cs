@@ -113,7 +113,7 @@ public sealed class PlayoutBuffer
                 // Still warming up, or refilling after an underrun: hold output until the
                 // delay-deep margin is back.
                 if (_count / _channels < Math.Max(1, _targetFrames))
-                    return new PlayoutChunk(0, nowUtc, MarkPrevUnderrun: false);
+                    return new PlayoutChunk(0, nowUtc, Underrun: false);
 
                 _playing = true;
                 // Re-anchoring on every resume means the time spent paused never counts as played
@@ -130,7 +130,7 @@ public sealed class PlayoutBuffer
             var nowFrame = (long)elapsed;
             var ahead = nowFrame - _played;
             if (ahead <= 0)
-                return new PlayoutChunk(0, Position(), MarkPrevUnderrun: false);
+                return new PlayoutChunk(0, Position(), Underrun: false);
 
             var buffered = _count / _channels;
             var starved = buffered < ahead;
@@ -151,7 +151,7 @@ public sealed class PlayoutBuffer
             }
 
             // Flagged only on the chunk where playback paused.
-            return new PlayoutChunk(frames, frameTime, MarkPrevUnderrun: starved && !_playing);
+            return new PlayoutChunk(frames, frameTime, Underrun: starved && !_playing);
         }
     }
 
@@ -164,13 +164,13 @@ public sealed class PlayoutBuffer
     {
         lock (_lock)
         {
-            if (!_playing) return new PlayoutChunk(0, default, MarkPrevUnderrun: false);
+            if (!_playing) return new PlayoutChunk(0, default, Underrun: false);
             var frames = (int)Math.Min(_count / _channels, destination.Length / _channels);
             // Read before _played advances, so it is the timestamp of the first drained frame.
             var frameTime = Position();   // before the clock advances past these frames
             Read(destination.AsSpan(0, frames * _channels));
             _played += frames;
-            return new PlayoutChunk(frames, frameTime, MarkPrevUnderrun: false);
+            return new PlayoutChunk(frames, frameTime, Underrun: false);
         }
     }
 
