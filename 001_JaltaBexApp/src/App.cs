@@ -29,7 +29,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Win32;
-using Bergamin.Wpf.Themes;
+using Calrevik.Wpf.Themes;
 
 namespace JaltaBex.App;
 
@@ -553,7 +553,7 @@ public partial class App : System.Windows.Application
         autoReport.Failed += (_, text) => Dispatcher.BeginInvoke(() => _tray?.Notify("Relatório automático não foi enviado", text));
         _host.Services.GetRequiredService<FailureAlertService>()
             .Raised += (_, a) => Dispatcher.BeginInvoke(() => _tray?.Notify(
-            a.Kind ==  AlertActionKind.Recovered
+            a.Kind ==  AlertActionKind.Recover
                 ? "Sinal de volta"
                 : "Alerta: entrada sem sinal",
             a.Text));
@@ -650,7 +650,7 @@ public partial class App : System.Windows.Application
         var status = _host?.Services.GetRequiredService<LicenseService>().Status;
         // Only Trial and Restricted states notify. A licensed state, a missing tray or a missing
         // host shows nothing.
-        if (status is null || _tray is null || status.State is not (LicenseState.Trial or LicenseState.Restricted))
+        if (status is null || _tray is null || status.State is not (LicenseState.Demo or LicenseState.Expired))
         {
             return;
         }

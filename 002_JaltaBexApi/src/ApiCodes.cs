@@ -8,22 +8,22 @@ public static class ApiCodes
     // `pendente` quando não há registo de auditoria; qualquer outro estado desconhecido vira `erro`.
     public static (string Code, string Label) Status(ScheduleItem item) => item.Result?.Status switch
     {
-        AuditStatus.VeiculadoOk => ("veiculado", "Veiculado"),
-        AuditStatus.ForaDoHorario => ("fora_do_horario", "Fora do horário"),
-        AuditStatus.Parcial => ("parcial", "Parcial"),
-        AuditStatus.AbaixoDoMinimo => ("abaixo_do_minimo", "Abaixo do mínimo"),
-        AuditStatus.NaoVeiculado => ("nao_veiculado", "Não veiculado"),
-        AuditStatus.SemGravacao => ("sem_gravacao", "Sem gravação"),
-        AuditStatus.Erro => ("erro", "Erro"),
+        AuditStatus.Aired => ("veiculado", "Veiculado"),
+        AuditStatus.OffSchedule => ("fora_do_horario", "Fora do horário"),
+        AuditStatus.Partial => ("parcial", "Parcial"),
+        AuditStatus.BelowMinimum => ("abaixo_do_minimo", "Abaixo do mínimo"),
+        AuditStatus.NotAired => ("nao_veiculado", "Não veiculado"),
+        AuditStatus.NoRecording => ("sem_gravacao", "Sem gravação"),
+        AuditStatus.Error => ("erro", "Erro"),
         null => ("pendente", "Aguardando auditoria"),
         _ => ("erro", "Erro"),
     };
     // origem da previsão em rótulo curto
     public static string Origin(ScheduleSource source) => source switch
     {
-        ScheduleSource.Recorrencia => "recorrencia",
-        ScheduleSource.Importacao => "importacao",
-        ScheduleSource.Indeterminada => "indeterminado",
+        ScheduleSource.Recurrence => "recorrencia",
+        ScheduleSource.Import => "importacao",
+        ScheduleSource.Open => "indeterminado",
         _ => "avulso",
     };
 

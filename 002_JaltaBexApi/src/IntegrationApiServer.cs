@@ -6,7 +6,6 @@ using System.Threading.RateLimiting;
 using JaltaBex.Core.Entities;
 using JaltaBex.Core.LiveRead;
 using JaltaBex.Data;
-using JaltaBex.Data.Repositories;
 using JaltaBex.Matching;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;

@@ -159,7 +159,7 @@ public sealed class ContinuousTranscriptionService : BackgroundService
 
         var pending = db.Segments.AsNoTracking()
             .Where(x => x.Transcription == SegmentTranscription.Pending
-                     && x.Status == SegmentStatus.Idle
+                     && x.Status == SegmentStatus.Available
                      && inputIds.Contains(x.AudioInputId)
                      && x.StartUtc >= minStart
                      && x.EndUtc <= maxEnd);

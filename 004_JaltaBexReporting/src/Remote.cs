@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using JaltaBex.Core.Entities;
-using JaltaBex.Core.Remote;
 using FluentFTP;
 using FluentFTP.Exceptions;
 using Renci.SshNet;
@@ -103,7 +102,7 @@ internal sealed class FtpFolder(ReportPublishSettings s, string? password) : IRe
     public Task UploadAsync(string localPath, string remotePath, CancellationToken ct) => Run(async () =>
     {
         var options = FtpVerify.None;
-        var ok = await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, createRemoteDir: true, verification: options, token: ct);
+        var ok = await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: options, token: ct);
         // With verification off, Failed is the only signal that the server refused the file;
         // skipped or success results are not errors.
         if (ok == FtpStatus.Failed) throw new RemoteException($"O servidor recusou o arquivo {Path.GetFileName(localPath)}.");

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Scriban.Runtime;
 
 namespace JaltaBex.Reporting;
 

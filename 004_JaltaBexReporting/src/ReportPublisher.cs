@@ -58,9 +58,9 @@ public sealed class ReportPublisher
         // known end at 10:00:30 yields 09:59:55 to 10:00:35.
         var r = item.Result;
         if (r?.DetectedUtc is not { } start) return null;
-        // Only aired, conflicting or rejected results get a clip; any other status has nothing on
+        // Only aired, off-schedule or partial results get a clip; any other status has nothing on
         // air worth hearing.
-        if (r.Status is not (AuditStatus.Aired or AuditStatus.Conflict or AuditStatus.Rejected))
+        if (r.Status is not (AuditStatus.Aired or AuditStatus.OffSchedule or AuditStatus.Partial))
             return null;
         // An end not after the start is treated as unknown and falls through to the spot duration.
         if (r.DetectedEndUtc is { } end && end > start)
@@ -194,12 +194,12 @@ public sealed class ReportPublisher
 
         var html = await ReportService.RenderAsync(request, items, inputName,
             i => urls.GetValueOrDefault(i.Id),
-            indexHref: $"../{IndexFile}",          // o relatório fica um nível abaixo da lista de relatórios
-            seal: i => sealed_?.Items.TryGetValue(i.Id, out var s) == true
+            indexLink: $"../{IndexFile}",          // o relatório fica um nível abaixo da lista de relatórios
+            verifyFor: i => sealed_?.Items.TryGetValue(i.Id, out var s) == true
                 ? (publicUrl is not null ? SealPackageBuilder.OfficialUrl(publicUrl, s.Item1) : $"verificar.html?item={s.Item1}", s.Item2)
                 : null,
-            awaitingSeal: i => sealed_?.Waiting.Contains(i.Id) == true,
-            thumb: i => thumbs.GetValueOrDefault(i.Id));
+            verifyWaiting: i => sealed_?.Waiting.Contains(i.Id) == true,
+            thumbFor: i => thumbs.GetValueOrDefault(i.Id));
         var index = Path.Combine(folder, IndexFile);
         await File.WriteAllTextAsync(index, html, ct);
         // Seal files are gathered from disk rather than from the builder result, and

@@ -148,7 +148,7 @@ public class ReportService
         // with no null check, so an unaudited spot throws.
         int Has(AuditStatus s) => items.Count(i => i.Result!.Status == s);
 
-        int played = Has(AuditStatus.Played);
+        int played = Has(AuditStatus.Aired);
         // Denominator for the aired percentage leaves out NoRecording and Error, so spots that
         // could not be checked don't lower it. Example: 8 played out of 10 items with 2
         // NoRecording gives 8/8 = 100 %.
@@ -176,7 +176,7 @@ public class ReportService
 
             Statuses = StatusInfo
                 .Select(s => new StatusCountModel(s.Label, s.Css, Has(s.Status)))
-                .Where((s, index) => s.Count > 0 || StatusInfo[index].Status is AuditStatus.Played or AuditStatus.NotAired)
+                .Where((s, index) => s.Count > 0 || StatusInfo[index].Status is AuditStatus.Aired or AuditStatus.NotAired)
                 .ToList(),
 
             ByInput = Breakdown(items, i => i.AudioInput?.Name ?? "?"),
@@ -212,8 +212,8 @@ public class ReportService
             .Select(g => new BreakdownModel(
                 g.Key,
                 g.Count(),
-                g.Count(i => i.Result!.Status == AuditStatus.Played),
-                g.Count(i => i.Result!.Status is AuditStatus.OffTime or AuditStatus.PartialAir or AuditStatus.BelowMinimum),
+                g.Count(i => i.Result!.Status == AuditStatus.Aired),
+                g.Count(i => i.Result!.Status is AuditStatus.OffSchedule or AuditStatus.Partial or AuditStatus.BelowMinimum),
                 g.Count(i => i.Result!.Status == AuditStatus.NotAired),
                 g.Count(i => i.Result!.Status is AuditStatus.NoRecording or AuditStatus.Error)))
             .ToList();
@@ -240,10 +240,10 @@ public class ReportService
             Status: s.Label,
             Css: s.Css,
             Coverage: r.Coverage?.ToString("P0", PtBr) ?? "—",
-            Note: r.Message ?? "",
+            Message: r.Message ?? "",
             Transcript: r.Transcript)
         {
-            Open = i.Source == ScheduleSource.Adhoc,
+            Open = i.Source == ScheduleSource.Open,
             LiveRead = i.Spot?.IsLiveRead == true,
         };
     }
@@ -268,9 +268,9 @@ public class ReportService
     /// </summary>
     public static readonly IReadOnlyList<(AuditStatus Status, string Label, string Css)> StatusInfo =
     [
-        (AuditStatus.Played, "Veiculado", "ok"),
-        (AuditStatus.OffTime, "Fora do horário", "warn"),
-        (AuditStatus.PartialAir, "Parcial", "warn"),
+        (AuditStatus.Aired, "Veiculado", "ok"),
+        (AuditStatus.OffSchedule, "Fora do horário", "warn"),
+        (AuditStatus.Partial, "Parcial", "warn"),
         (AuditStatus.BelowMinimum, "Abaixo do mínimo", "warn"),
         (AuditStatus.NotAired, "Não veiculado", "error"),
         (AuditStatus.NoRecording, "Sem gravação", "idle"),

@@ -21,10 +21,10 @@ record RowModel(string Scheduled, string Detected, string Offset, string Input, 
     /// Optional links stay null when absent.
     /// </summary>
     public string? AudioUrl { get; init; }
-    public string? VerifyUrl { get; init; }
-    public string? QrUrl { get; init; }
-    public bool VerifyWaiting { get; init; }
-    public string? ThumbUrl { get; init; }
+    public string? VerifyUrl { get; set; }
+    public string? QrUrl { get; set; }
+    public bool VerifyWaiting { get; set; }
+    public string? ThumbUrl { get; set; }
     public bool LiveRead { get; init; }
     public bool Open { get; init; }
 }

@@ -40,10 +40,10 @@ public sealed record SpotReportTotals(int Total, int Aired, int Irregular, int N
         var list = statuses.ToList();
         return new(
             list.Count,
-            list.Count(s => s == AuditStatus.Exact),
-            list.Count(s => s is AuditStatus.Partial or AuditStatus.Long or AuditStatus.OutOfOrder),
+            list.Count(s => s == AuditStatus.Aired),
+            list.Count(s => s is AuditStatus.Partial or AuditStatus.BelowMinimum or AuditStatus.OffSchedule),
             list.Count(s => s == AuditStatus.NotAired),
-            list.Count(s => s is AuditStatus.NotEnough or AuditStatus.InputOffline));
+            list.Count(s => s is AuditStatus.NoRecording or AuditStatus.Error));
     }
 }
 

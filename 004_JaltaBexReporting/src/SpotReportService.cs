@@ -101,18 +101,18 @@ public sealed class SpotReportService
         // A status missing from StatusInfo yields the default entry, so the label falls back to
         // the enum name and the key to "idle".
         var status = ReportService.StatusInfo.FirstOrDefault(s => s.Status == r.Status);
-        // Items that come from RDS have no reliable scheduled time, so the time column shows
+        // Items of an open schedule (found inside a window) have no fixed scheduled time, so the time column shows
         // "Indeterm." instead of a clock.
-        var indeterminate = i.Source == ScheduleSource.Rds;
+        var indeterminate = i.Source == ScheduleSource.Open;
         var local = i.ScheduledUtc.ToLocalTime();
         return new SpotReportRow(
-            LocalStart: local,
-            IsIndeterminate: indeterminate,
-            ScheduledTime: indeterminate ? "Indeterm." : local.ToString("HH:mm:ss", PtBr),
-            DetectedTime: r.DetectedUtc?.ToLocalTime().ToString("HH:mm:ss", PtBr) ?? "—",
+            ScheduledLocal: local,
+            Open: indeterminate,
+            Scheduled: indeterminate ? "Indeterm." : local.ToString("HH:mm:ss", PtBr),
+            Detected: r.DetectedUtc?.ToLocalTime().ToString("HH:mm:ss", PtBr) ?? "—",
             Offset: r.OffsetSeconds is { } off ? (off >= 0 ? "+" : "−") + Math.Abs(off).ToString("0", PtBr) + " s" : "—",
             Status: status.Label ?? r.Status.ToString(),
-            StatusKey: status.Key ?? "idle",
+            Css: status.Css ?? "idle",
             Coverage: r.Coverage?.ToString("P0", PtBr) ?? "—",
             Message: r.Message ?? "")
         {

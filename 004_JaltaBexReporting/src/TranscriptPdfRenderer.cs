@@ -1,5 +1,5 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
 
 namespace JaltaBex.Reporting;
 
@@ -97,7 +97,7 @@ public static class TranscriptPdfRenderer
         }
 
         ct.ThrowIfCancellationRequested();
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         progress?.Report(0.95);
         // Creates the target folder first so that saving to a new folder does not fail.
@@ -106,7 +106,7 @@ public static class TranscriptPdfRenderer
         progress?.Report(1);
     }
 
-    private static MigraDoc.DocumentObjectModel.Section NewSection(Document doc,
+    private static MigraDocCore.DocumentObjectModel.Section NewSection(Document doc,
         string inputName, string period, DateTime generated)
     {
         var s = doc.AddSection();

@@ -18,7 +18,7 @@ public sealed class TranscriptReportService(IDbContextFactory<AuditorDbContext> 
     {
         // Uses the status label in lowercase as the verb. If the status has no entry, the label is
         // null and "veiculado" is used instead.
-        var verb = ReportService.StatusInfo.FirstOrDefault(s => s.Value == status).Label?.ToLowerInvariant() ?? "veiculado";
+        var verb = ReportService.StatusInfo.FirstOrDefault(s => s.Status == status).Label?.ToLowerInvariant() ?? "veiculado";
         var anunc = string.IsNullOrWhiteSpace(advertiser) ? "" : $" ({advertiser})";
         return $"Spot «{name}»{anunc} {verb} às {detectedLocal.ToString("HH:mm:ss", PtBr)} · {seconds:0} s";
     }

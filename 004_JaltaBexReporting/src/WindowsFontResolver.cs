@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 namespace JaltaBex.Reporting;
 
@@ -18,6 +18,9 @@ public sealed class WindowsFontResolver : IFontResolver
             ["Segoe UI"] = [ "segoeui.ttf", "segoeuib.ttf", "segoeuii.ttf", "segoeuiz.ttf" ],
             ["Arial"] = [ "arial.ttf", "arialbd.ttf", "ariali.ttf", "arialbi.ttf" ]
         };
+
+    /// <summary>Família usada pelo PdfSharpCore quando o documento não pede nenhuma.</summary>
+    public string DefaultFontName => "Segoe UI";
 
     public static void Install()
     {
@@ -43,8 +46,8 @@ public sealed class WindowsFontResolver : IFontResolver
             // When the styled file is missing, fall back to the regular face and let PdfSharp
             // simulate bold or italic; if neither file exists, the next family is tried.
             if (File.Exists(Path.Combine(FontsFolder, faces[0])))
-                return new FontResolverInfo(faces[0], simulateBold: bold && face != 1,
-                    simulateItalic: italic && face != 2);
+                return new FontResolverInfo(faces[0], mustSimulateBold: bold && face != 1,
+                    mustSimulateItalic: italic && face != 2);
         }
 
         return null;

@@ -40,7 +40,7 @@ public class InputPurgeService(
             ScheduleItems: await db.ScheduleItems.CountAsync(i => i.AudioInputId == inputId, ct),
             AuditResults: await db.AuditResults.CountAsync(r => r.ScheduleItem.AudioInputId == inputId, ct),
             Segments: await db.Segments.CountAsync(x => x.AudioInputId == inputId, ct),
-            TranscriptSegments: await db.TranscriptSegments.CountAsync(x => x.AudioInputId == inputId, ct),
+            Transcripts: await db.TranscriptSegments.CountAsync(x => x.AudioInputId == inputId, ct),
             RecordingFiles: recFiles,
             RecordingBytes: recBytes,
             SpotFiles: spotPaths.Count,

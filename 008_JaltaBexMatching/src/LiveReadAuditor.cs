@@ -31,7 +31,7 @@ public sealed class LiveReadAuditor
         // This returns true when no verified segment overlapping the window is still pending.
         // Pending segments that started before the give-up point no longer block the audit.
         return !await db.Segments.AsNoTracking().AnyAsync(x =>
-            x.AudioInputId == inputId && x.Status == SegmentStatus.Verified &&
+            x.AudioInputId == inputId && x.Status == SegmentStatus.Available &&
             x.EndUtc > fromUtc && x.StartUtc < toUtc &&
             x.Transcription == SegmentTranscription.Pending &&
             x.StartUtc >= giveUp, ct);
@@ -64,7 +64,7 @@ public sealed class LiveReadAuditor
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var segs = await db.Segments.AsNoTracking()
-            .Where(x => x.AudioInputId == inputId && x.Status == SegmentStatus.Verified &&
+            .Where(x => x.AudioInputId == inputId && x.Status == SegmentStatus.Available &&
                 x.EndUtc > fromUtc && x.StartUtc < toUtc && x.Transcription == SegmentTranscription.Done)
             .Select(x => new { x.StartUtc, x.EndUtc })
             .ToListAsync(ct);
@@ -91,7 +91,7 @@ public sealed class LiveReadAuditor
         // Coverage is always measured over the strict window, even in the final round when phrases
         // come from the extended window.
         var fraction = await TranscribedFractionAsync(item.AudioInputId, strict.From, strict.To, ct);
-        // With no script items there is no match. The result is then NotDetected or Inconclusive,
+        // With no script items there is no match. The result is then NotAired or NoRecording,
         // depending only on coverage.
         var match = items.Count == 0 ? null : LiveReadMatcher.FindBest(items, phrases,
             LiveReadMatcher.GroupSpan(spot.DurationSeconds), item.ScheduledUtc, spot.Script);
@@ -99,7 +99,7 @@ public sealed class LiveReadAuditor
         var result = Evaluate(items, match, item.ScheduledUtc, item.ToleranceSeconds, fraction);
 
         // Antes da rodada final só o veredito positivo fica: a transcrição pode chegar depois e mudar o resto.
-        if (!final && result.Status != AuditStatus.Verified) return null;
+        if (!final && result.Status != AuditStatus.Aired) return null;
 
         // The schedule link is set only on results that are actually returned.
         result.ScheduleItemId = item.Id;
@@ -121,12 +121,12 @@ public sealed class LiveReadAuditor
         double? offset = real ? Math.Round((match!.StartUtc - scheduledUtc).TotalSeconds, 2) : null;
 
         // Partial is checked before the timing, so an incomplete read is reported as partial even
-        // when it aired on time. Inconclusive applies below 80% transcription coverage, for
+        // when it aired on time. NoRecording applies below 80% transcription coverage, for
         // example 0.75.
         var status = !real
-            ? transcribedFraction < 0.8 ? AuditStatus.Inconclusive : AuditStatus.NotDetected
+            ? transcribedFraction < 0.8 ? AuditStatus.NoRecording : AuditStatus.NotAired
             : !match!.IsComplete ? AuditStatus.Partial
-            : Math.Abs(offset!.Value) <= toleranceSeconds ? AuditStatus.Verified : AuditStatus.OutOfTolerance;
+            : Math.Abs(offset!.Value) <= toleranceSeconds ? AuditStatus.Aired : AuditStatus.OffSchedule;
 
         // The message is cut to 500 characters and the excerpt to 20000. A whitespace-only excerpt
         // is still kept.
@@ -159,13 +159,13 @@ public sealed class LiveReadAuditor
 
         return status switch
         {
-            AuditStatus.Verified => $"Testemunhal no ar {AuditEngine.FormatOffset(offset!.Value)}: {got}.{adh}",
-            AuditStatus.OutOfTolerance => $"Testemunhal fora da tolerância, {AuditEngine.FormatOffset(offset!.Value)}: {got}.{adh}",
+            AuditStatus.Aired => $"Testemunhal no ar {AuditEngine.FormatOffset(offset!.Value)}: {got}.{adh}",
+            AuditStatus.OffSchedule => $"Testemunhal fora da tolerância, {AuditEngine.FormatOffset(offset!.Value)}: {got}.{adh}",
             AuditStatus.Partial => $"Testemunhal parcial, {AuditEngine.FormatOffset(offset!.Value)}: {got}.{missing}{adh}",
-            AuditStatus.NotDetected => found == 0
+            AuditStatus.NotAired => found == 0
                 ? "Testemunhal não encontrado na transcrição (" + transcribed.ToString("P0", PtBr) + " da janela transcrita)."
                 : "Testemunhal não encontrado: só " + got + " ditos juntos." + missing,
-            AuditStatus.Inconclusive =>
+            AuditStatus.NoRecording =>
                 "Transcrição insuficiente para auditar: só " + transcribed.ToString("P0", PtBr) + " da janela foi gravada e transcrita.",
             _ => ""
         };

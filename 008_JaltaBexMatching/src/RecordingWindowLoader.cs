@@ -1,4 +1,5 @@
 using JaltaBex.Audio;
+using JaltaBex.Core;
 using JaltaBex.Core.Entities;
 using JaltaBex.Data;
 using Microsoft.EntityFrameworkCore;
@@ -24,7 +25,7 @@ public sealed class RecordingWindowLoader
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var segs = await db.Segments.AsNoTracking()
-            .Where(s => s.AudioInputId == inputId && s.Status == SegmentStatus.Ready
+            .Where(s => s.AudioInputId == inputId && s.Status == SegmentStatus.Available
                         && s.StartUtc < endUtc && s.EndUtc > startUtc)
             .OrderBy(s => s.StartUtc).ToListAsync(ct);
 

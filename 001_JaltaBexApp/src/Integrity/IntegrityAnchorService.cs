@@ -192,7 +192,7 @@ public sealed class IntegrityAnchorService : IDisposable, ISealIdentity
         // GetValueOrDefault in the detail gives null for ids that are missing.
         return stations.ToDictionary(
             i => i.Id,
-            i => i.SourceType == AudioSourceType.Streaming
+            i => i.SourceType == AudioSourceType.Stream
                 ? new SealSource("streaming", resolved.GetValueOrDefault(i.Id) ?? i.StreamName ?? i.Name, SealSources.PublicUrl(i.Url))
                 : new SealSource("placa", i.DeviceName, null));
     }

@@ -100,7 +100,7 @@ public sealed class IntegrityVerifier
                 previous = segment.ChainHash;
                 // Minutes removed by retention still keep their chain link. Only the file check is
                 // skipped, which is why expired is counted after the chain comparison.
-                if (segment.Status != SegmentStatus.Active)
+                if (segment.Status != SegmentStatus.Available)
                 {
                     expired++;
                     continue;
@@ -296,7 +296,7 @@ public sealed class IntegrityVerifier
                         problem(text + ": registro do vídeo alterado (a corrente do vídeo não confere).");
                     }
                     previous = current.ChainHash;
-                    if (current.Status != SegmentStatus.Active)
+                    if (current.Status != SegmentStatus.Available)
                     {
                         expired++;
                         continue;

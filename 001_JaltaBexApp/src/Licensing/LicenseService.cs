@@ -306,7 +306,7 @@ public sealed class LicenseService : IRecordingPolicy, IDisposable
             (wmiClass, ex) => log.LogWarning(ex, "WMI: não foi possível ler {Class}", wmiClass)));
         // A placeholder so that Evaluate has a previous Status to compare against. It is replaced
         // before the constructor ends.
-        Status = new LicenseStatus(LicenseState.Trial, null, 0, null);
+        Status = new LicenseStatus(LicenseState.Demo, null, 0, null);
 
         Load();
         // notify is false because no handler can be subscribed yet during construction.
@@ -344,7 +344,7 @@ public sealed class LicenseService : IRecordingPolicy, IDisposable
     {
         // A rejected or revoked license (_problem set) does not request a trial. The trial is only
         // requested for a machine with no license trouble at all.
-        if (Status.State != LicenseState.Trial || _license is not null || _problem is not null)
+        if (Status.State != LicenseState.Demo || _license is not null || _problem is not null)
         {
             return;
         }
@@ -366,7 +366,7 @@ public sealed class LicenseService : IRecordingPolicy, IDisposable
         {
             // Rechecked inside the guard because a license may have been installed between
             // DemoRecordingStarted and this run.
-            if (Status.State != LicenseState.Trial || _license is not null)
+            if (Status.State != LicenseState.Demo || _license is not null)
             {
                 _trialWanted = false;
                 return;

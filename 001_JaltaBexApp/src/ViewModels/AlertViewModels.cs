@@ -19,7 +19,7 @@ public sealed class AlertMessageChip
     public AlertMessageChip(AlertMessage m) => _m = m;
 
     /// <summary>Destinatário (nome ou número formatado) · situação, com a hora quando recebido.</summary>
-    public string Text => $"{(_m.RecipientName.Length > 0 ? _m.RecipientName : SmsText.FormatPhone(_m.Phone))} · {Status}{(_m.Status == SmsStatus.Received && _m.StatusUtc is { } s ? $" {s.ToLocalTime():HH:mm}" : "")}";
+    public string Text => $"{(_m.RecipientName.Length > 0 ? _m.RecipientName : SmsText.FormatPhone(_m.Phone))} · {Status}{(_m.Status == SmsStatus.Delivered && _m.StatusUtc is { } s ? $" {s.ToLocalTime():HH:mm}" : "")}";
 
     /// <summary>
     /// Any status without its own arm, NotSent included, reads as not sent.
@@ -28,22 +28,22 @@ public sealed class AlertMessageChip
     {
         SmsStatus.Pending => "Pendente",
         SmsStatus.Queued => "Na fila",
-        SmsStatus.PendingApproval => "Em aprovação",
+        SmsStatus.Approval => "Em aprovação",
         SmsStatus.Sent => "Enviado",
-        SmsStatus.Received => "Recebido",
+        SmsStatus.Delivered => "Recebido",
         SmsStatus.Failed => "Erro",
-        SmsStatus.Cancelled => "Cancelado",
+        SmsStatus.Canceled => "Cancelado",
         SmsStatus.Blocked => "Bloqueado na operadora",
-        SmsStatus.Undelivered => "Falhou",
+        SmsStatus.Error => "Falhou",
         _ => "Não enviado",
     };
 
     /// <summary>ok / info / idle / error — conforme a situação do SMS.</summary>
     public string Kind => _m.Status switch
     {
-        SmsStatus.Received => "ok",
-        SmsStatus.Pending or SmsStatus.Queued or SmsStatus.PendingApproval or SmsStatus.Sent => "info",
-        SmsStatus.NotSent => "idle",
+        SmsStatus.Delivered => "ok",
+        SmsStatus.Pending or SmsStatus.Queued or SmsStatus.Approval or SmsStatus.Sent => "info",
+        SmsStatus.Canceled => "idle",
         _ => "error",
     };
 
@@ -51,7 +51,7 @@ public sealed class AlertMessageChip
     public string KindLabel => _m.Kind switch
     {
         AlertMessageKind.Reminder => "Lembrete",
-        AlertMessageKind.RepairedNotice => "Retorno",
+        AlertMessageKind.Recovery => "Retorno",
         AlertMessageKind.Test => "Teste",
         _ => "Alerta",
     };
@@ -95,11 +95,11 @@ public sealed class AlertEventRowViewModel
     public string InputName => _e.Kind == AlertKind.Test ? "Teste de SMS" : _e.AudioInput?.Name ?? "(entrada excluída)";
     public string Reason => _e.Kind == AlertKind.Test ? "Envio de teste" : _e.Reason switch
     {
-        AlertReason.StreamDown => "Sem sinal: stream fora do ar",
-        AlertReason.SignalLost => "Sem sinal: falha na fonte de áudio",
-        AlertReason.VideoNoSignal => "Vídeo: sem imagem",
-        AlertReason.VideoBlack => "Vídeo: tela preta",
-        AlertReason.VideoFrozen => "Vídeo: imagem congelada",
+        AlertReason.Stream => "Sem sinal: stream fora do ar",
+        AlertReason.Source => "Sem sinal: falha na fonte de áudio",
+        AlertReason.NoImage => "Vídeo: sem imagem",
+        AlertReason.Black => "Vídeo: tela preta",
+        AlertReason.Frozen => "Vídeo: imagem congelada",
         _ => "Sem sinal: silêncio",
     };
     public string Started => _e.StartedUtc.ToLocalTime().ToString("dd/MM HH:mm:ss", PtBr);

@@ -55,7 +55,7 @@ public class AuditRowViewModel
     /// when missing.
     /// </summary>
     public bool CanReaudit =>
-        (Result.Status is AuditStatus.Missing or AuditStatus.PartiallyAired) && !IsOpen;
+        (Result.Status is AuditStatus.NotAired or AuditStatus.Partial) && !IsOpen;
 
     public bool IsOpen => Item.Source == ScheduleSource.Open;
 

@@ -1,4 +1,5 @@
 using System.Windows;
+using JaltaBex.Audio;
 using JaltaBex.Core;
 using JaltaBex.Core.Entities;
 using JaltaBex.Data;
@@ -21,12 +22,12 @@ public static class StatusText
         if (item.Result is { } r)
             return r.Status switch
             {
-                AuditStatus.Veiculado => ("Veiculado", "ok"),
-                AuditStatus.ForaDoHorario => ("Fora do horário", "warn"),
-                AuditStatus.VeiculadoParcial => ("Parcial", "warn"),
-                AuditStatus.AbaixoDoMinimo => ("Abaixo do mínimo", "warn"),
-                AuditStatus.NaoVeiculado => ("Não veiculado", "error"),
-                AuditStatus.SemDados => (item.AudioInput?.IsVideoOnly == true ? "Sem áudio para auditar" : "Sem gravação", "idle"),
+                AuditStatus.Aired => ("Veiculado", "ok"),
+                AuditStatus.OffSchedule => ("Fora do horário", "warn"),
+                AuditStatus.Partial => ("Parcial", "warn"),
+                AuditStatus.BelowMinimum => ("Abaixo do mínimo", "warn"),
+                AuditStatus.NotAired => ("Não veiculado", "error"),
+                AuditStatus.NoRecording => (item.AudioInput?.IsVideoOnly == true ? "Sem áudio para auditar" : "Sem gravação", "idle"),
                 _ => ("Erro", "error"),
             };
         // With no result, an item whose scheduled time has passed counts as being checked. The
@@ -88,7 +89,7 @@ public partial class StreamSourceRowViewModel : ObservableObject
         MediaGlyph = kind switch
         {
             StreamMediaKind.Audio => "\uE8D6", // nota
-            StreamMediaKind.AudioVideo or StreamMediaKind.VideoOnly => "\uE714", // filme
+            StreamMediaKind.AudioVideo or StreamMediaKind.Video => "\uE714", // filme
             _ => "\uE9CE", // globo
         };
     }

@@ -34,9 +34,9 @@ public partial class CalendarDay : ObservableObject
     /// </summary>
     public string? Tip => Date is null ? null : Media switch
     {
-        DayMedia.Total => "Gravado o dia inteiro",
-        DayMedia.Parcial => "Gravado em parte do dia",
-        DayMedia.Nenhuma => "Sem gravação",
+        DayMedia.Full => "Gravado o dia inteiro",
+        DayMedia.Partial => "Gravado em parte do dia",
+        DayMedia.Missing => "Sem gravação",
         _ => null,
     };
 

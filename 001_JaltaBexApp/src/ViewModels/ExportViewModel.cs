@@ -323,7 +323,7 @@ public partial class ExportViewModel : ObservableObject, IPageLoad
     {
         // Blank padding cells (null date) and days without media cannot be picked. Picking a day
         // sets both dates and leaves the times as they are.
-        if (day?.Date is not { } date || day.Media == DayMedia.None) return;
+        if (day?.Date is not { } date || day.Media == DayMedia.Missing) return;
         var text = date.ToString("dd/MM/yyyy", PtBr);
         StartDate = text;
         EndDate = text;
@@ -357,7 +357,7 @@ public partial class ExportViewModel : ObservableObject, IPageLoad
         // DayOfWeek counts Sunday as 0, so the number of blank cells equals the first day's
         // weekday. For example, a month starting on a Wednesday gets 3 blanks before day 1.
         for (var i = 0; i < (int)month.DayOfWeek; i++) // completa a primeira linha da grade (domingo primeiro)
-            CalendarDays.Add(new CalendarDay(null, DayMedia.None, false));
+            CalendarDays.Add(new CalendarDay(null, DayMedia.Missing, false));
         // MonthMediaAsync is taken to return one entry per day, in order. Entry i is therefore the
         // date month + i days.
         for (var i = 0; i < media.Count; i++)
@@ -467,7 +467,7 @@ public partial class ExportViewModel : ObservableObject, IPageLoad
 
             // O lacre junto do arquivo: um MP3 sozinho não prova nada sobre a gravação de onde veio.
             var (sealPath, signed, eligible, videoSigned, videoEligible, stamped, proofs) =
-                await _exportSeal.WriteAsync(SelectedInput, start, end, path, videoPath: videoPath);
+                await _exportSeal.WriteAsync(SelectedInput, start, end, path, exportedVideo: videoPath);
             var videoDesc = videoEligible > 0 ? $" e {videoSigned} de {videoEligible} de vídeo" : "";
             DoneMessage += (signed > 0 || videoSigned > 0)
                 ? $" · lacre: {Path.GetFileName(sealPath)} ({signed} de {eligible} arquivo(s) de áudio{videoDesc} lacrado(s))"

@@ -47,7 +47,7 @@ public class InputRowViewModel : ObservableObject
 
     public bool IsActive => Input.IsActive;
 
-    public bool HasWindows => Input.RecordingMode == RecordingMode.Windows;
+    public bool HasWindows => Input.RecordingMode == RecordingMode.Slots;
 
     public string RecordingSchedule => RecordingPlan.Describe(Input.RecordingMode, Input.RecordingSlots);
 }

@@ -64,17 +64,17 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
 
     private static readonly IReadOnlyList<Option<VideoMode>> CaptureVideoModes =
     [
-        new(VideoMode.Original, "Fiel (original)"),
+        new(VideoMode.Faithful, "Fiel (original)"),
         new(VideoMode.Reduced720, "Reduzido 720p"),
         new(VideoMode.Reduced480, "Reduzido 480p"),
     ];
 
     private static readonly IReadOnlyList<Option<VideoMode>> StreamVideoModes =
     [
-        new(VideoMode.Original, "Fiel (cópia do original, sem recodificar)"),
+        new(VideoMode.Faithful, "Fiel (cópia do original, sem recodificar)"),
         new(VideoMode.Reduced720, "Reduzido 720p (recodifica)"),
         new(VideoMode.Reduced480, "Reduzido 480p (recodifica)"),
-        new(VideoMode.AudioOnly, "Não gravar o vídeo (só o áudio)"),
+        new(VideoMode.Off, "Não gravar o vídeo (só o áudio)"),
     ];
 
     /// <summary>Modos de vídeo: as fontes de streaming têm também "não gravar o vídeo".</summary>
@@ -85,7 +85,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
 
     /// <summary>Fonte de streaming com imagem.</summary>
     public bool IsStreamVideoSelected
-        => SelectedDevice is { IsStream: true, Media: StreamMediaKind.AudioVideo or StreamMediaKind.VideoOnly };
+        => SelectedDevice is { IsStream: true, Media: StreamMediaKind.AudioVideo or StreamMediaKind.Video };
 
     /// <summary>Vídeo de dispositivo (DirectShow) ou de fonte de streaming com imagem: os dois
     /// guardam no mesmo formato (arquivos de vídeo por minuto).</summary>
@@ -104,10 +104,10 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
 
     private string StreamVideoHint => VideoMode switch
     {
-        VideoMode.Original => "O vídeo é copiado como chega da fonte (sem recodificar, quase sem CPU), um arquivo " +
+        VideoMode.Faithful => "O vídeo é copiado como chega da fonte (sem recodificar, quase sem CPU), um arquivo " +
             "por minuto ao lado do MP3, com lacre próprio. O tamanho segue a taxa da fonte; Configurações → " +
             "Armazenamento mostra o consumo real depois de alguns minutos de gravação. " + RetentionText,
-        VideoMode.AudioOnly => "O vídeo não é gravado: só o áudio (MP3 por minuto, auditoria). O Ao vivo continua " +
+        VideoMode.Off => "O vídeo não é gravado: só o áudio (MP3 por minuto, auditoria). O Ao vivo continua " +
             "mostrando a imagem, exceto nas lives do YouTube (só o áudio é baixado).",
         _ => "O vídeo é recodificado em H.264 pelo encoder " + EncoderText + ", um arquivo por minuto ao lado do MP3, " +
             "com lacre próprio. " +
@@ -194,7 +194,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
     public string StreamHint => SelectedDevice is { IsStream: true } d
         ? (d.Media switch
         {
-            StreamMediaKind.VideoOnly => VideoOnlyStreamMessage,
+            StreamMediaKind.Video => VideoOnlyStreamMessage,
             StreamMediaKind.AudioVideo => "Esta fonte tem vídeo e áudio: o áudio vira MP3 por minuto (auditoria) e o vídeo é gravado conforme a opção abaixo. ",
             StreamMediaKind.Unknown => "Tipo da fonte não verificado: use \"Testar\" em Configurações → Fontes de streaming para saber se ela tem áudio, vídeo ou os dois. ",
             _ => "",
@@ -221,8 +221,8 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
         // A video capture device cannot use AudioOnly (that option exists only in the stream
         // list), so a mode carried over from a stream source is reset to Original before the list
         // switches.
-        if (value?.IsVideo == true && VideoMode == VideoMode.AudioOnly)
-            VideoMode = VideoMode.Original;
+        if (value?.IsVideo == true && VideoMode == VideoMode.Off)
+            VideoMode = VideoMode.Faithful;
         if (value?.IsVideo != true) return;
         // Keeps the user's audio channel when it still exists among the detected DirectShow audio
         // inputs; otherwise guesses one from the video device name, so an edited input's saved
@@ -293,7 +293,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
                 return;
             }
             // Hours are shown against the 168 hours of a week (7 × 24).
-            var horas = RecordingPlan.HoursPerWeek(RecordingMode.Window, parsed);
+            var horas = RecordingPlan.HoursPerWeek(RecordingMode.Slots, parsed);
             WindowsSummary = $"Grava {horas:0.#} h por semana (de 168 h). " +
                              "Fora das faixas, nenhum arquivo é gerado.";
             WindowsSummaryIsError = false;
@@ -314,7 +314,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
         // again.
         foreach (var w in (input?.RecordingSlots ?? []).OrderBy(w => w.SortOrder))
             Windows.Add(NewWindowRow(w.Days, w.Start, w.End));
-        UseWindows = input?.RecordingMode == RecordingMode.Window;
+        UseWindows = input?.RecordingMode == RecordingMode.Slots;
         UpdateWindowsSummary();
     }
 
@@ -399,7 +399,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
         EditorTitle = "Nova entrada";
         Name = "";
         VideoRetentionDays = settings.VideoRetentionDays;
-        VideoMode = VideoMode.Original;
+        VideoMode = VideoMode.Faithful;
         AlertNoImage = true;
         AlertBlack = false;
         AlertFrozen = false;
@@ -492,7 +492,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
         {
             Id = EditingId,
             Name = Name.Trim(),
-            SourceType = SelectedDevice?.Kind ?? AudioSourceType.Device,
+            SourceType = SelectedDevice?.Kind ?? AudioSourceType.Capture,
             DeviceId = SelectedDevice?.Id ?? "",
             DeviceName = SelectedDevice?.DisplayName ?? "",
             ChannelMode = ChannelMode,
@@ -508,7 +508,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
             AlertNoImage = AlertNoImage,
             AlertBlack = AlertBlack,
             AlertFrozen = AlertFrozen,
-            RecordingMode = UseWindows ? RecordingMode.Window : RecordingMode.Continuous,
+            RecordingMode = UseWindows ? RecordingMode.Slots : RecordingMode.Always,
             RecordingSlots = windows
         };
         var problems = InputService.Validate(input).ToList();

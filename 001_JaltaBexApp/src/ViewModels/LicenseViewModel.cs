@@ -446,22 +446,22 @@ public partial class LicenseViewModel : ObservableObject, IPageLoad, IDisposable
         // license. Later refreshes leave the user's choice alone.
         if (!_buyExpandedSet)
         {
-            BuyExpanded = s.State is not LicenseState.Ok;
+            BuyExpanded = s.State is not LicenseState.Valid;
             _buyExpandedSet = true; // depois disso o usuário decide
         }
         Headline = s.Headline;
         var trial = s.License?.IsTrial ?? false;
         (StateText, StateKind) = s.State switch
         {
-            LicenseState.Ok => ("Licenciado", "ok"),
+            LicenseState.Valid => ("Licenciado", "ok"),
             LicenseState.Expiring => trial
                 ? ("Avaliação gratuita", s.IsCritical ? "error" : "warn")
                 : ("Vence em breve", s.IsCritical ? "error" : "warn"),
             LicenseState.Grace => ("Vencida · carência", "error"),
             LicenseState.Expired => trial ? ("Avaliação encerrada", "error") : ("Vencida", "error"),
             LicenseState.Invalid => ("Licença inválida", "error"),
-            LicenseState.ClockTampered => ("Data incorreta", "error"),
-            LicenseState.NotYetValid => ("Ainda não começou", "warn"),
+            LicenseState.ClockBack => ("Data incorreta", "error"),
+            LicenseState.NotYet => ("Ainda não começou", "warn"),
             _ => ("Demonstração", "warn"),
         };
         // For an invalid license the specific problem replaces the generic headline.
@@ -477,7 +477,7 @@ public partial class LicenseViewModel : ObservableObject, IPageLoad, IDisposable
             ? "—"
             : s.State switch
             {
-                LicenseState.Ok or LicenseState.Expiring
+                LicenseState.Valid or LicenseState.Expiring
                     => $"{lic.Inicio:dd/MM/yyyy} a {lic.Validade:dd/MM/yyyy} · "
                        + (s.DaysLeft == 0 ? "vence hoje" : $"{s.DaysLeft} dia(s) restante(s)"),
                 LicenseState.Grace => $"Venceu em {lic.Validade:dd/MM/yyyy} · grava até {s.GraceEnd:dd/MM/yyyy}",

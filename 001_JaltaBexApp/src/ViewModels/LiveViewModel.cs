@@ -184,7 +184,7 @@ public partial class LiveViewModel : ObservableObject
 
     private async Task LoadRecentAsync()
     {
-        var items = await _schedule.GetRecentResultsAsync(limit: 8);
+        var items = await _schedule.GetRecentResultsAsync(take: 8);
         Recent.Clear();
         foreach (var item in items)
             Recent.Add(new AuditRowViewModel(item));

@@ -5,6 +5,7 @@ using JaltaBex.App.Tour;
 using JaltaBex.App.Updates;
 using JaltaBex.App.Views;
 using JaltaBex.Audio;
+using JaltaBex.Core.Access;
 using JaltaBex.Core.Licensing;
 using JaltaBex.Core.Updates;
 using JaltaBex.Data;
@@ -174,42 +175,39 @@ public partial class MainViewModel : ObservableObject
         _services = services;
         _updates = updates;
         var core = Application.Current.GetType().Assembly.GetName().Version!.ToString(3);
-        var suffix = Constants.ServerUrl.Contains("staging") ? " (homologação)" : "";
+        var suffix = LicenseService.ServerUrl.Contains("staging") ? " (homologação)" : "";
         VersionText = $"Versão {core}{suffix}";
         _cue = cue;
         _sessions = sessions;
         // Session and renewal events may come from other threads, so their handlers are sent to
         // the UI thread before they touch bound properties.
-        _sessions.SessionChanged += (_, _) => Application.Current.Dispatcher.BeginInvoke(ApplySession);
-        var renewal = sessions.Renewal;
-        renewal.Renewed += (_, _) => Application.Current.Dispatcher.BeginInvoke(RefreshLicense);
+        _sessions.Changed += (_, _) => Application.Current.Dispatcher.BeginInvoke(ApplySession);
+        // A licença renovada (ou mudada) chega pelo LicenseService.
+        _license.Changed += (_, _) => Application.Current.Dispatcher.BeginInvoke(RefreshLicense);
         // Unlike the other subscriptions, this handler runs GoTo on the raising thread with no
         // dispatch.
         navigator.Requested += (_, request) => GoTo(request);
         NavItems =
         [
-            new("Monitoramento", () => _services.GetRequiredService<MonitorView>(), "RecordersView", "DetectView"),
-            new("Padrões de referência", () => _services.GetRequiredService<PatternsView>(), "PatternListView"),
-            new("Catálogo", () => _services.GetRequiredService<CatalogView>(), "MarkListView"),
-            new("Aproveitamento", () => _services.GetRequiredService<ComplianceView>(), "ComplianceView", "ComplianceReadOnlyView"),
-            new("Decodificação", () => _services.GetRequiredService<DecodeTunersView>(), "DecodeTunersView"),
-            new("Player/grade", () => _services.GetRequiredService<PlayerGridView>(), "PlayerGridView"),
-            new("Saúde", () => _services.GetRequiredService<WatchView>(), "WatchView"),
+            new("Ao vivo", () => _services.GetRequiredService<LiveViewModel>(), Permissions.LiveView, Permissions.LiveRecord),
+            new("Entradas", () => _services.GetRequiredService<InputsViewModel>(), Permissions.InputsView, Permissions.InputsEdit),
+            new("Grade", () => _services.GetRequiredService<ScheduleViewModel>(), Permissions.ScheduleView, Permissions.ScheduleEdit),
+            new("Spots e testemunhais", () => _services.GetRequiredService<SpotsViewModel>(), Permissions.SpotsView, Permissions.SpotsEdit),
+            new("Auditoria", () => _services.GetRequiredService<AuditViewModel>(), Permissions.AuditView, Permissions.AuditRerun),
+            new("Busca", () => _services.GetRequiredService<SearchViewModel>(), Permissions.SearchView),
+            new("Exportar mídia", () => _services.GetRequiredService<ExportViewModel>(), Permissions.ExportView, Permissions.ExportFiles),
+            new("Relatórios", () => _services.GetRequiredService<ReportsViewModel>(), Permissions.ReportsView, Permissions.ReportsConfigure),
+            new("Alerta falha", () => _services.GetRequiredService<AlertsViewModel>(), Permissions.AlertsView, Permissions.AlertsEdit),
+            new("Configurações", () => _services.GetRequiredService<SettingsViewModel>(), Permissions.SettingsView, Permissions.SettingsEdit),
+            new("Usuários", () => _services.GetRequiredService<UsersViewModel>(), Permissions.UsersManage),
+            new("Licença", () => _services.GetRequiredService<LicenseViewModel>(), Permissions.LicenseView, Permissions.LicenseManage),
+            new("Logs", () => _services.GetRequiredService<LogsViewModel>(), Permissions.LogsView),
+            // Sobre não tem permissão própria de ver: qualquer permissão dá acesso a ela.
             new("Sobre", () => new AboutViewModel
             {
                 Update = _services.GetRequiredService<UpdateViewModel>(),
                 TourGuide = _services.GetRequiredService<TourService>(),
-            }, "AboutView", "AboutRestrictedView"),
-            new("Privacidade", () => _services.GetRequiredService<PrivacyView>(), "PrivacyView"),
-            new("Assistência", () => new SupportViewModel(_services.GetRequiredService<SupportService>(),
-                                                          _services.GetRequiredService<BackupService>(),
-                                                          _services.GetRequiredService<SettingsService>(),
-                                                          () => _services.GetRequiredService<MonitoringHost>().PrepareExternalStop(),
-                                                          () => _services.GetRequiredService<RecorderManager>().RestartAll()), "SupportView"),
-            new("Configurações", () => _services.GetRequiredService<SettingsView>(), "SettingsView"),
-            new("Licença", () => _services.GetRequiredService<LicenseView>(), "LicenseView"),
-            new("Usuários", () => _services.GetRequiredService<UserView>(), "UserView"),
-            new("Gravador", () => _services.GetRequiredService<RecorderView>(), "RecorderView"),
+            }, Permissions.All.Select(p => p.Key).ToArray()),
         ];
         foreach (var item in NavItems)
             item.Selected += (_, _) => Navigate(item);
@@ -236,8 +234,8 @@ public partial class MainViewModel : ObservableObject
         var recorders = _recorders.Recorders;
         // OutOfRange still counts as recording, while Attention is counted separately as out of
         // range.
-        var active = recorders.Count(r => r.State is RecorderState.Recording or RecorderState.OutOfRange);
-        var stopped = recorders.Count(r => r.State == RecorderState.Attention);
+        var active = recorders.Count(r => r.State is RecorderState.Recording or RecorderState.NoSignal);
+        var stopped = recorders.Count(r => r.State == RecorderState.OutOfWindow);
         RecordingStatus = recorders.Count == 0 ? "Nenhuma entrada ativa"
             : $"{active} de {recorders.Count} gravando{(stopped > 0 ? $" · {stopped} fora da faixa" : "")}";
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using JaltaBex.App.Services;
 using JaltaBex.Core.Licensing;
 
 namespace JaltaBex.App.ViewModels;

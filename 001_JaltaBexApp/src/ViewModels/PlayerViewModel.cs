@@ -160,10 +160,10 @@ public partial class PlayerViewModel : ObservableObject
         // With a result the window is centred on the detection: 5 s before DetectedUtc to 5 s
         // after its end, e.g. a 30 s spot detected at 10:00:00 gives 09:59:55 to 10:00:35. Without
         // one it falls back to the strict window around the scheduled time.
-        var (expectedUtc, (start, end)) = item.Result is { } result
-            ? (result.DetectedUtc, (result.DetectedUtc - Margin, result.DetectedUtc.AddSeconds(spot.DurationSeconds) + Margin))
+        var (expectedUtc, (start, end)) = item.Result is { DetectedUtc: { } detected }
+            ? (detected, (detected - Margin, detected.AddSeconds(spot.DurationSeconds) + Margin))
             : (item.ScheduledUtc, AuditRules.StrictWindow(item, spot.DurationSeconds));
-        var status = StatusText.For(item, DateTime.UtcNow).Label;
+        var status = StatusText.For(item, DateTime.UtcNow).Text;
 
         if (spot.IsLiveRead)
         {

@@ -65,10 +65,10 @@ public partial class RecorderCardViewModel : ObservableObject
         var source = input.SourceType switch
         {
             AudioSourceType.Loopback => " · loopback",
-            AudioSourceType.Streaming => input.IsVideoStream
+            AudioSourceType.Stream => input.IsVideoStream
                 ? " · streaming · vídeo " + VideoFormat.ModeName(input.VideoMode)
                 : " · streaming",
-            AudioSourceType.CaptureCard => " · vídeo " + VideoFormat.ModeName(input.VideoMode),
+            AudioSourceType.Video => " · vídeo " + VideoFormat.ModeName(input.VideoMode),
             _ => ""
         };
         Format = format + source;
@@ -121,18 +121,18 @@ public partial class RecorderCardViewModel : ObservableObject
         // while a feed exists.
         HasVideo = _isCaptureCard || _recorder.LiveVideo is not null;
         if (HasVideo) RefreshPreview(); else Preview = null;
-        IsActive = state is RecorderState.Writing or RecorderState.SilenceSuspect;
+        IsActive = state is RecorderState.Recording or RecorderState.NoSignal;
         (StateText, StateKind) = state switch
         {
-            RecorderState.Writing => ("Gravando", "ok"),
-            RecorderState.SilenceSuspect => ("Sem sinal", "warn"),
-            RecorderState.Connecting => ("Iniciando…", "idle"),
+            RecorderState.Recording => ("Gravando", "ok"),
+            RecorderState.NoSignal => ("Sem sinal", "warn"),
+            RecorderState.Starting => ("Iniciando…", "idle"),
             RecorderState.Error => ("Erro", "error"),
-            RecorderState.OutsideWindow => ("Fora da faixa", "idle"),
+            RecorderState.OutOfWindow => ("Fora da faixa", "idle"),
             _ => ("Parado", "idle")
         };
         // Gravando com vídeo presente mas sem imagem boa: aponta na linha de estado.
-        if (state == RecorderState.Writing)
+        if (state == RecorderState.Recording)
         {
             // Video warnings override "Gravando" only in the Writing state; in other states the
             // plain state text stays.
@@ -150,7 +150,7 @@ public partial class RecorderCardViewModel : ObservableObject
         var next = _recorder.NextWindowChangeLocal;
         // Outside the schedule, the detail shows only the restart time; buffer, stop time and demo
         // prefix are skipped by the early return.
-        if (state == RecorderState.OutsideWindow)
+        if (state == RecorderState.OutOfWindow)
         {
             Detail = next is { } restart
                 ? "Volta a gravar " + RecordingPlan.DescribeWhen(restart, now)
@@ -168,7 +168,7 @@ public partial class RecorderCardViewModel : ObservableObject
             Detail += $" · buffer {pending:0.0}/{capacity:0} s";
         }
         // While recording, the next window change is the moment recording stops.
-        if ((state == RecorderState.Writing || state == RecorderState.SilenceSuspect) && next is { } stop)
+        if ((state == RecorderState.Recording || state == RecorderState.NoSignal) && next is { } stop)
         {
             Detail += " · até " + RecordingPlan.DescribeWhen(stop, now);
         }
@@ -216,8 +216,8 @@ public partial class RecorderCardViewModel : ObservableObject
     public static string ChannelModeText(ChannelMode mode) => mode switch
     {
         ChannelMode.Stereo => "Estéreo",
-        ChannelMode.MonoLeft => "Canal L",
-        ChannelMode.MonoRight => "Canal R",
+        ChannelMode.Left => "Canal L",
+        ChannelMode.Right => "Canal R",
         _ => "Mono",
     };
 }

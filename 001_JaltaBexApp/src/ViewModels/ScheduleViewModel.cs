@@ -34,7 +34,7 @@ public class ScheduleRowViewModel
     /// <summary>
     /// A slot is open only when it was extracted from a transcript rather than booked.
     /// </summary>
-    public bool IsOpen => Item.Source == ScheduleSource.ExtractedFromTranscript;
+    public bool IsOpen => Item.Source == ScheduleSource.Open;
 
     public string StatusLabel { get; }
 

@@ -270,7 +270,7 @@ public partial class SearchViewModel : ObservableObject, IPageLoad
     }
 
     [RelayCommand]
-    private void OpenSettings() => _navigator.Go("");
+    private void OpenSettings() => _navigator.Go("Configurações");
 
     private async Task RunSearchAsync(bool quiet = false)
     {
@@ -416,18 +416,18 @@ public partial class SearchViewModel : ObservableObject, IPageLoad
         (StatusText, StatusKind) = s.State switch
         {
             ContinuousState.Off => ("Transcrição contínua desligada", "idle"),
-            ContinuousState.ModelMissing => ("Modelo de transcrição não baixado", "warn"),
+            ContinuousState.NoModel => ("Modelo de transcrição não baixado", "warn"),
             ContinuousState.NoInputs => ("Nenhuma emissora marcada para transcrever", "warn"),
-            ContinuousState.Transcribing when s.OldestPendingUtc is { } oldest
+            ContinuousState.Working when s.OldestPendingUtc is { } oldest
                 && DateTime.UtcNow - oldest > TimeSpan.FromMinutes(5)
                 => (
                     $"Transcrição atrasada {FormatDelay(DateTime.UtcNow - oldest)} · {s.PendingMinutes} min na fila{Forecast(s)}",
                     s.CatchUp().Item1 ? "warn" : "error"),
-            ContinuousState.Transcribing =>
+            ContinuousState.Working =>
                 ($"Transcrevendo · {s.InputCount} emissora(s){Pace(s)}", "ok"),
             _ => ($"Transcrição em dia · {s.InputCount} emissora(s){Pace(s)}", "ok"),
         };
-        StatusToolTip = s.State is ContinuousState.Transcribing or ContinuousState.Blocked
+        StatusToolTip = s.State is ContinuousState.Working
             ? Explain(s)
             : null;
     }

@@ -59,8 +59,8 @@ public partial class SettingsViewModel : ObservableObject, IPageLoad, ITourHost
         {
             new Option<ChannelMode>(ChannelMode.Mono, "Mono"),
             new Option<ChannelMode>(ChannelMode.Stereo, "Estéreo"),
-            new Option<ChannelMode>(ChannelMode.LeftOnly, "Canal L"),
-            new Option<ChannelMode>(ChannelMode.RightOnly, "Canal R"),
+            new Option<ChannelMode>(ChannelMode.Left, "Canal L"),
+            new Option<ChannelMode>(ChannelMode.Right, "Canal R"),
         };
         // Rates are shown in kHz with up to two decimals, so 44100 becomes "44.1 kHz" and 48000
         // becomes "48 kHz".
@@ -378,7 +378,7 @@ public partial class SettingsViewModel : ObservableObject, IPageLoad, ITourHost
         ContinuousStatus = statistics.State switch
         {
             ContinuousState.Off => "Desligada.",
-            ContinuousState.ModelMissing => "Ligada, mas o modelo de transcrição não foi baixado (acima).",
+            ContinuousState.NoModel => "Ligada, mas o modelo de transcrição não foi baixado (acima).",
             ContinuousState.NoInputs => "Ligada, mas nenhuma emissora marcada.",
             _ => $"Funcionando: {statistics.InputCount} emissora(s), {statistics.PendingMinutes} minuto(s) na fila"
                  + (statistics.SecondsPerAudioMinute is { } s

@@ -506,7 +506,7 @@ public partial class UsersViewModel : ObservableObject
             Events.Add(new AccessEventRow(
                 item.WhenUtc.ToLocalTime().ToString("dd/MM HH:mm:ss"),
                 Describe(item.Kind), item.Login, item.Detail,
-                item.Kind is AccessEventKind.BadPassword or AccessEventKind.Lockout or AccessEventKind.ExternalTamper));
+                item.Kind is AccessEventKind.LoginFailed or AccessEventKind.LoginLockedOut or AccessEventKind.TamperDetected));
         }
     }
 
@@ -519,25 +519,25 @@ public partial class UsersViewModel : ObservableObject
     /// </summary>
     public static string Describe(AccessEventKind kind) => kind switch
     {
-        AccessEventKind.LoggedIn => "Entrou",
-        AccessEventKind.BadPassword => "Tentativa recusada",
-        AccessEventKind.Lockout => "Espera por senhas erradas",
-        AccessEventKind.LoggedOut => "Saiu (trocar usuário)",
+        AccessEventKind.LoginOk => "Entrou",
+        AccessEventKind.LoginFailed => "Tentativa recusada",
+        AccessEventKind.LoginLockedOut => "Espera por senhas erradas",
+        AccessEventKind.Logout => "Saiu (trocar usuário)",
         AccessEventKind.Locked => "Janela bloqueada",
         AccessEventKind.PasswordChanged => "Trocou a senha",
         AccessEventKind.PasswordReset => "Senha redefinida",
         AccessEventKind.RecoveryUsed => "Código de recuperação usado",
-        AccessEventKind.RecoveryRenewed => "Código de recuperação novo",
+        AccessEventKind.RecoveryCodeRenewed => "Código de recuperação novo",
         AccessEventKind.UserCreated => "Usuário criado",
-        AccessEventKind.UserUpdated => "Usuário alterado",
+        AccessEventKind.UserChanged => "Usuário alterado",
         AccessEventKind.UserDeleted => "Usuário excluído",
         AccessEventKind.RoleCreated => "Perfil criado",
-        AccessEventKind.RoleUpdated => "Perfil alterado",
+        AccessEventKind.RoleChanged => "Perfil alterado",
         AccessEventKind.RoleDeleted => "Perfil excluído",
         AccessEventKind.LoginEnabled => "Login ativado",
         AccessEventKind.LoginDisabled => "Login desligado",
         AccessEventKind.SettingsChanged => "Opções alteradas",
-        AccessEventKind.ExternalTamper => "Dados de acesso alterados fora do programa",
+        AccessEventKind.TamperDetected => "Dados de acesso alterados fora do programa",
         _ => kind.ToString()
     };
 }

@@ -45,7 +45,7 @@ public partial class VideoPlayerWindow : Window
 		{
 			if (_libVlc is null)
 			{
-				Core.Initialize();
+				LibVLCSharp.Shared.Core.Initialize();
 				_libVlc = new LibVLC("--no-video-title-show", "--quiet");
 			}
 			return _libVlc;

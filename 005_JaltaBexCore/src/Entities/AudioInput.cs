@@ -59,6 +59,9 @@ public class AudioInput
     public bool IsVideoStream => SourceType == AudioSourceType.Stream
         && StreamSource is { } s && (s.IsYouTube || s.MediaKind.HasFlag(StreamMediaKind.Video));
 
+    /// <summary>Streaming cuja fonte entrega só vídeo: não há áudio para auditar.</summary>
+    public bool IsVideoOnly => SourceType == AudioSourceType.Stream && StreamSource is { MediaKind: StreamMediaKind.Video };
+
     public bool RecordsVideo => (IsCaptureCard || IsVideoStream) && VideoMode != VideoMode.Off;
 
     /// <summary>DeviceId de uma entrada de streaming: derivado da fonte vinculada.</summary>

@@ -141,11 +141,11 @@ public sealed class FailureAlertService : BackgroundService
             // Quiet windows reuse the schedule evaluator against local time. An empty list means
             // there is never a quiet period.
             var inQuiet = cfg is { QuietSlots.Count: > 0 } &&
-                          RecordingPlan.Evaluate(RecordingMode.Schedule, cfg.QuietSlots.Select(s => s.AsSlot()).ToList(),
+                          RecordingPlan.Evaluate(RecordingMode.Slots, cfg.QuietSlots.Select(s => s.AsSlot()).ToList(),
                                               nowLocal).IsActive;
             var snap = views.TryGetValue(inputId, out var view)
                 ? Snapshot(view)
-                : new InputSnapshot(inputId, InputHealth.Ok, null);
+                : new InputSnapshot(inputId, InputHealth.Healthy, null);
 
             var action = _tracker.Step(snap, nowUtc, settings, eligible, inQuiet);
             if (action is not null)
@@ -164,29 +164,28 @@ public sealed class FailureAlertService : BackgroundService
         {
             // Waiting counts as a problem only when there is a video problem, and its start time
             // then comes from the video-problem timestamp.
-            case RecorderState.Waiting:
+            case RecorderState.Recording:
                 // DISPONÍVEL pode esconder um físico parado: sem captura,
                 // nada entra no motor.
                 return v.Video == VideoProblem.None
-                    ? new InputSnapshot(v.InputId, InputHealth.Idle, null)
+                    ? new InputSnapshot(v.InputId, InputHealth.Healthy, null)
                     : new InputSnapshot(v.InputId, InputHealth.Problem, v.VideoProblemSinceUtc,
                           v.Video switch
                           {
-                              VideoProblem.NoVideo => AlertReason.NoVideo,
-                              VideoProblem.Stalled => AlertReason.StreamStalled,
-                              _ => AlertReason.NotRecording
+                              VideoProblem.NoVideo => AlertReason.NoImage,
+                              VideoProblem.Stalled => AlertReason.Stream,
+                              _ => AlertReason.Source
                           });
 
             case RecorderState.NoSignal:
-                return new InputSnapshot(v.InputId, InputHealth.Problem, v.ProblemSinceUtc, AlertReason.NoSignal);
+                return new InputSnapshot(v.InputId, InputHealth.Problem, v.ProblemSinceUtc, AlertReason.Silence);
 
-            case RecorderState.LinkFailure:
-            case RecorderState.HardwareFailure:
+            case RecorderState.Error:
                 return new InputSnapshot(v.InputId, InputHealth.Problem, v.ProblemSinceUtc,
-                    v.IsStream ? AlertReason.StreamOffline : AlertReason.DeviceLost);
+                    v.IsStream ? AlertReason.Stream : AlertReason.Source);
 
             default:
-                return new InputSnapshot(v.InputId, InputHealth.Ok, null);
+                return new InputSnapshot(v.InputId, InputHealth.Healthy, null);
         }
     }
 
@@ -203,7 +202,7 @@ public sealed class FailureAlertService : BackgroundService
             {
                 var ev = await _alerts.AddEventAsync(new AlertEvent
                 {
-                    Kind = AlertKind.Failure,
+                    Kind = AlertKind.NoSignal,
                     Reason = a.Reason,
                     AudioInputId = a.InputId,
                     StartedUtc = a.StartedUtc,
@@ -214,14 +213,14 @@ public sealed class FailureAlertService : BackgroundService
                 _openEvents[a.InputId] = ev.Id;
 
                 var text = SmsText.Alert(inputName, a.Reason, a.StartedUtc.ToLocalTime(), machine);
-                await QueueAsync(ev.Id, AlertMessageKind.Down, text, settings, ct);
+                await QueueAsync(ev.Id, AlertMessageKind.Alert, text, settings, ct);
                 _log.LogWarning("Alerta de falha: {Input} sem sinal ({Reason}) desde {Since:HH:mm:ss}",
                     inputName, a.Reason, a.StartedUtc.ToLocalTime());
                 Raised?.Invoke(this, new AlertRaised(inputName, a.Kind,
                     $"{inputName} sem sinal desde {a.StartedUtc.ToLocalTime():HH:mm:ss}."));
                 break;
             }
-            case AlertActionKind.Reminder:
+            case AlertActionKind.Remind:
             {
                 // A reminder for an input with no tracked event is ignored. This can happen after
                 // a restart, because StartupAsync closes every open event and _openEvents starts
@@ -230,13 +229,13 @@ public sealed class FailureAlertService : BackgroundService
                 {
                     var text = SmsText.Reminder(inputName, a.StartedUtc.ToLocalTime(), nowUtc - a.StartedUtc);
                     await QueueAsync(eventId, AlertMessageKind.Reminder, text, settings, ct);
-                    await _alerts.UpdateEventAsync(eventId, reminderUtc: nowUtc, ct: ct);
+                    await _alerts.UpdateEventAsync(eventId, lastReminderUtc: nowUtc, ct: ct);
                     _log.LogWarning("Lembrete de falha: {Input} continua sem sinal", inputName);
                 }
                 break;
             }
-            case AlertActionKind.Recovered:
-            case AlertActionKind.Desisted:
+            case AlertActionKind.Recover:
+            case AlertActionKind.Close:
             {
                 // Remove both reads and clears the event id, so a second Recovered or Desisted for
                 // the same input does nothing.
@@ -248,14 +247,14 @@ public sealed class FailureAlertService : BackgroundService
                     await _alerts.UpdateEventAsync(eventId, endedUtc: ended, endNote: a.Note, ct: ct);
                     // Desisted closes the event quietly. A recovery text goes out only when the
                     // tracker asks for one.
-                    if (a.Kind == AlertActionKind.Recovered && a.SendSms)
+                    if (a.Kind == AlertActionKind.Recover && a.SendSms)
                     {
                         var text = SmsText.Recovery(inputName, ended.ToLocalTime(), ended - a.StartedUtc);
                         await QueueAsync(eventId, AlertMessageKind.Recovery, text, settings, ct);
                     }
                     _log.LogInformation("Falha encerrada: {Input} ({Note}) após {Duration}",
                         inputName, a.Note, SmsText.Duration(ended - a.StartedUtc));
-                    if (a.Kind == AlertActionKind.Recovered)
+                    if (a.Kind == AlertActionKind.Recover)
                         Raised?.Invoke(this, new AlertRaised(inputName, a.Kind,
                             $"{inputName}: sinal de volta às {ended.ToLocalTime():HH:mm:ss}."));
                 }
@@ -276,7 +275,7 @@ public sealed class FailureAlertService : BackgroundService
             Phone = SmsText.NormalizePhone(r.Phone) ?? r.Phone,
             Text = text,
             CreatedUtc = _time.GetUtcNow().UtcDateTime,
-            Status = blocked ? SmsStatus.FailedPermanent : SmsStatus.Pending,
+            Status = blocked ? SmsStatus.Failed : SmsStatus.Pending,
             LastError = blocked ? "Sem licença válida: o alerta por SMS faz parte da licença." : null
         }).ToList();
         if (messages.Count == 0) return;
@@ -336,7 +335,7 @@ public sealed class FailureAlertService : BackgroundService
             SmsConfig config;
             try
             {
-                config = await _configSource.GetAsync(ct);
+                config = await _configSource.GetAsync(ct) ?? throw new SmsConfigException("A configuração de SMS do site não pôde ser lida: o SMS fica na fila.");
             }
             catch (Exception ex) when (ex is SmsConfigException or HttpRequestException or TaskCanceledException)
             {
@@ -362,7 +361,7 @@ public sealed class FailureAlertService : BackgroundService
                 // other two fail.
                 if (sent >= config.LimiteDiario)
                 {
-                    m.Status = SmsStatus.FailedPermanent;
+                    m.Status = SmsStatus.Failed;
                     m.LastError = $"Limite de {config.LimiteDiario} SMS por dia atingido.";
                     m.StatusUtc = now;
                     await _alerts.UpdateMessageAsync(m, ct);
@@ -380,7 +379,7 @@ public sealed class FailureAlertService : BackgroundService
                     m.StatusUtc = m.SentUtc;
                     m.ProviderDescription = result.Description;
                     m.ProviderId = result.ProviderId;
-                    m.Status = result.Ok ? SmsStatus.Sent : SmsStatus.Rejected;
+                    m.Status = result.Ok ? SmsStatus.Sent : SmsStatus.Error;
                     m.LastError = result.Ok ? null : result.Description ?? "A SMS Dev recusou o envio.";
                     // Only accepted sends count toward the limit; a rejected number does not use
                     // up the quota.
@@ -427,7 +426,7 @@ public sealed class FailureAlertService : BackgroundService
 
         try
         {
-            var config = await _configSource.GetAsync(ct);
+            var config = await _configSource.GetAsync(ct) ?? throw new SmsConfigException("A configuração de SMS do site não pôde ser lida: o SMS fica na fila.");
             // Only messages with a provider id are tracked, since the query uses the id the
             // gateway returned when the message was sent.
             var results = await _gateway.StatusAsync(config, tracking.Select(m => m.ProviderId!).ToList(), ct);
@@ -458,7 +457,7 @@ public sealed class FailureAlertService : BackgroundService
     {
         try
         {
-            var config = await _configSource.GetAsync(ct);
+            var config = await _configSource.GetAsync(ct) ?? throw new SmsConfigException("A configuração de SMS do site não pôde ser lida: o SMS fica na fila.");
             return await _gateway.BalanceAsync(config, ct);
         }
         catch (Exception ex) when (ex is SmsConfigException or HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)

@@ -76,7 +76,7 @@ public sealed class SmsDevGateway : ISmsGateway
         "RECEBIDA" => SmsStatus.Delivered,
         "ERRO" => SmsStatus.Error,
         "CANCELADA" => SmsStatus.Canceled,
-        "BLACKLIST" or "BLACK LIST" => SmsStatus.Blacklist,
+        "BLACKLIST" or "BLACK LIST" => SmsStatus.BlackList,
         _ => null,
     };
 
