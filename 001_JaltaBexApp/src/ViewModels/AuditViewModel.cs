@@ -108,8 +108,8 @@ public partial class AuditViewModel : ObservableObject, IPageLoad
         Counts.Clear();
         // Statuses are computed against the current UTC time, so counts can change between reloads
         // even with the same data. Groups are ordered ok, warn, error, info, then anything else.
-        foreach (var group in items.Select(i => StatusText.For(i, DateTime.UtcNow)).GroupBy(s => s).OrderBy(g => Order(g.Key.kind)))
-            Counts.Add(new StatusCount(group.Key.text, group.Count(), group.Key.kind));
+        foreach (var group in items.Select(i => StatusText.For(i, DateTime.UtcNow)).GroupBy(s => s).OrderBy(g => Order(g.Key.Kind)))
+            Counts.Add(new StatusCount(group.Key.Text, group.Count(), group.Key.Kind));
 
         // No filter, or a filter with no statuses, shows all rows.
         var statuses = SelectedFilter?.Statuses ?? [];
