@@ -34,13 +34,10 @@ public sealed class IntegrationService
     public async Task<IntegrationSettings> GetSettingsAsync(CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        var settings = await db.IntegrationSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Id == 1, ct);
-        if (settings is not null) return settings;
-        // A primeira leitura grava os padrões: as leituras seguintes acham a linha 1.
-        settings = new IntegrationSettings();
-        db.IntegrationSettings.Add(settings);
-        await db.SaveChangesAsync(ct);
-        return settings;
+        // Sem a linha 1 ainda, devolve os padrões sem gravar (quem grava é SaveSettingsAsync): o host e a
+        // pasta de importação leem ao mesmo tempo na primeira execução.
+        return await db.IntegrationSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Id == 1, ct)
+            ?? new IntegrationSettings();
     }
 
     /// <summary>Grava a configuração; um valor inválido vira <see cref="ArgumentException"/> com o motivo.</summary>

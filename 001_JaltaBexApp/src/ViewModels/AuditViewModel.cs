@@ -46,6 +46,22 @@ public partial class AuditViewModel : ObservableObject, IPageLoad
 
     public bool HasSelection => Selected is not null;
 
+    public AuditViewModel(ScheduleService schedule, InputService inputs, SettingsService settings,
+                          TranscriptionService transcription, PlayerViewModel player, Navigator navigator)
+    {
+        _schedule = schedule;
+        _inputs = inputs;
+        _settings = settings;
+        _transcription = transcription;
+        _player = player;
+        _navigator = navigator;
+        // Abre no dia de hoje, com todos os status; a carga vem do LoadAsync da navegação.
+        _day = DateOnly.FromDateTime(DateTime.Today);
+        _selectedFilter = Filters[0];
+        // Resultado novo, reauditoria ou transcrição gravada: a lista do dia é relida.
+        _schedule.Changed += OnReloadRequested;
+    }
+
     public async Task LoadAsync()
     {
         // Set while the input list is rebuilt so the SelectedInput change it triggers does not
