@@ -162,7 +162,7 @@ public sealed class FailureAlertService : BackgroundService
     {
         switch (v.State)
         {
-            // Waiting counts as a problem only when there is a video problem, and its start time
+            // Recording counts as a problem only when there is a video problem, and its start time
             // then comes from the video-problem timestamp.
             case RecorderState.Recording:
                 // DISPONÍVEL pode esconder um físico parado: sem captura,
