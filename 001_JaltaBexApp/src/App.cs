@@ -648,7 +648,7 @@ public partial class App : System.Windows.Application
     private void NotifyLicense()
     {
         var status = _host?.Services.GetRequiredService<LicenseService>().Status;
-        // Only Trial and Restricted states notify. A licensed state, a missing tray or a missing
+        // Only Demo and Expired states notify. A licensed state, a missing tray or a missing
         // host shows nothing.
         if (status is null || _tray is null || status.State is not (LicenseState.Demo or LicenseState.Expired))
         {

@@ -105,7 +105,7 @@ public sealed class AutoTranscriptionService : BackgroundService
                 await TranscribeAsync(item, s.RecordingsRoot, ct);
                 done++;
             }
-            catch (Exception ex) when (ex is IOException or InvalidOperationException or InvalidDataException)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _failed.Add(item.Id);
                 _logger.LogWarning(ex, "Transcrição automática: falha no item {Id}", item.Id);

@@ -13,7 +13,7 @@ public sealed record PublishedReport(
     DateTime GeneratedLocal);
 
 /// <summary>
-/// Lê os relatórios publicados (pelo nome da pasta, que o PublishService gera) e
+/// Lê os relatórios publicados (pelo nome da pasta, que o ReportPublisher gera) e
 /// monta o index.html que mostra todos eles, por data e por anunciante. Assim o
 /// cliente abre um link e escolhe — não precisa procurar pasta por pasta.
 /// </summary>

@@ -18,14 +18,14 @@ public record ReportRequest(
     DateTime? StartLocal = null,
     DateTime? EndLocal = null)
 {
+    /// <summary>Janela exata (início e fim locais) em vez de dias inteiros: o ciclo de 24 h do envio automático.</summary>
+    public bool IsWindow => StartLocal is not null && EndLocal is not null;
+
     /// <summary>
     /// Ciclo padrao: janela de 24h que termina em <paramref name="endLocal"/>.
     /// End=endLocal; Start=end-24h. From/To ficam no dia civil de
     /// <paramref name="endLocal"/>.
     /// </summary>
-    /// <summary>Janela exata (início e fim locais) em vez de dias inteiros: o ciclo de 24 h do envio automático.</summary>
-    public bool IsWindow => StartLocal is not null && EndLocal is not null;
-
     public static ReportRequest Cycle(DateTime endLocal)
     {
         // From and To both take the calendar day of endLocal, so a cycle ending at 06:00 on the

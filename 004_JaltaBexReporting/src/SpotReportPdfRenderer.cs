@@ -1,6 +1,9 @@
 using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 using MigraDocCore.DocumentObjectModel.Tables;
 using MigraDocCore.Rendering;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace JaltaBex.Reporting;
 
@@ -20,7 +23,12 @@ public static class SpotReportPdfRenderer
     /// <summary>Mensagem do relatório sem nenhum item (a mesma da tela).</summary>
     public const string EmptyMessage = "Nenhum item auditado neste período com os filtros escolhidos.";
 
-    static SpotReportPdfRenderer() => WindowsFontResolver.Install();
+    static SpotReportPdfRenderer()
+    {
+        WindowsFontResolver.Install();
+        // As miniaturas (JPEG) são lidas pelo ImageSharp, o leitor de imagens do PdfSharpCore.
+        ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
+    }
 
     public static void Render(SpotReport report, string path,
         IProgress<double>? progress = null, CancellationToken ct = default)
@@ -112,6 +120,15 @@ public static class SpotReportPdfRenderer
                     var said = table.AddRow();
                     said.Cells[0].MergeRight = cells.Length - 1;
                     said.Cells[0].AddParagraph("Falado: " + spoken);
+                }
+                // A miniatura do minuto da veiculação, quando a gravação tem uma, também vai abaixo da linha.
+                if (r.ThumbPath is { } thumb && File.Exists(thumb))
+                {
+                    var pic = table.AddRow();
+                    pic.Cells[0].MergeRight = cells.Length - 1;
+                    var image = pic.Cells[0].AddImage(ImageSource.FromFile(thumb));
+                    image.Width = Unit.FromCentimeter(3);
+                    image.LockAspectRatio = true;
                 }
             }
             progress?.Report(0.8 * (++done) / report.Sections.Count);

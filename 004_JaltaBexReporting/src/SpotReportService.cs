@@ -99,7 +99,7 @@ public sealed class SpotReportService
     {
         var r = i.Result;
         // A status missing from StatusInfo yields the default entry, so the label falls back to
-        // the enum name and the key to "idle".
+        // the enum name and the CSS class to "idle".
         var status = ReportService.StatusInfo.FirstOrDefault(s => s.Status == r.Status);
         // Items of an open schedule (found inside a window) have no fixed scheduled time, so the time column shows
         // "Indeterm." instead of a clock.

@@ -46,8 +46,7 @@ public sealed class WindowsFontResolver : IFontResolver
             // When the styled file is missing, fall back to the regular face and let PdfSharp
             // simulate bold or italic; if neither file exists, the next family is tried.
             if (File.Exists(Path.Combine(FontsFolder, faces[0])))
-                return new FontResolverInfo(faces[0], mustSimulateBold: bold && face != 1,
-                    mustSimulateItalic: italic && face != 2);
+                return new FontResolverInfo(faces[0], mustSimulateBold: bold, mustSimulateItalic: italic);
         }
 
         return null;

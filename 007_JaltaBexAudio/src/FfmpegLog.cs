@@ -151,7 +151,11 @@ public sealed partial class FfmpegLog
     [GeneratedRegex(@"Stream #0:\d+.*?: Video: (.+)$")]
     private static partial Regex VideoStream();
 
-    [GeneratedRegex(@"^\s*(icy-name|StreamTitle)\s*:\s?(.*)$", RegexOptions.IgnoreCase)]
+    /// <summary>
+    /// A linha do cabeçalho ("    StreamTitle     : ...") ou a troca durante a stream, que o FFmpeg conta em
+    /// verbose ("[http @ 0x...] Metadata update for StreamTitle: ...").
+    /// </summary>
+    [GeneratedRegex(@"^\s*(?:\[[^\]]+\]\s*Metadata update for\s+)?(icy-name|StreamTitle)\s*:\s?(.*)$", RegexOptions.IgnoreCase)]
     private static partial Regex Metadata();
 
     [GeneratedRegex(@"\b\d{2,5}x\d{2,5}\b")]

@@ -108,6 +108,8 @@ public sealed class LiveVideoFeed : IDisposable
             else _frozenSinceUtc = null;
             _previous = copy;
             _delayed.Enqueue((nowUtc, copy));
+            // Sem a tela aberta ninguém lê a fila: os quadros já devidos saem aqui também.
+            TakeDue(nowUtc - DisplayDelay);
             Interlocked.Increment(ref _frameNumber);
         }
     }
@@ -121,16 +123,21 @@ public sealed class LiveVideoFeed : IDisposable
         DateTime dueUtc = _time.GetUtcNow().UtcDateTime - DisplayDelay;
         lock (_lock)
         {
-            // Quadros já devidos saem da fila; o último deles é o que aparece.
-            while (_delayed.Count > 0 && _delayed.Peek().Utc <= dueUtc)
-            {
-                _latest = _delayed.Dequeue().Frame;
-                _shownNumber++;
-            }
+            TakeDue(dueUtc);
             if (_latest is null || _shownNumber <= lastShown) return false;
             Buffer.BlockCopy(_latest, 0, destination, 0, FrameBytes);
             lastShown = _shownNumber;
             return true;
+        }
+    }
+
+    /// <summary>Quadros já devidos saem da fila; o último deles é o que aparece.</summary>
+    private void TakeDue(DateTime dueUtc)
+    {
+        while (_delayed.Count > 0 && _delayed.Peek().Utc <= dueUtc)
+        {
+            _latest = _delayed.Dequeue().Frame;
+            _shownNumber++;
         }
     }
 

@@ -54,7 +54,7 @@ public sealed class SegmentWriter
         if (frames <= 0) return;
         if (_cursorUtc is DateTime cursor && (startUtc - cursor > MaxJoin || cursor - startUtc > MaxJoin))
             Break();
-        DateTime at = _writer is null ? startUtc : _cursorUtc!.Value;
+        DateTime at = _cursorUtc ?? startUtc;
         int offset = 0;
         while (offset < frames)
         {
@@ -72,8 +72,9 @@ public sealed class SegmentWriter
             _cursorUtc = at;
             if (_frames >= (long)Math.Round((_endOfMinuteUtc - _startUtc).TotalSeconds * _rate))
             {
-                // Cortado no minuto do relógio: o próximo segmento começa exatamente aqui.
+                // Cortado no minuto do relógio: o próximo segmento começa exatamente no minuto.
                 Close();
+                at = _endOfMinuteUtc;
                 _cursorUtc = at;
             }
         }
@@ -89,6 +90,7 @@ public sealed class SegmentWriter
             return;
         }
         long frames = (long)((untilUtc - cursor).TotalSeconds * _rate);
+        if (frames <= 0) return;
         float[] silence = new float[Math.Min(frames, _rate) * _channels];
         while (frames > 0)
         {

@@ -28,7 +28,7 @@ public sealed class LiveReadAuditor
         var giveUp = nowUtc - LiveReadRules.TranscriptionCatchUp;
 
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        // This returns true when no verified segment overlapping the window is still pending.
+        // This returns true when no available segment overlapping the window is still pending.
         // Pending segments that started before the give-up point no longer block the audit.
         return !await db.Segments.AsNoTracking().AnyAsync(x =>
             x.AudioInputId == inputId && x.Status == SegmentStatus.Available &&

@@ -25,7 +25,7 @@ public sealed class LogRetentionService(ILogger<LogRetentionService> log, TimePr
             do
             {
                 try { RunOnce(); }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 { log.LogError(ex, "Falha na limpeza dos logs"); }
             }
             while (await timer.WaitForNextTickAsync(stoppingToken));

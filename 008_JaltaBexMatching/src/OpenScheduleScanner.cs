@@ -59,11 +59,12 @@ public sealed class OpenScheduleScanner(
         {
             // Testemunhal não tem áudio de referência para procurar.
             if (period.Spot.IsLiveRead) continue;
-            var until = period.EndUtc < ready ? period.EndUtc : ready;
+            var spotSpan = TimeSpan.FromSeconds(period.Spot.DurationSeconds);
+            // O trecho lido vai uma duração de spot além do varrido, então a varredura para uma duração antes do que assentou.
+            var until = period.EndUtc < ready - spotSpan ? period.EndUtc : ready - spotSpan;
             var scanned = period.ScannedUntilUtc ?? period.StartUtc;
             if (scanned < until)
             {
-                var spotSpan = TimeSpan.FromSeconds(period.Spot.DurationSeconds);
                 foreach (var (dayFrom, dayTo) in Ranges(period))
                 {
                     var from = dayFrom > scanned ? dayFrom : scanned;
@@ -71,8 +72,8 @@ public sealed class OpenScheduleScanner(
                     for (var chunk = from; chunk < to; chunk += Chunk)
                     {
                         var chunkEnd = chunk + Chunk < to ? chunk + Chunk : to;
-                        // O trecho começa uma duração de spot antes, para o spot que cruza a emenda ser visto inteiro.
-                        var window = await loader.LoadAsync(period.Spot.AudioInputId, chunk - spotSpan, chunkEnd,
+                        // O trecho termina uma duração de spot depois, para o spot que começa antes da emenda ser visto inteiro.
+                        var window = await loader.LoadAsync(period.Spot.AudioInputId, chunk, chunkEnd + spotSpan,
                             s.RecordingsRoot, FingerprintService.SampleRate, ct);
                         found += await ScanWindowAsync(period, window, chunk, chunkEnd, ct);
                     }

@@ -6,7 +6,13 @@ namespace NAudio.Lame;
 
 internal static class LibMp3Lame
 {
-    private const string Lib = "libmp3lame.so.0";
+    // "libmp3lame" resolves to libmp3lame.dll beside the program on Windows; Debian ships only the
+    // versioned libmp3lame.so.0, which the resolver below tries when the plain name is not found.
+    private const string Lib = "libmp3lame";
+
+    static LibMp3Lame() => NativeLibrary.SetDllImportResolver(typeof(LibMp3Lame).Assembly, (name, assembly, path) =>
+        name == Lib && !NativeLibrary.TryLoad(name, assembly, path, out _) && NativeLibrary.TryLoad("libmp3lame.so.0", out var handle)
+            ? handle : IntPtr.Zero);
 
     [DllImport(Lib)] public static extern IntPtr lame_init();
     [DllImport(Lib)] public static extern int lame_close(IntPtr gfp);

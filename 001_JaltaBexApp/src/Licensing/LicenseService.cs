@@ -438,7 +438,7 @@ public sealed class LicenseService : IRecordingPolicy, IDisposable
 
     public bool AutoStart => Status.AutoStart;
 
-    /// <summary>Teto de duração por sessão de gravação: 30 min em demo (Trial/Expirada/Inválida), null quando licenciado.</summary>
+    /// <summary>Teto de duração por sessão de gravação: 30 min em demo (Demo/Expirada/Inválida), null quando licenciado.</summary>
     public TimeSpan? SessionLimit => Status.SessionLimit;
 
     /// <summary>Texto mostrado quando o start de uma entrada é recusado pelo limite do plano.</summary>

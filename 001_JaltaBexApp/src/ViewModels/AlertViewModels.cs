@@ -22,7 +22,7 @@ public sealed class AlertMessageChip
     public string Text => $"{(_m.RecipientName.Length > 0 ? _m.RecipientName : SmsText.FormatPhone(_m.Phone))} · {Status}{(_m.Status == SmsStatus.Delivered && _m.StatusUtc is { } s ? $" {s.ToLocalTime():HH:mm}" : "")}";
 
     /// <summary>
-    /// Any status without its own arm, NotSent included, reads as not sent.
+    /// Any status without its own arm, BlackList included, reads as not sent.
     /// </summary>
     public string Status => _m.Status switch
     {

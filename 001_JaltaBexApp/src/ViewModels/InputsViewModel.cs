@@ -218,8 +218,8 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
         OnPropertyChanged(nameof(VideoModes));
         OnPropertyChanged(nameof(VideoMode));
         OnPropertyChanged(nameof(VideoHint));
-        // A video capture device cannot use AudioOnly (that option exists only in the stream
-        // list), so a mode carried over from a stream source is reset to Original before the list
+        // A video capture device cannot use Off (that option exists only in the stream
+        // list), so a mode carried over from a stream source is reset to Faithful before the list
         // switches.
         if (value?.IsVideo == true && VideoMode == VideoMode.Off)
             VideoMode = VideoMode.Faithful;
@@ -485,7 +485,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
                 $"Salvar entrada: {Name}")) return;
         List<RecordingSlot> windows;
         // Slot rows are parsed only when ranges are on; otherwise an empty list is saved with
-        // Continuous mode.
+        // Always mode.
         try { windows = UseWindows ? ParseWindows() : []; }
         catch (FormatException exception) { Error = exception.Message; return; }
         var input = new AudioInput

@@ -232,7 +232,7 @@ public partial class MainViewModel : ObservableObject
     private async Task RefreshStatusAsync()
     {
         var recorders = _recorders.Recorders;
-        // OutOfRange still counts as recording, while Attention is counted separately as out of
+        // NoSignal still counts as recording, while OutOfWindow is counted separately as out of
         // range.
         var active = recorders.Count(r => r.State is RecorderState.Recording or RecorderState.NoSignal);
         var stopped = recorders.Count(r => r.State == RecorderState.OutOfWindow);

@@ -134,7 +134,7 @@ public partial class RecorderCardViewModel : ObservableObject
         // Gravando com vídeo presente mas sem imagem boa: aponta na linha de estado.
         if (state == RecorderState.Recording)
         {
-            // Video warnings override "Gravando" only in the Writing state; in other states the
+            // Video warnings override "Gravando" only in the Recording state; in other states the
             // plain state text stays.
             var health = _recorder.VideoHealth.Problem;
             if (health != VideoProblem.None)

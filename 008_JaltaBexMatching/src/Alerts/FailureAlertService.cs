@@ -174,6 +174,8 @@ public sealed class FailureAlertService : BackgroundService
                           {
                               VideoProblem.NoVideo => AlertReason.NoImage,
                               VideoProblem.Stalled => AlertReason.Stream,
+                              VideoProblem.Black => AlertReason.Black,
+                              VideoProblem.Frozen => AlertReason.Frozen,
                               _ => AlertReason.Source
                           });
 
@@ -237,7 +239,7 @@ public sealed class FailureAlertService : BackgroundService
             case AlertActionKind.Recover:
             case AlertActionKind.Close:
             {
-                // Remove both reads and clears the event id, so a second Recovered or Desisted for
+                // Remove both reads and clears the event id, so a second Recover or Close for
                 // the same input does nothing.
                 if (_openEvents.Remove(a.InputId, out var eventId))
                 {
@@ -245,7 +247,7 @@ public sealed class FailureAlertService : BackgroundService
                     // end.
                     var ended = a.EndedUtc ?? nowUtc;
                     await _alerts.UpdateEventAsync(eventId, endedUtc: ended, endNote: a.Note, ct: ct);
-                    // Desisted closes the event quietly. A recovery text goes out only when the
+                    // Close closes the event quietly. A recovery text goes out only when the
                     // tracker asks for one.
                     if (a.Kind == AlertActionKind.Recover && a.SendSms)
                     {
@@ -283,7 +285,7 @@ public sealed class FailureAlertService : BackgroundService
         await _alerts.AddMessagesAsync(messages, ct);
         // Resetting _lastSend to MinValue makes the next RunOnceAsync see at least SendEvery
         // elapsed, so the queue is sent on the very next 2 s tick instead of waiting out the 15 s
-        // window. Blocked (unlicensed) messages are stored as FailedPermanent, so there is nothing
+        // window. Blocked (unlicensed) messages are stored as Failed, so there is nothing
         // to hurry.
         if (!blocked) _lastSend = DateTime.MinValue; // dispara já no próximo ciclo
     }

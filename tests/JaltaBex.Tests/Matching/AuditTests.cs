@@ -58,6 +58,22 @@ public class AuditTests
     }
 
     [Fact]
+    public void Print_finds_the_spot_under_noise_and_gain_at_its_offset_and_not_in_unrelated_audio()
+    {
+        var spot = MatchingSetup.Chords(7, 6);
+        var rnd = new Random(5);
+        float[] Noisy(float[] s) { for (var i = 0; i < s.Length; i++) s[i] += (float)((rnd.NextDouble() * 2 - 1) * 0.2); return s; }
+        var recording = MatchingSetup.Chords(99, 60);
+        for (var i = 0; i < spot.Length; i++) recording[(int)(23.41 * MatchingSetup.Rate) + i] = spot[i] * 0.3f;
+        var print = FingerprintService.Compute(spot);
+
+        var found = Assert.Single(print.FindIn(FingerprintService.Compute(Noisy(recording))));
+        Assert.InRange(found.OffsetSeconds, 23.41 - AudioPrint.FrameSeconds, 23.41 + AudioPrint.FrameSeconds);
+        Assert.True(found.Coverage >= AuditRules.FullCoverage);
+        Assert.Empty(print.FindIn(FingerprintService.Compute(Noisy(MatchingSetup.Chords(123, 60)))));
+    }
+
+    [Fact]
     public async Task Scheduler_audits_closed_windows_and_scanner_finds_open_airings()
     {
         await using var t = await MatchingSetup.CreateAsync();

@@ -53,4 +53,15 @@ public class FailureAlertTests
         });
         Assert.Equal(ev.Messages[0].LastError, service.SendProblem);
     }
+
+    [Fact]
+    public void Video_problem_while_recording_is_a_problem_with_its_own_reason()
+    {
+        var since = DateTime.UtcNow;
+        InputSnapshot Snap(VideoProblem p) => FailureAlertService.Snapshot(new RecorderView(1, RecorderState.Recording, null, false, p, since));
+
+        Assert.Equal(InputHealth.Healthy, Snap(VideoProblem.None).Health);
+        Assert.Equal([(AlertReason.NoImage, since), (AlertReason.Black, since), (AlertReason.Frozen, since), (AlertReason.Stream, since)],
+            new[] { VideoProblem.NoVideo, VideoProblem.Black, VideoProblem.Frozen, VideoProblem.Stalled }.Select(p => (Snap(p).Reason, Snap(p).ProblemSinceUtc!.Value)));
+    }
 }

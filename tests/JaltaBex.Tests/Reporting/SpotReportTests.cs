@@ -1,6 +1,9 @@
+using JaltaBex.Core;
 using JaltaBex.Core.Entities;
 using JaltaBex.Reporting;
 using JaltaBex.Tests.Support;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace JaltaBex.Tests.Reporting;
@@ -19,6 +22,10 @@ public class SpotReportTests
         await t.AddAuditedAsync(input, spot, Day.ToDateTime(new TimeOnly(8, 0)), AuditStatus.Aired, offset: 4);
         await t.AddAuditedAsync(input, spot, Day.ToDateTime(new TimeOnly(9, 0)), AuditStatus.OffSchedule, offset: -95);
         await t.AddAuditedAsync(input, spot, Day.ToDateTime(new TimeOnly(10, 0)), AuditStatus.NotAired, message: "Não achado na janela");
+        // A miniatura gravada no minuto da veiculação das 8h entra no PDF, abaixo da linha.
+        var thumb = Path.Combine(t.Folder, "gravacoes", RecordingPaths.ThumbnailRelativePath(input.FolderName, Day.ToDateTime(new TimeOnly(8, 0, 5))));
+        Directory.CreateDirectory(Path.GetDirectoryName(thumb)!);
+        using (var image = new Image<Rgba32>(32, 18)) await image.SaveAsJpegAsync(thumb);
         var service = t.Get<SpotReportService>();
 
         var report = await service.LoadAsync(new SpotReportRequest(Day, Day, input.Id));
@@ -34,6 +41,8 @@ public class SpotReportTests
         Assert.Matches(@"08:00:00\s+08:00:04\s+\+4 s\s+Veiculado", text);
         Assert.Matches(@"09:00:00\s+08:58:25\s+−95 s\s+Fora do horário", text);
         Assert.Matches(@"10:00:00\s+—\s+—\s+Não veiculado\s+—\s+Não achado na janela", text);
+        // pdfimages -list: duas linhas de cabeçalho e uma por imagem.
+        Assert.Single(ReportingSetup.Run("pdfimages", "-list", pdf).Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(2));
 
         var empty = await service.LoadAsync(new SpotReportRequest(Day.AddDays(1), Day.AddDays(1)));
         SpotReportPdfRenderer.Render(empty, pdf);

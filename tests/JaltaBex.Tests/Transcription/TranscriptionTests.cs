@@ -22,16 +22,16 @@ public class TranscriptionTests
 
     /// <summary>
     /// Fica no lugar do modelo do Whisper (que não é baixado aqui): pronto ou não, e cada chamada devolve uma
-    /// frase "ouvida" no início do trecho.
+    /// frase "ouvida" no início do trecho; com <c>failFirst</c>, a primeira chamada falha como um erro do Whisper.
     /// </summary>
-    sealed class FakeTranscriber(bool ready) : IPhraseTranscriber
+    sealed class FakeTranscriber(bool ready, bool failFirst = false) : IPhraseTranscriber
     {
         public int Calls;
         public Task<bool> IsReadyAsync(CancellationToken ct = default) => Task.FromResult(ready);
 
         public Task<IReadOnlyList<TranscribedPhrase>> TranscribePhrasesAsync(float[] samples, CancellationToken ct = default)
         {
-            Calls++;
+            if (Calls++ == 0 && failFirst) throw new Exception("falha do Whisper");
             return Task.FromResult<IReadOnlyList<TranscribedPhrase>>(
                 [new TranscribedPhrase(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3), "Compre na Loja Central")]);
         }
@@ -185,6 +185,20 @@ public class TranscriptionTests
         Assert.NotNull(results[0].TranscribedUtc);
         Assert.Null(results[1].Transcript);
         Assert.Equal(open.Id, results[1].ScheduleItemId);
+    }
+
+    [Fact]
+    public async Task Auto_transcription_sets_a_failing_item_aside_and_goes_on()
+    {
+        var transcriber = new FakeTranscriber(true, failFirst: true);
+        await using var t = await DbAsync(new AppSettings { AutoTranscribe = true }, transcriber);
+        await AddLiveReadAsync(t, Now.AddMinutes(-40));
+        await AddLiveReadAsync(t, Now.AddMinutes(-30));
+        var service = t.Get<AutoTranscriptionService>();
+
+        Assert.Equal(1, await service.RunOnceAsync(default));
+        Assert.Equal(0, await service.RunOnceAsync(default));
+        Assert.Equal(2, transcriber.Calls);
     }
 
     static async Task SetContinuousAsync(TestDb t, bool on)
