@@ -147,6 +147,9 @@ public sealed class FailureAlertService : BackgroundService
                 ? Snapshot(view)
                 : new InputSnapshot(inputId, InputHealth.Healthy, null);
 
+            // Reconectando com a ocorrência aberta: ela segue aberta, sem "normalizou" nem alerta novo.
+            if (snap.Health == InputHealth.Ignored && eligible && _tracker.IsOpen(inputId)) continue;
+
             var action = _tracker.Step(snap, nowUtc, settings, eligible, inQuiet);
             if (action is not null)
                 await ApplyAsync(action, input?.Name ?? $"Entrada {inputId}", settings, nowUtc, ct);
@@ -162,8 +165,8 @@ public sealed class FailureAlertService : BackgroundService
     {
         switch (v.State)
         {
-            // Recording counts as a problem only when there is a video problem, and its start time
-            // then comes from the video-problem timestamp.
+            // Recording (o "Waiting" do primeiro código) is healthy ("Ok") unless there is a video
+            // problem, and its start time then comes from the video-problem timestamp.
             case RecorderState.Recording:
                 // DISPONÍVEL pode esconder um físico parado: sem captura,
                 // nada entra no motor.
@@ -185,6 +188,10 @@ public sealed class FailureAlertService : BackgroundService
             case RecorderState.Error:
                 return new InputSnapshot(v.InputId, InputHealth.Problem, v.ProblemSinceUtc,
                     v.IsStream ? AlertReason.Stream : AlertReason.Source);
+
+            // Iniciando ou reconectando ("Idle"): não monitorada, como o AlertTracker documenta.
+            case RecorderState.Starting:
+                return new InputSnapshot(v.InputId, InputHealth.Ignored, null);
 
             default:
                 return new InputSnapshot(v.InputId, InputHealth.Healthy, null);

@@ -55,6 +55,32 @@ public class FailureAlertTests
     }
 
     [Fact]
+    public async Task Reconnecting_stream_keeps_its_alert_open_without_recovery_or_new_alert()
+    {
+        await using var t = await MatchingSetup.CreateAsync();
+        var input = await t.AddInputAsync();
+        var alerts = t.Get<AlertService>();
+        await alerts.SaveAsync(new AlertSettings { Enabled = true, Name1 = "Técnico", Phone1 = "(21) 99999-0000", NoSignalToleranceSeconds = 30, RepeatMinutes = 0 }, []);
+        var t0 = DateTime.UtcNow.AddMinutes(-10);
+        var views = new List<RecorderView> { new(input.Id, RecorderState.Error, t0, true) };
+        var service = new FailureAlertService(alerts, t.Get<InputService>(), new SmsDevGateway(), new ClosedPortConfig(),
+            () => views, () => true, NullLogger<FailureAlertService>.Instance);
+
+        await service.EvaluateAsync(t0.AddSeconds(31), default);   // abre
+        views[0] = new(input.Id, RecorderState.Starting, t0, true);  // reconectando, além da carência
+        await service.EvaluateAsync(t0.AddSeconds(40), default);
+        await service.EvaluateAsync(t0.AddSeconds(60), default);
+        views[0] = new(input.Id, RecorderState.Error, t0, true);     // a reconexão falhou
+        await service.EvaluateAsync(t0.AddSeconds(65), default);
+
+        Assert.Equal(InputHealth.Ignored, FailureAlertService.Snapshot(views[0] with { State = RecorderState.Starting }).Health);
+        await using var db = t.NewContext();
+        var ev = await db.AlertEvents.Include(e => e.Messages).SingleAsync();
+        Assert.Null(ev.EndedUtc);
+        Assert.Equal([AlertMessageKind.Alert], ev.Messages.Select(m => m.Kind));
+    }
+
+    [Fact]
     public void Video_problem_while_recording_is_a_problem_with_its_own_reason()
     {
         var since = DateTime.UtcNow;
