@@ -56,35 +56,35 @@ public static class SealDays
             })
             .OrderBy(i => i.InputId).ToList();
 
-    // As entradas amarradas no ponto de ancoragem do dia (chave "entrada" para
-    // áudio, "video" para vídeo). Detalhe ausente ou ilegível = dia sem ponto:
+    // As entradas amarradas no ponto de ancoragem do dia (a pasta na chave "audio"
+    // para áudio, "video" para vídeo). Detalhe ausente ou ilegível = dia sem ponto:
     // lista vazia.
-    public static List<DayInputSeal> AnchoredInputs(string? detailJson) => AnchoredLines(detailJson, "entrada");
+    public static List<DayInputSeal> AnchoredInputs(string? detailJson) => AnchoredLines(detailJson, "audio");
 
     /// <summary>
-    /// Video lines carry "video" instead of "entrada", so each kind reads only its own lines from
+    /// Video lines carry "video" instead of "audio", so each kind reads only its own lines from
     /// the same detail.
     /// </summary>
     public static List<DayInputSeal> AnchoredVideoInputs(string? detailJson) => AnchoredLines(detailJson, "video");
 
-    // Lê as linhas do detalhe da ancoragem que trazem a chave de id pedida;
+    // Lê as linhas do detalhe da ancoragem que trazem a chave de pasta pedida;
     // linha sem essa chave fica de fora.
-    private static List<DayInputSeal> AnchoredLines(string? detailJson, string idKey)
+    private static List<DayInputSeal> AnchoredLines(string? detailJson, string folderKey)
     {
         // Null, empty or whitespace detail means no anchor point: empty list.
         if (string.IsNullOrWhiteSpace(detailJson)) return [];
         try
         {
-            // A non-array root, a missing "pasta"/"minutos"/"ultimo" key or a wrong type throws
+            // A non-array root, a missing "id"/"minutos"/"cadeia" key or a wrong type throws
             // and falls into the catch below, so one bad line empties the whole list.
             using var doc = JsonDocument.Parse(detailJson);
             return doc.RootElement.EnumerateArray()
-                .Where(e => e.TryGetProperty(idKey, out _))
+                .Where(e => e.TryGetProperty(folderKey, out _))
                 .Select(e => new DayInputSeal(
-                    e.GetProperty(idKey).GetInt32(),
-                    e.GetProperty("pasta").GetString() ?? "",
+                    e.GetProperty("id").GetInt32(),
+                    e.GetProperty(folderKey).GetString() ?? "",
                     e.GetProperty("minutos").GetInt32(),
-                    e.GetProperty("ultimo").GetString() ?? ""))
+                    e.GetProperty("cadeia").GetString() ?? ""))
                 .OrderBy(i => i.InputId)
                 .ToList();
         }

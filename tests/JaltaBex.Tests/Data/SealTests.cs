@@ -43,7 +43,7 @@ public class SealTests
             }
             db.VideoSegments.Add(new VideoSegment { AudioInputId = b.Id, StartUtc = midnight.AddMinutes(5), EndUtc = midnight.AddMinutes(6), RelativePath = "v.ts", Sha256 = "s", ChainHash = "c" });
             // O ponto de ancoragem do dia lembra uma entrada 99, já apagada.
-            db.IntegrityAnchors.Add(new IntegrityAnchor { Day = Day, Root = "r", Detail = """[{"entrada":99,"pasta":"Apagada","minutos":3,"ultimo":"z"}]""" });
+            db.IntegrityAnchors.Add(new IntegrityAnchor { Day = Day, Root = "r", Detail = """[{"id":99,"audio":"Apagada","minutos":3,"cadeia":"z"}]""" });
             await db.SaveChangesAsync();
         }
 
