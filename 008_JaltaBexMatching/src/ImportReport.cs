@@ -15,7 +15,7 @@ public sealed class ImportReport
     public int SpotsUpdated { get; set; }
     public int ScheduleCreated { get; set; }
 
-    /// <summary>Horários que já existiam (mesmo spot e instante) e ficaram como estavam.</summary>
+    /// <summary>Horários (e períodos idênticos) que já existiam para o spot e ficaram como estavam.</summary>
     public int ScheduleSkipped { get; set; }
 
     /// <summary>Períodos indeterminados criados.</summary>

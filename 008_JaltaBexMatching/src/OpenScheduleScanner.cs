@@ -163,7 +163,10 @@ public sealed class OpenScheduleScanner(
             if (to > scanned) break;
             var aired = await db.ScheduleItems.CountAsync(i => i.SpotId == period.SpotId && i.Source == ScheduleSource.Open
                 && i.ScheduledUtc >= from && i.ScheduledUtc < to && i.Result != null && i.Result.Status == AuditStatus.Aired, ct);
-            if (aired < min)
+            // Um só "abaixo do mínimo" por spot e dia, mesmo com períodos sobrepostos.
+            if (aired < min && !await db.ScheduleItems.AnyAsync(i => i.SpotId == period.SpotId && i.Source == ScheduleSource.Open
+                && i.ScheduledUtc >= Utc(current, TimeOnly.MinValue) && i.ScheduledUtc < Utc(day, TimeOnly.MinValue)
+                && i.Result != null && i.Result.Status == AuditStatus.BelowMinimum, ct))
             {
                 db.ScheduleItems.Add(new ScheduleItem
                 {

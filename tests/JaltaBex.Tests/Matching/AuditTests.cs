@@ -106,6 +106,26 @@ public class AuditTests
     }
 
     [Fact]
+    public async Task Overlapping_periods_of_one_spot_leave_one_below_minimum_item_per_day()
+    {
+        await using var t = await MatchingSetup.CreateAsync();
+        var input = await t.AddInputAsync();
+        var (spot, _) = await AddRecordedSpotAsync(t, input.Id);
+        var yesterday = DateOnly.FromDateTime(DateTime.Now).AddDays(-1);
+        var opens = t.Get<JaltaBex.Data.OpenScheduleService>();
+        await opens.AddAsync(spot.Id, yesterday.AddDays(-1), yesterday, new TimeOnly(10, 0), new TimeOnly(11, 0), 3);
+        await opens.AddAsync(spot.Id, yesterday.AddDays(-1), yesterday, new TimeOnly(10, 0), new TimeOnly(11, 0), 3);
+        await opens.AddAsync(spot.Id, yesterday, yesterday, new TimeOnly(10, 30), new TimeOnly(12, 0), 2);
+
+        await t.Get<OpenScheduleScanner>().RunOnceAsync();
+
+        await using var db = t.NewContext();
+        var below = await db.ScheduleItems.Where(i => i.Result!.Status == AuditStatus.BelowMinimum).Select(i => i.ScheduledUtc).ToListAsync();
+        Assert.Equal([yesterday.AddDays(-1), yesterday], below.Select(u => DateOnly.FromDateTime(u.ToLocalTime())).Order());
+        Assert.All(await db.OpenSchedules.ToListAsync(), o => Assert.Equal(yesterday, o.MinimumCheckedDay));
+    }
+
+    [Fact]
     public async Task Live_read_is_checked_against_transcript_phrases()
     {
         await using var t = await MatchingSetup.CreateAsync();

@@ -59,6 +59,12 @@ public class SpotAndImportTests
             Assert.All(await db.ScheduleItems.ToListAsync(), i => Assert.Equal((ScheduleSource.Import, (int?)batch.Id, 120), (i.Source, i.ImportBatchId, i.ToleranceSeconds)));
         }
 
+        // O mesmo arquivo de novo: horários e período repetidos ficam como estavam.
+        var again = await t.Get<ImportService>().ImportAsync(json);
+        Assert.Equal((0, 0, 3), (again.ScheduleCreated, again.PeriodsCreated, again.ScheduleSkipped));
+        await using (var db = t.NewContext())
+            Assert.Equal(1, await db.OpenSchedules.CountAsync());
+
         // O mesmo spot atualizado junto com um horário inválido e um spot sem arquivo: nada entra.
         await File.WriteAllTextAsync(json, """
             { "input": "Rádio Importa",
