@@ -26,12 +26,18 @@ public sealed class SegmentPersistenceService(
         {
             await foreach (var segment in queue.Reader.ReadAllAsync(stoppingToken))
             {
-                try { await SaveAsync(segment, stoppingToken); }
+                try { await SaveAsync(segment); }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 { log.LogError(ex, "Segmento não registrado: {Path}", segment.RelativePath); }
             }
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
+        // Ao parar: os segmentos que os gravadores fecharam ao parar ainda são selados e gravados.
+        while (queue.Reader.TryRead(out var segment))
+        {
+            try { await SaveAsync(segment); }
+            catch (Exception ex) { log.LogError(ex, "Segmento não registrado: {Path}", segment.RelativePath); }
+        }
     }
 
     /// <summary>Sela e grava um segmento terminado.</summary>
@@ -80,12 +86,18 @@ public sealed class VideoSegmentPersistenceService(
         {
             await foreach (var segment in queue.Reader.ReadAllAsync(stoppingToken))
             {
-                try { await SaveAsync(segment, stoppingToken); }
+                try { await SaveAsync(segment); }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 { log.LogError(ex, "Segmento de vídeo não registrado: {Path}", segment.RelativePath); }
             }
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
+        // Ao parar: os segmentos que os gravadores fecharam ao parar ainda são selados e gravados.
+        while (queue.Reader.TryRead(out var segment))
+        {
+            try { await SaveAsync(segment); }
+            catch (Exception ex) { log.LogError(ex, "Segmento de vídeo não registrado: {Path}", segment.RelativePath); }
+        }
     }
 
     /// <summary>Sela e grava um segmento de vídeo terminado.</summary>

@@ -20,6 +20,48 @@ public class PersistenceTests
     }
 
     [Fact]
+    public async Task Segments_closed_while_the_program_stops_are_still_sealed_and_saved()
+    {
+        await using var t = await MatchingSetup.CreateAsync();
+        var input = await t.AddInputAsync();
+        var root = (await t.Get<SettingsService>().GetAsync()).RecordingsRoot;
+        var audio = t.Get<SegmentPersistenceService>();
+        var video = t.Get<VideoSegmentPersistenceService>();
+        await audio.StartAsync(default);
+        await video.StartAsync(default);
+        void Queue(int minute)
+        {
+            var start = DateTime.Now.Date.AddHours(10).AddMinutes(minute);
+            var rel = RecordingPaths.SegmentRelativePath(input.FolderName, start);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, rel))!);
+            File.WriteAllText(Path.Combine(root, rel), "mp3 " + minute);
+            var (from, to) = (start.ToUniversalTime(), start.AddMinutes(1).ToUniversalTime());
+            t.Get<SegmentQueue>().Writer.TryWrite(new Segment { AudioInputId = input.Id, StartUtc = from, EndUtc = to, RelativePath = rel });
+            t.Get<VideoSegmentQueue>().Writer.TryWrite(new VideoSegment { AudioInputId = input.Id, StartUtc = from, EndUtc = to, RelativePath = $"{minute}.ts", Sha256 = "s" });
+        }
+        Queue(0);
+        for (var i = 0; i < 100; i++)
+        {
+            await using var db = t.NewContext();
+            if (await db.Segments.AnyAsync() && await db.VideoSegments.AnyAsync()) break;
+            await Task.Delay(50);
+        }
+
+        // Como no fim do programa: o gravador para e fecha o segmento, e logo o host para estes serviços.
+        Queue(1);
+        await Task.WhenAll(audio.StopAsync(default), video.StopAsync(default));
+
+        await using var check = t.NewContext();
+        var rows = await check.Segments.OrderBy(s => s.StartUtc).ToListAsync();
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(Seal.Chain(rows[0].ChainHash!, input.Id, rows[1].StartUtc, rows[1].EndUtc, rows[1].RelativePath,
+            Seal.FileSha256(Path.Combine(root, rows[1].RelativePath))), rows[1].ChainHash);
+        var videos = await check.VideoSegments.OrderBy(v => v.StartUtc).ToListAsync();
+        Assert.Equal(2, videos.Count);
+        Assert.Equal(Seal.VideoChain(videos[0].ChainHash!, input.Id, videos[1].StartUtc, videos[1].EndUtc, "1.ts", "s"), videos[1].ChainHash);
+    }
+
+    [Fact]
     public async Task Finished_segments_become_chained_rows_and_retention_expires_old_ones()
     {
         await using var t = await MatchingSetup.CreateAsync();
