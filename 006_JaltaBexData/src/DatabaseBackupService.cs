@@ -150,8 +150,11 @@ public sealed class DatabaseBackupService
         }
         finally
         {
-            // Runs on success and on failure, so a failed cycle leaves no temporary files behind.
+            // Runs on success and on failure, so a failed cycle leaves no temporary files behind;
+            // the snapshot keeps the live database's WAL mode, so the check leaves its -wal/-shm.
             TryDelete(snapshot);
+            TryDelete(snapshot + "-wal");
+            TryDelete(snapshot + "-shm");
             TryDelete(partial);
         }
     }

@@ -133,9 +133,15 @@ public partial class MainViewModel : ObservableObject
     private void ShowAbout()
     {
         foreach (var item in NavItems) item.IsSelected = false;
+        CurrentPage = CreateAbout();
+    }
+
+    /// <summary>A Sobre, do menu ou do rodapé, com a conferência do relógio.</summary>
+    private AboutViewModel CreateAbout()
+    {
         // Latest is null until a clock check has finished, and that case gets its own message.
         var clock = _services.GetRequiredService<ClockMonitor>().Latest;
-        CurrentPage = new AboutViewModel
+        return new AboutViewModel
         {
             Update = _services.GetRequiredService<UpdateViewModel>(),
             TourGuide = _services.GetRequiredService<TourService>(),
@@ -203,11 +209,7 @@ public partial class MainViewModel : ObservableObject
             new("Licença", () => _services.GetRequiredService<LicenseViewModel>(), Permissions.LicenseView, Permissions.LicenseManage),
             new("Logs", () => _services.GetRequiredService<LogsViewModel>(), Permissions.LogsView),
             // Sobre não tem permissão própria de ver: qualquer permissão dá acesso a ela.
-            new("Sobre", () => new AboutViewModel
-            {
-                Update = _services.GetRequiredService<UpdateViewModel>(),
-                TourGuide = _services.GetRequiredService<TourService>(),
-            }, Permissions.All.Select(p => p.Key).ToArray()),
+            new("Sobre", CreateAbout, Permissions.All.Select(p => p.Key).ToArray()),
         ];
         foreach (var item in NavItems)
             item.Selected += (_, _) => Navigate(item);

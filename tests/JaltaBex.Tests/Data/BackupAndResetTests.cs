@@ -33,6 +33,8 @@ public class BackupAndResetTests
         Assert.Equal([old], result.Deleted);
         Assert.True(File.Exists(recent));
         Assert.Equal(2, DatabaseBackupService.List(s.BackupRoot).Count);
+        // Nenhum temporário fica na pasta (nem o -wal/-shm da cópia conferida): só os zips.
+        Assert.Equal(new[] { recent, result.File.Path }.Order(), Directory.GetFiles(s.BackupRoot).Order());
 
         // O zip traz uma cópia do banco que abre e tem a configuração gravada.
         var copy = Path.Combine(t.Folder, "restaurado.db");
