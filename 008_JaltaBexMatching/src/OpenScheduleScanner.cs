@@ -165,7 +165,7 @@ public sealed class OpenScheduleScanner(
                 && i.ScheduledUtc >= from && i.ScheduledUtc < to && i.Result != null && i.Result.Status == AuditStatus.Aired, ct);
             // Um só "abaixo do mínimo" por spot e dia, mesmo com períodos sobrepostos.
             if (aired < min && !await db.ScheduleItems.AnyAsync(i => i.SpotId == period.SpotId && i.Source == ScheduleSource.Open
-                && i.ScheduledUtc >= Utc(current, TimeOnly.MinValue) && i.ScheduledUtc < Utc(day, TimeOnly.MinValue)
+                && i.ScheduledUtc >= Utc(current, TimeOnly.MinValue) && i.ScheduledUtc < Utc(current.AddDays(1), TimeOnly.MinValue)
                 && i.Result != null && i.Result.Status == AuditStatus.BelowMinimum, ct))
             {
                 db.ScheduleItems.Add(new ScheduleItem

@@ -165,8 +165,8 @@ public sealed class FailureAlertService : BackgroundService
     {
         switch (v.State)
         {
-            // Recording (o "Waiting" do primeiro código) is healthy ("Ok") unless there is a video
-            // problem, and its start time then comes from the video-problem timestamp.
+            // Recording is healthy unless there is a video problem, and its start time then comes
+            // from the video-problem timestamp.
             case RecorderState.Recording:
                 // DISPONÍVEL pode esconder um físico parado: sem captura,
                 // nada entra no motor.
@@ -189,7 +189,7 @@ public sealed class FailureAlertService : BackgroundService
                 return new InputSnapshot(v.InputId, InputHealth.Problem, v.ProblemSinceUtc,
                     v.IsStream ? AlertReason.Stream : AlertReason.Source);
 
-            // Iniciando ou reconectando ("Idle"): não monitorada, como o AlertTracker documenta.
+            // Iniciando ou reconectando: não monitorada, como o AlertTracker documenta.
             case RecorderState.Starting:
                 return new InputSnapshot(v.InputId, InputHealth.Ignored, null);
 
