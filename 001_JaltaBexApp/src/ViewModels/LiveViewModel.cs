@@ -289,7 +289,8 @@ public partial class LiveViewModel : ObservableObject
             foreach (var id in inputIds)
             {
                 await _inputs.SetEnabledAsync(id, enabled);
-                blocked ??= await _recorders.ReloadInputAsync(id);
+                var result = await _recorders.ReloadInputAsync(id);
+                blocked ??= result;
             }
         }
         finally
