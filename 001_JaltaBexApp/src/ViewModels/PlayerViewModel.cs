@@ -25,6 +25,7 @@ public partial class PlayerViewModel : ObservableObject
     private readonly SettingsService _settings;
     private readonly PreviewPlayer _preview;
     private double _position;
+    private int _loadVersion;
 
     [ObservableProperty]
     private bool _isLoaded;
@@ -208,6 +209,8 @@ public partial class PlayerViewModel : ObservableObject
         string? spotFile, double originalOffset, double spotSeconds,
         DateTime? highlightFromUtc = null, DateTime? highlightToUtc = null)
     {
+        // Only the latest load may apply its results; an earlier one finishing later is discarded.
+        var version = ++_loadVersion;
         // Unloading first ensures the old recording stops before the new window is read.
         _preview.Stop();   // reproduzir o trecho e o spot ao mesmo tempo não faz sentido.
         _player.Unload();
@@ -233,8 +236,20 @@ public partial class PlayerViewModel : ObservableObject
                 : await Task.Run(() => AudioDecoder.DecodeMono(Path.Combine(settings.SpotsRoot, spotFile), Rate));
 
             var device = await _output.OpenDeviceAsync();
+            if (version != _loadVersion)
+            {
+                device.Dispose();
+                return;
+            }
+
             _player.Load(samples, original, Rate, originalOffset, device);
-            Peaks = await Task.Run(() => AudioDecoder.Peaks(samples, 600));
+            var peaks = await Task.Run(() => AudioDecoder.Peaks(samples, 600));
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
+            Peaks = peaks;
 
             var duration = (end - start).TotalSeconds;
             if (spotFile != null)
@@ -265,18 +280,27 @@ public partial class PlayerViewModel : ObservableObject
         }
         catch (AudioOutputException ex)
         {
-            Error = ex.Message;
+            if (version == _loadVersion)
+            {
+                Error = ex.Message;
+            }
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
         {
-            Error = "Não foi possível carregar o áudio: " + ex.Message;
+            if (version == _loadVersion)
+            {
+                Error = "Não foi possível carregar o áudio: " + ex.Message;
+            }
         }
         finally
         {
-            IsLoading = false;
-            // Runs on success and failure so IsPlaying and Error reflect the player after the
-            // attempt.
-            SyncState();
+            if (version == _loadVersion)
+            {
+                IsLoading = false;
+                // Runs on success and failure so IsPlaying and Error reflect the player after the
+                // attempt.
+                SyncState();
+            }
         }
     }
 
