@@ -55,6 +55,7 @@ public partial class ScheduleViewModel : ObservableObject, IPageLoad
 	private readonly ScheduleService _schedule;
 	private readonly InputService _inputs;
 	private bool _loading;
+	private int _reloadVersion;
 
 	[ObservableProperty] private DateOnly _day = DateOnly.FromDateTime(DateTime.Today);
 
@@ -148,7 +149,10 @@ public partial class ScheduleViewModel : ObservableObject, IPageLoad
 		// Every row is judged against the same instant, so counts and pills cannot disagree about
 		// a slot that is crossing its window.
 		var now   = DateTime.UtcNow;
+		var version = ++_reloadVersion;
 		var items = await _schedule.GetDayAsync(Day, SelectedInput?.Value);
+		if (version != _reloadVersion)
+			return;
 
 		Rows.Clear();
 		foreach (var item in items)
