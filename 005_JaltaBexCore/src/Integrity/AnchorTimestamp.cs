@@ -124,8 +124,12 @@ public static class AnchorTimestamp
             }
 
             var cms = carimbo.AsSignedCms();
-            // The first signer is taken as is, and its signature is not checked here.
+            // The first signer is taken, and its signature over the token is checked; a bad one throws.
             var signer = cms.SignerInfos.Count > 0 ? cms.SignerInfos[0].Certificate : null;
+            if (signer is not null)
+            {
+                cms.SignerInfos[0].CheckSignature(true);
+            }
             return signer is null
                 ? null
                 : TrustedRoot(signer, cms.Certificates, carimbo.TokenInfo.Timestamp.UtcDateTime);
