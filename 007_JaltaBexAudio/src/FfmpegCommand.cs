@@ -152,6 +152,12 @@ public static class FfmpegCommand
                 args.AddRange(["-rtsp_transport", rtsp == RtspTransport.Udp ? "udp" : "tcp"]);
             }
 
+            // Before -i, -t is read as an input option, so the limit also bounds every output.
+            if (limit is { } inputLimit)
+            {
+                args.AddRange(["-t", inputLimit.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture)]);
+            }
+
             // HTTP sends the credentials in the header, so they stay out of the URI; other schemes
             // carry them inside the URI.
             args.AddRange(["-i", http ? uri.AbsoluteUri : WithCredentials(uri, username, password)]);
