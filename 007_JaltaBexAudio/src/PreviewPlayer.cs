@@ -56,6 +56,8 @@ public sealed class PreviewPlayer : IDisposable
         // Only one preview at a time: any file already playing is released first.
         Stop();
         var device = await _audioOutput.OpenDeviceAsync();
+        // Another call may have started a preview while the device was opening.
+        Stop();
         try
         {
             _reader = new MediaFoundationReader(path);
