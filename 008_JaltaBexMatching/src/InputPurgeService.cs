@@ -37,8 +37,9 @@ public class InputPurgeService(
 
         return new PurgeSummary(inputId, input.Name,
             Spots: spotFiles.Count,
-            ScheduleItems: await db.ScheduleItems.CountAsync(i => i.AudioInputId == inputId, ct),
-            AuditResults: await db.AuditResults.CountAsync(r => r.ScheduleItem.AudioInputId == inputId, ct),
+            ScheduleItems: await db.ScheduleItems.CountAsync(i => i.AudioInputId == inputId || i.Spot.AudioInputId == inputId, ct),
+            AuditResults: await db.AuditResults.CountAsync(r => r.ScheduleItem.AudioInputId == inputId
+                                                           || r.ScheduleItem.Spot.AudioInputId == inputId, ct),
             Segments: await db.Segments.CountAsync(x => x.AudioInputId == inputId, ct),
             Transcripts: await db.TranscriptSegments.CountAsync(x => x.AudioInputId == inputId, ct),
             RecordingFiles: recFiles,
@@ -77,7 +78,8 @@ public class InputPurgeService(
             await using var tx = await db.Database.BeginTransactionAsync(ct);
             // ExecuteDeleteAsync sends SQL straight to the database without the change tracker, so
             // the order is chosen by hand: results before the schedule items they reference.
-            await db.AuditResults.Where(r => r.ScheduleItem.AudioInputId == inputId).ExecuteDeleteAsync(ct);
+            await db.AuditResults.Where(r => r.ScheduleItem.AudioInputId == inputId
+                                             || r.ScheduleItem.Spot.AudioInputId == inputId).ExecuteDeleteAsync(ct);
             // Items of other inputs that point at this input's spots go too; otherwise deleting
             // the spots would hit their references.
             await db.ScheduleItems.Where(i => i.AudioInputId == inputId

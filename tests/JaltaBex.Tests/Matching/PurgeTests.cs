@@ -27,6 +27,7 @@ public class PurgeTests
         {
             var item = new ScheduleItem { SpotId = spot.Id, AudioInputId = input.Id, ScheduledUtc = DateTime.UtcNow, Result = new AuditResult { Status = AuditStatus.Aired } };
             db.ScheduleItems.Add(item);
+            db.ScheduleItems.Add(new ScheduleItem { SpotId = spot.Id, AudioInputId = other.Id, ScheduledUtc = DateTime.UtcNow, Result = new AuditResult { Status = AuditStatus.Aired } });
             db.Segments.Add(new Segment { AudioInputId = input.Id, RelativePath = "x.mp3" });
             db.TranscriptSegments.Add(new TranscriptSegment { AudioInputId = input.Id, Text = "olá" });
             await db.SaveChangesAsync();
@@ -34,7 +35,7 @@ public class PurgeTests
         var purge = t.Get<InputPurgeService>();
 
         var summary = await purge.GetSummaryAsync(input.Id);
-        Assert.Equal((1, 1, 1, 1, 1, 1, 1000L, 1), (summary.Spots, summary.ScheduleItems, summary.AuditResults, summary.Segments,
+        Assert.Equal((1, 2, 2, 1, 1, 1, 1000L, 1), (summary.Spots, summary.ScheduleItems, summary.AuditResults, summary.Segments,
             summary.Transcripts, summary.RecordingFiles, summary.RecordingBytes, summary.SpotFiles));
         await Assert.ThrowsAsync<InvalidOperationException>(() => purge.PurgeAsync(input.Id, "ABC123", "XYZ999"));
         Assert.True(File.Exists(recording));
