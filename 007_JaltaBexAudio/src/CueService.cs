@@ -60,6 +60,8 @@ public sealed class CueService(AudioOutputService output)
         {
             return ex.Message;
         }
+        // Outra escuta pode ter sido ligada enquanto a saída abria.
+        Clear();
         lock (_lock)
         {
             _device = device;
