@@ -22,6 +22,7 @@ public partial class AuditViewModel : ObservableObject, IPageLoad
     private readonly PlayerViewModel _player;
     private readonly Navigator _navigator;
     private bool _loading;
+    private int _reloadVersion;
 
     [ObservableProperty] private DateOnly _day;
     [ObservableProperty] private string _dayText = "";
@@ -92,8 +93,8 @@ public partial class AuditViewModel : ObservableObject, IPageLoad
     private void Today() => Day = DateOnly.FromDateTime(DateTime.Today);
 
     /// <summary>
-    /// Each change starts a reload without awaiting it, so overlapping reloads can run and the last
-    /// to finish sets the rows.
+    /// Each change starts a reload without awaiting it; of overlapping reloads, only the latest sets
+    /// the rows.
     /// </summary>
     partial void OnDayChanged(DateOnly value) => _ = ReloadAsync();
     partial void OnSelectedInputChanged(Option<int?>? value) => _ = ReloadAsync();
@@ -117,8 +118,10 @@ public partial class AuditViewModel : ObservableObject, IPageLoad
         // Only the first letter is uppercased; an empty formatted string would throw here.
         DayText = char.ToUpper(text[0]) + text[1..];
 
+        var version = ++_reloadVersion;
         var items = await _schedule.GetResultsAsync(
             ResultFilter.ForLocalDays(Day, Day, SelectedInput?.Value));
+        if (version != _reloadVersion) return;
 
         // Counts always cover every item of the day and input, regardless of the status filter.
         Counts.Clear();
