@@ -46,7 +46,7 @@ public sealed class ImportFolderService(
     private FileSystemWatcher? _watcher;
 
     // Folder/Problem/Changed são o estado que a bandeja exibe (aviso de falta de licença ou de
-    // pasta inacessível), re-lido só quando muda — o mesmo padrão do SyncWorker.
+    // pasta inacessível), re-lido só quando muda.
     public string? Folder { get; private set; }
     public string? Problem { get; private set; }
     public event EventHandler? Changed;
@@ -125,7 +125,7 @@ public sealed class ImportFolderService(
             // The missing-file grace is counted from the first sighting, not the last change. If a
             // JSON was first seen at 10:00 and its audio never arrives, it is imported at the
             // first stable scan from 10:10 on, with only the files that exist.
-            if (referenced.Where(a => !File.Exists(a)).ToList() is { Count: > 0 } missing && now - prev.Since < MissingFileWait)
+            if (referenced.Any(a => !File.Exists(a)) && now - prev.Since < MissingFileWait)
                 continue; // o plantel geralmente manda os arquivos junto do JSON, com tolerância de MissingFileWait
             if (referenced.Where(File.Exists).Any(a => !CanOpenExclusively(a)))
                 continue; // áudio sendo gravado pelo Radialista (compartilhado) — o JSON aparece depois que o pacote inteiro terminou

@@ -253,7 +253,7 @@ public sealed class IntegrationApiServer : IAsyncDisposable
             var inputs = (await d.Inputs.GetAllAsync(ct)).ToDictionary(i => i.Id, i => i.Name);
 
             return Results.Json(new GradeResposta(period.From, period.To,
-                items.Select(i => { var (status, how) = ApiCodes.Status(i); return new HorarioResposta(i.Id, i.AudioInput?.Name ?? "", i.Spot?.Code ?? "", i.Spot?.Name ?? "", i.Spot?.Advertiser ?? "", ApiCodes.Local(i.ScheduledUtc), ApiCodes.Origin(i.Source), i.ToleranceSeconds, status, how); }).ToList(),
+                items.Select(i => { var (status, label) = ApiCodes.Status(i); return new HorarioResposta(i.Id, i.AudioInput?.Name ?? "", i.Spot?.Code ?? "", i.Spot?.Name ?? "", i.Spot?.Advertiser ?? "", ApiCodes.Local(i.ScheduledUtc), ApiCodes.Origin(i.Source), i.ToleranceSeconds, status, label); }).ToList(),
                 periods.Select(o => new PeriodoResposta(o.Id, inputs.GetValueOrDefault(o.Spot?.AudioInputId ?? 0, ""), o.Spot?.Code ?? "", o.Spot?.Name ?? "", o.FromDate, o.ToDate, o.WindowStart?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture), o.WindowEnd?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture), o.MinPerDay)).ToList()), Json);
         });
 
@@ -269,8 +269,8 @@ public sealed class IntegrationApiServer : IAsyncDisposable
                 // GetResultsAsync is expected to return only items that have a Result, so the
                 // value is dereferenced without a null check.
                 var r = i.Result!;
-                var (status, how) = ApiCodes.Status(i);
-                return new ResultadoResposta(i.Id, i.AudioInput?.Name ?? "", i.Spot?.Code ?? "", i.Spot?.Name ?? "", i.Spot?.Advertiser ?? "", ApiCodes.Local(i.ScheduledUtc), ApiCodes.Origin(i.Source), status, how, r.DetectedUtc is { } det ? ApiCodes.Local(det) : null, r.OffsetSeconds, r.Coverage, r.Confidence, r.Message ?? "", i.Spot?.IsLiveRead == true ? "testemunhal" : "gravado", i.Spot?.IsLiveRead == true && r.Transcript is { } tr ? LiveReadMatcher.Plain(tr) : null);
+                var (status, label) = ApiCodes.Status(i);
+                return new ResultadoResposta(i.Id, i.AudioInput?.Name ?? "", i.Spot?.Code ?? "", i.Spot?.Name ?? "", i.Spot?.Advertiser ?? "", ApiCodes.Local(i.ScheduledUtc), ApiCodes.Origin(i.Source), status, label, r.DetectedUtc is { } det ? ApiCodes.Local(det) : null, r.OffsetSeconds, r.Coverage, r.Confidence, r.Message ?? "", i.Spot?.IsLiveRead == true ? "testemunhal" : "gravado", i.Spot?.IsLiveRead == true && r.Transcript is { } tr ? LiveReadMatcher.Plain(tr) : null);
             }).ToList(), Json);
         });
 

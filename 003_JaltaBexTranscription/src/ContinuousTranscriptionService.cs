@@ -145,8 +145,7 @@ public sealed class ContinuousTranscriptionService : BackgroundService
             return false;
         }
 
-        var ready = await _transcriber.IsReadyAsync(ct);
-        if (!ready)
+        if (!await _transcriber.IsReadyAsync(ct))
         {
             SetStatus(new ContinuousStatus(ContinuousState.NoModel, 0, null, null, inputIds.Count, null));
             return false;

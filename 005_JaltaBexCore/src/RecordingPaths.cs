@@ -36,7 +36,7 @@ public static class RecordingPaths
         // _2, _3… suffix.
         var minute = localStart.ToString("HH-mm", CultureInfo.InvariantCulture);
         // Index 0 and 1 both give the bare name, so the first duplicate to get a suffix is 2:
-        // 07:15, 07:15_2, 07:15_3.
+        // 07-15, 07-15_2, 07-15_3.
         if (duplicateIndex > 1) minute += "_" + duplicateIndex.ToString(CultureInfo.InvariantCulture);
         return Path.Combine(inputFolder, DayFolder(localStart), minute + ".mp3");
     }

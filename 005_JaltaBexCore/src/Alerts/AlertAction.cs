@@ -6,7 +6,7 @@ namespace JaltaBex.Core.Alerts
     /// What the tracker decided to do for one input on one tick. The monitor acts on it, and sends the SMS when SendSms is true.
     /// </summary>
     /// <param name="InputId">The input the action is about.</param>
-    /// <param name="Kind">Open (the no-signal alert began), Repeat (reminder of an alert still open), Recover (the signal came back) or Close (monitoring stopped before the signal came back).</param>
+    /// <param name="Kind">Open (the no-signal alert began), Remind (reminder of an alert still open), Recover (the signal came back) or Close (monitoring stopped before the signal came back).</param>
     /// <param name="Reason">Why: no signal, or a codec error (the reason stays for the message).</param>
     /// <param name="StartedUtc">When the problem started, kept for the recovery message.</param>
     /// <param name="EndedUtc">When it finished, on Recover and Close; else null.</param>

@@ -112,7 +112,7 @@ public static class Seal
         return Hash(payload.ToString());
     }
 
-    // The line the instance signs back: the day, its root, and the UTC instant the
+    // The line the portal signs back: the day, its root, and the UTC instant the
     // portal received it — so a receipt proves both what was sealed and how late.
     public static string ReceiptMessage(string machineCode, DateOnly day, string root, string receivedUtc) =>
         $"AMANCORA1|{machineCode}|{day:yyyy-MM-dd}|{root}|{receivedUtc}";

@@ -68,8 +68,8 @@ public sealed record PlanCatalog(
     {
         // Example: 100.00 a month for 12 months at a 10% tier gives 1200 * 0.90 = 1080.00.
         // Rounding happens only once, after the discount.
-        var gridss = plan.PrecoMensal * months;
-        var comDesconto = gridss * (1 - DiscountFor(months) / 100m);
+        var bruto = plan.PrecoMensal * months;
+        var comDesconto = bruto * (1 - DiscountFor(months) / 100m);
         return decimal.Round(comDesconto, 2, MidpointRounding.AwayFromZero);
     }
 }
