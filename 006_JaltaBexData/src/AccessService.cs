@@ -53,7 +53,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         await using AuditorDbContext db = await dbFactory.CreateDbContextAsync(ct);
         // Settings live in the single row with Id 1. When that row is missing, defaults are used
         // without writing them.
-        AccessSettings s = await db.AccessSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Id == 1, ct) ?? new AccessSettings();
+        AccessSettings s = await db.AccessSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Id == AccessSettings.SingletonId, ct) ?? new AccessSettings();
         bool hasUsers = await db.Users.AnyAsync(u => u.IsActive, ct);
         AccessGuardRead file = guard.Read();
 
@@ -76,7 +76,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
     public async Task<AccessSettings> GetSettingsAsync(CancellationToken ct = default)
     {
         await using AuditorDbContext db = await dbFactory.CreateDbContextAsync(ct);
-        return await db.AccessSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Id == 1, ct) ?? new AccessSettings();
+        return await db.AccessSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Id == AccessSettings.SingletonId, ct) ?? new AccessSettings();
     }
 
     /// <summary>
@@ -259,15 +259,15 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         user.LastLoginUtc = Now;
         // Autocura: banco com o login desligado mas arquivo de proteção ligado —
         // o login é religado no banco e o arquivo é regravado.
-        AccessSettings mySettings = await GetOrCreateSettingsAsync(db, ct);
+        AccessSettings settings = await GetOrCreateSettingsAsync(db, ct);
         // Same mismatch rule as GetStateAsync. A successful login writes LoginEnabled back into
         // the database, and the file is rewritten only in that case.
-        bool healed = !mySettings.LoginEnabled && guard.Read().RequiresLogin;
-        if (healed) mySettings.LoginEnabled = true;
+        bool healed = !settings.LoginEnabled && guard.Read().RequiresLogin;
+        if (healed) settings.LoginEnabled = true;
         // The user's reset counters and the healed setting are saved together, before the event is
         // added.
         await db.SaveChangesAsync(ct);
-        if (healed) WriteGuard(mySettings);
+        if (healed) WriteGuard(settings);
 
         await AddEventAsync(db, AccessEventKind.LoginOk, user.Id, user.Login, healed ? "login religado no banco" : "", ct);
         return new LoginResult(await SessionForAsync(db, user.Id, ct));
@@ -346,11 +346,11 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
 
         await using AuditorDbContext db = await dbFactory.CreateDbContextAsync(ct);
         AccessSettings settings = await GetOrCreateSettingsAsync(db, ct);
-        AccessGuardData? grd = guard.Read().Data;
+        AccessGuardData? guardData = guard.Read().Data;
         // A code is accepted if it matches either the database hash or the file hash. So a code
         // still works after one of the two copies was replaced or lost.
         bool codeOk = PasswordHasher.Verify(canonical, settings.RecoveryCodeHash, settings.RecoveryCodeSalt, settings.RecoveryCodeIterations)
-            || (grd is not null && PasswordHasher.Verify(canonical, grd.RecoveryCodeHash, grd.RecoveryCodeSalt, grd.RecoveryCodeIterations));
+            || (guardData is not null && PasswordHasher.Verify(canonical, guardData.RecoveryCodeHash, guardData.RecoveryCodeSalt, guardData.RecoveryCodeIterations));
         if (!codeOk)
         {
             await AddEventAsync(db, AccessEventKind.LoginFailed, null, login.Trim(),
@@ -577,8 +577,8 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
         if (role.IsBuiltIn) throw new InvalidOperationException("Os perfis padrão não podem ser excluídos.");
         // The count includes inactive users, so a profile held only by deactivated users still
         // cannot be deleted.
-        int using_ = await db.Users.CountAsync(u => u.RoleId == roleId, ct);
-        if (using_ > 0) throw new InvalidOperationException($"O perfil \"{role.Name}\" está em uso por {using_} usuário(s): troque o perfil deles antes.");
+        int userCount = await db.Users.CountAsync(u => u.RoleId == roleId, ct);
+        if (userCount > 0) throw new InvalidOperationException($"O perfil \"{role.Name}\" está em uso por {userCount} usuário(s): troque o perfil deles antes.");
 
         db.Roles.Remove(role);
         await db.SaveChangesAsync(ct);
@@ -688,7 +688,7 @@ public class AccessService(IDbContextFactory<AuditorDbContext> dbFactory, IAcces
     private static async Task<AccessSettings> GetOrCreateSettingsAsync(AuditorDbContext db, CancellationToken ct)
     {
         // Same single row. Creating it here means the next save inserts it.
-        AccessSettings? s = await db.AccessSettings.FirstOrDefaultAsync(x => x.Id == 1, ct);
+        AccessSettings? s = await db.AccessSettings.FirstOrDefaultAsync(x => x.Id == AccessSettings.SingletonId, ct);
         if (s is null)
         {
             s = new AccessSettings();

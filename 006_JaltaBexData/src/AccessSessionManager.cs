@@ -24,7 +24,7 @@ public sealed class AccessSessionManager
     {
         _access = access;
         _clock = clock ?? TimeProvider.System;
-        AutoLockMinutes = 15;
+        AutoLockMinutes = AccessSettings.DefaultAutoLockMinutes;
     }
 
     public bool LoginRequired { get; private set; }
@@ -236,7 +236,7 @@ public sealed class AccessSessionManager
         LoginRequired = state.LoginRequired;
         Tampered = state.Tampered;
         HasUsers = state.HasActiveUser;
-        // Replaces the constructor default of 15 with the stored value.
+        // Replaces the constructor default, AccessSettings.DefaultAutoLockMinutes, with the stored value.
         AutoLockMinutes = state.AutoLockMinutes;
     }
 }

@@ -97,10 +97,10 @@ public class AuditorDbContext(DbContextOptions<AuditorDbContext> options) : DbCo
             // With HasDefaultValue, EF treats the CLR default (0) as "not set" and leaves the
             // column out of the INSERT, so an explicit 0 would be replaced by the database
             // default. Making -1 the sentinel means any real value, 0 included, is written. Only
-            // -1 itself now falls back to P360.
+            // -1 itself now falls back to Medium360.
             e.Property(x => x.YouTubeQuality).HasDefaultValue(YouTubeQuality.Medium360).HasSentinel((YouTubeQuality)(-1));
             // Same sentinel rule as YouTubeQuality. An explicit 0 is stored as given, and only -1
-            // lets the database default P720 apply.
+            // lets the database default UpTo720 apply.
             e.Property(x => x.VideoQuality).HasDefaultValue(StreamVideoQuality.UpTo720).HasSentinel((StreamVideoQuality)(-1));
         });
         b.Entity<RecordingSlot>(e => { e.ToTable("RecordingSlots"); e.HasIndex(x => x.AudioInputId); });

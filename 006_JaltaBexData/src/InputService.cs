@@ -40,7 +40,7 @@ public class InputService(IDbContextFactory<AuditorDbContext> dbFactory, IRecord
         var errors = Validate(input);
         if (errors.Count > 0) throw new ArgumentException(string.Join(Environment.NewLine, errors));
 
-        // Slots are kept only in Scheduled mode; any other mode saves an empty slot list even if
+        // Slots are kept only in Slots mode; any other mode saves an empty slot list even if
         // the caller sent some.
         var slots = input.RecordingMode == RecordingMode.Slots
             ? input.RecordingSlots.Select((w, i) => new RecordingSlot { Days = w.Days, Start = w.Start, End = w.End, SortOrder = i }).ToList()
@@ -117,32 +117,32 @@ public class InputService(IDbContextFactory<AuditorDbContext> dbFactory, IRecord
             // Edits are copied onto a tracked entity loaded in this context rather than attaching
             // the caller's object, which came from a no-tracking read. FirstAsync throws if the id
             // no longer exists.
-            var db2 = await db.AudioInputs.Include(x => x.RecordingSlots).FirstAsync(x => x.Id == input.Id, ct);
-            db2.RecordingMode = input.RecordingMode;
+            var stored = await db.AudioInputs.Include(x => x.RecordingSlots).FirstAsync(x => x.Id == input.Id, ct);
+            stored.RecordingMode = input.RecordingMode;
             // Slots are replaced wholesale instead of matched one by one; the rebuilt list carries
             // SortOrder from its position in the caller's list.
-            db2.RecordingSlots.Clear();
-            db2.RecordingSlots.AddRange(slots);
-            db2.Name = input.Name;
-            db2.SourceType = input.SourceType;
-            db2.DeviceId = input.DeviceId;
-            db2.DeviceName = input.DeviceName;
-            db2.StreamSourceId = input.StreamSourceId;
-            db2.VideoDevice = input.VideoDevice;
-            db2.CaptureAudioDevice = input.CaptureAudioDevice;
-            db2.VideoMode = input.VideoMode;
-            db2.AlertNoImage = input.AlertNoImage;
-            db2.AlertBlack = input.AlertBlack;
-            db2.AlertFrozen = input.AlertFrozen;
-            db2.ChannelMode = input.ChannelMode;
-            db2.SampleRate = input.SampleRate;
-            db2.BitrateKbps = input.BitrateKbps;
-            db2.IsEnabled = input.IsEnabled;
-            db2.IsActive = input.IsActive;
-            db2.ContinuousTranscription = input.ContinuousTranscription;
+            stored.RecordingSlots.Clear();
+            stored.RecordingSlots.AddRange(slots);
+            stored.Name = input.Name;
+            stored.SourceType = input.SourceType;
+            stored.DeviceId = input.DeviceId;
+            stored.DeviceName = input.DeviceName;
+            stored.StreamSourceId = input.StreamSourceId;
+            stored.VideoDevice = input.VideoDevice;
+            stored.CaptureAudioDevice = input.CaptureAudioDevice;
+            stored.VideoMode = input.VideoMode;
+            stored.AlertNoImage = input.AlertNoImage;
+            stored.AlertBlack = input.AlertBlack;
+            stored.AlertFrozen = input.AlertFrozen;
+            stored.ChannelMode = input.ChannelMode;
+            stored.SampleRate = input.SampleRate;
+            stored.BitrateKbps = input.BitrateKbps;
+            stored.IsEnabled = input.IsEnabled;
+            stored.IsActive = input.IsActive;
+            stored.ContinuousTranscription = input.ContinuousTranscription;
             // The tracked entity is returned so the caller sees the stored state, including slots
             // with their keys after SaveChanges.
-            input = db2;
+            input = stored;
         }
         await db.SaveChangesAsync(ct);
         return input;

@@ -172,7 +172,7 @@ public class ReportPublishSettingsService(IDbContextFactory<AuditorDbContext> db
         if (s.Port is < 1 or > 65535)
             erros.Add("A porta deve ficar entre 1 e 65535.");
         if (s.RetentionDays is < 1 or > 999)
-            erros.Add($"Os dias que o relatório fica no servidor devem ficar entre {1} e {999}.");
+            erros.Add("Os dias que o relatório fica no servidor devem ficar entre 1 e 999.");
         // Only an absolute http or https URL is accepted; null, meaning no web link, passes.
         if (s.WebBaseUrl is { } u && !(Uri.TryCreate(u, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https"))
             erros.Add("O endereço web deve começar com http:// ou https:// (ex.: https://exemplo.example/relatorios).");

@@ -53,8 +53,7 @@ public class SettingsService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         // Update on an existing row writes every column of the object passed in, not just the
         // fields that changed.
-        var exists = await db.Settings.AnyAsync(x => x.Id == 1, ct);
-        if (exists)
+        if (await db.Settings.AnyAsync(x => x.Id == 1, ct))
             db.Settings.Update(settings);
         else
             db.Settings.Add(settings);

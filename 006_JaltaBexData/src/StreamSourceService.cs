@@ -140,10 +140,9 @@ public class StreamSourceService(IDbContextFactory<AuditorDbContext> dbFactory)
         else if (!string.IsNullOrEmpty(uri.UserInfo))
             errors.Add("Não coloque usuário e senha no endereço: use os campos Usuário e Senha (a senha fica criptografada).");
 
-        var b = source.BufferSeconds;
         // The allowed range is 2 to 120 inclusive, so values of 2 and 120 are both accepted.
-        if (b is < 2 or > 120)
-            errors.Add($"O buffer deve ficar entre {2} e {120} segundos.");
+        if (source.BufferSeconds is < 2 or > 120)
+            errors.Add("O buffer deve ficar entre 2 e 120 segundos.");
 
         return errors;
     }

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace JaltaBex.Data;
 
 /// <summary>
-/// Reset geral do sistema (INCLUSAO-system-reset.md): apaga o banco, pastas configuradas e a
+/// Reset geral do sistema: apaga o banco, pastas configuradas e a
 /// proteção do login. Executado na inicialização, antes de qualquer conexão do programa ao banco
 /// (<see cref="TakePending"/> e depois <see cref="ExecuteAsync"/>), para não apagar arquivos em uso.
 /// </summary>
