@@ -33,14 +33,14 @@ public sealed class AbSampleProvider : ISampleProvider
     {
         get => Interlocked.Read(ref _position);
         // The setter clamps to 0..recorded length, so Read never starts past the recorded audio.
-        set => Interlocked.Exchange(ref _position, Math.Clamp(value, 0L, (long)_recorded.Length));
+        set => Interlocked.Exchange(ref _position, Math.Clamp(value, 0L, _recorded.Length));
     }
 
     public int Read(float[] buffer, int offset, int count)
     {
         long start = Position;
         // Length is always the recorded audio's, even when the original is playing.
-        int read = (int)Math.Min((long)count, _recorded.Length - start);
+        int read = (int)Math.Min(count, _recorded.Length - start);
         if (read <= 0)
             return 0;
 

@@ -40,8 +40,8 @@ public static class HlsVariants
                 .ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;
             string type = response.Content.Headers.ContentType?.MediaType ?? "";
-            // Některé HLS originy jsou HTTP 200 s audio/mpegurl. Přehrané
-            // audio/mpeg zůstává přímý stream bez této zbytečné HTTP sondy.
+            // Algumas origens HLS respondem HTTP 200 com audio/mpegurl. O audio/mpeg
+            // reproduzido continua como stream direto, sem esta sonda HTTP desnecessária.
             if ((type.StartsWith("audio/", StringComparison.OrdinalIgnoreCase) &&
                     !type.Contains("mpegurl", StringComparison.OrdinalIgnoreCase)) ||
                 type.StartsWith("video/", StringComparison.OrdinalIgnoreCase)) return null;
@@ -73,9 +73,9 @@ public static class HlsVariants
         HlsVariant selected;
         if (muxed.Count >= 2)
         {
-            // Height-based choice. Auto takes the tallest variant, with ties broken by bandwidth.
+            // Height-based choice. Best takes the tallest variant, with ties broken by bandwidth.
             // A fixed quality takes the tallest variant not above its height, or the lowest when
-            // all are taller. Example: heights 1080, 720, 480 with P720 give 720.
+            // all are taller. Example: heights 1080, 720, 480 with UpTo720 give 720.
             selected = quality switch
             {
                 StreamVideoQuality.Best => muxed.OrderByDescending(v => v.Height)
@@ -91,9 +91,9 @@ public static class HlsVariants
         {
             // Without RESOLUTION, variants count as video only when HasVideo says so; with fewer
             // than two such entries there is no real choice, so null is returned.
-            List<HlsVariant> vod = variants.Where(v => v.Height == 0 && v.HasVideo).ToList();
-            if (vod.Count < 2) return null;
-            List<HlsVariant> ordered = vod.OrderBy(v => v.Bandwidth).ToList();
+            List<HlsVariant> unsized = variants.Where(v => v.Height == 0 && v.HasVideo).ToList();
+            if (unsized.Count < 2) return null;
+            List<HlsVariant> ordered = unsized.OrderBy(v => v.Bandwidth).ToList();
             selected = quality switch
             {
                 StreamVideoQuality.Best => ordered[^1],

@@ -841,7 +841,7 @@ public sealed class InputRecorder
 
         try
         {
-            SampleConverter converter = new(WaveFormat.CreateIeeeFloatWaveFormat(_outRate, 2), Input.ChannelMode);
+            SampleConverter converter = new(WaveFormat.CreateIeeeFloatWaveFormat(_outRate, FfmpegCommand.Channels), Input.ChannelMode);
             byte[] bytes = new byte[65536];
             float[] converted = [];
             int carry = 0;
@@ -856,7 +856,7 @@ public sealed class InputRecorder
                 read += carry;
                 // FFmpeg delivers 32-bit float stereo, 8 bytes per frame; only whole frames are
                 // converted and the remaining 0 to 7 bytes are carried to the front of the buffer
-                // for the next read, e.g. 65539 bytes read gives 65536 converted and 3 carried.
+                // for the next read, e.g. 65535 bytes read gives 65528 converted and 7 carried.
                 int whole = read - read % 8;
                 int frames = converter.FrameCount(whole);
                 if (frames > 0)
@@ -909,7 +909,7 @@ public sealed class InputRecorder
     {
         DateTime nextVideoPoll = DateTime.MinValue;
         using FfmpegDecoder _ = decoder;
-        SampleConverter converter = new(WaveFormat.CreateIeeeFloatWaveFormat(_outRate, 2), Input.ChannelMode);
+        SampleConverter converter = new(WaveFormat.CreateIeeeFloatWaveFormat(_outRate, FfmpegCommand.Channels), Input.ChannelMode);
         PlayoutBuffer playout = new(_outRate, _outChannels, buffer);
         SegmentWriter? segments = recordMp3 ? new SegmentWriter(Input, _recordingsRoot, _segmentSink) : null;
         _playout = playout;

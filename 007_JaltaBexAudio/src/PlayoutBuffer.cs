@@ -178,7 +178,7 @@ public sealed class PlayoutBuffer
     /// UTC time of the next frame to be played, derived from the position clock: the UTC time
     /// playback started (the anchor) plus the playout position, minus the configured delay.
     /// </summary>
-    private DateTime Position() => _anchorUtc.AddTicks(_played * 10_000_000 / _rate) - _delay;
+    private DateTime Position() => _anchorUtc.AddTicks(_played * TimeSpan.TicksPerSecond / _rate) - _delay;
 
     /// <summary>Copies <c>destination.Length</c> samples out of the ring, handling wraparound.</summary>
     private void Read(Span<float> destination)
