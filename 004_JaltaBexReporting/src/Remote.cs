@@ -101,11 +101,10 @@ internal sealed class FtpFolder(ReportPublishSettings s, string? password) : IRe
 
     public Task UploadAsync(string localPath, string remotePath, CancellationToken ct) => Run(async () =>
     {
-        var options = FtpVerify.None;
-        var ok = await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: options, token: ct);
+        var status = await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: FtpVerify.None, token: ct);
         // With verification off, Failed is the only signal that the server refused the file;
         // skipped or success results are not errors.
-        if (ok == FtpStatus.Failed) throw new RemoteException($"O servidor recusou o arquivo {Path.GetFileName(localPath)}.");
+        if (status == FtpStatus.Failed) throw new RemoteException($"O servidor recusou o arquivo {Path.GetFileName(localPath)}.");
     });
 
     public Task<IReadOnlyList<string>> ListDirectoriesAsync(string path, CancellationToken ct) => Run(async () =>

@@ -152,7 +152,7 @@ public class ReportService
         // Denominator for the aired percentage leaves out NoRecording and Error, so spots that
         // could not be checked don't lower it. Example: 8 played out of 10 items with 2
         // NoRecording gives 8/8 = 100 %.
-        int noAir = items.Count(i => i.Result!.Status is not (AuditStatus.NoRecording or AuditStatus.Error));
+        int conclusive = items.Count(i => i.Result!.Status is not (AuditStatus.NoRecording or AuditStatus.Error));
 
         string period = request.IsWindow
             ? request.StartLocal!.Value.ToString("dd/MM/yyyy HH:mm", PtBr) + " a " + request.EndLocal!.Value.ToString("dd/MM/yyyy HH:mm", PtBr)
@@ -172,7 +172,7 @@ public class ReportService
             GeneratedAt = DateTime.Now.ToString("dd/MM/yyyy HH:mm", PtBr),
 
             Total = total,
-            AiredPercent = noAir == 0 ? "—" : ((double)played / noAir).ToString("P0", PtBr),
+            AiredPercent = conclusive == 0 ? "—" : ((double)played / conclusive).ToString("P0", PtBr),
 
             Statuses = StatusInfo
                 .Select(s => new StatusCountModel(s.Label, s.Css, Has(s.Status)))

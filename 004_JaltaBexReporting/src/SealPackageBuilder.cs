@@ -14,7 +14,7 @@ using System.Text.Json;
 namespace JaltaBex.Reporting;
 
 /// <summary>
-/// Empacota a prova oficial da Seção 37: o lacre de cada minuto coberto por uma veiculação, os
+/// Empacota a prova oficial: o lacre de cada minuto coberto por uma veiculação, os
 /// comprovantes diários, o manifesto compacto de cada item (o que a página oficial lê para verificar)
 /// e o QR de cada item. O pacote é autossuficiente: o áudio, o arquivo de origem do item e a
 /// evidência continuam pelo relatório; a prova mora na pasta lacre.
@@ -63,8 +63,8 @@ public sealed class SealPackageBuilder(SealProofService proofs, SettingsService 
             if (ReportPublisher.ClipWindow(item) is not var (start, end)) continue;
             if (item.AudioInput is null) continue;
 
-            // Os minutos que cobrem a janela — sem reconhecimento, sem minuto (Seção 37.4). Os dias são
-            // fechados — a corrente se prova por dentro e carrega a digital de cada dia (§37.7); um
+            // Os minutos que cobrem a janela — sem reconhecimento, sem minuto. Os dias são
+            // fechados — a corrente se prova por dentro e carrega a digital de cada dia; um
             // dia ainda aberto traria a digital de uma corrente que evolui.
             var minutes = await proofs.CoveringAsync(item.AudioInputId, start, end, ct);
             if (minutes.Count == 0) { skipped++; continue; }

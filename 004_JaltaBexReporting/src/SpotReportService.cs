@@ -65,13 +65,12 @@ public sealed class SpotReportService
                 // Rows and their totals follow scheduled time, whatever order the items arrived
                 // in.
                 var ordered = g.OrderBy(i => i.ScheduledUtc).ToList();
-                var section = new SpotReportSection(first.Id, first.Name, first.Code,
+                return new SpotReportSection(first.Id, first.Name, first.Code,
                     first.Advertiser, g.First().AudioInput?.Name ?? "",
                     first.DurationSeconds,
                     SpotReportTotals.Of(ordered.Select(i => i.Result.Status)),
                     [.. ordered.Select(i => Row(i) with { ThumbPath = thumbFor?.Invoke(i) })])
                 { LiveRead = first.IsLiveRead };
-                return section;
             })
             .OrderBy(s => s.Advertiser, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase)

@@ -28,8 +28,8 @@ public sealed class TranscriptReportService(IDbContextFactory<AuditorDbContext> 
         if (request.To < request.From) throw new ArgumentException("A data final é anterior à inicial.");
         // Counts days inclusively. For example, the 1st to the 31st gives 31 and passes, while the
         // 1st to the 1st of the next month in a 31-day month gives 32 and is rejected.
-        if (request.To.DayNumber - request.From.DayNumber + 1 > 31)
-            throw new ArgumentException($"O período máximo é de {31} dias.");
+        if (request.To.DayNumber - request.From.DayNumber + 1 > TranscriptReportRequest.MaxDays)
+            throw new ArgumentException($"O período máximo é de {TranscriptReportRequest.MaxDays} dias.");
         if (request.EndExclusive <= request.Start)
             throw new ArgumentException("O fim precisa ser depois do início.");
         // Start and EndExclusive are taken as local wall-clock time and converted to UTC, because

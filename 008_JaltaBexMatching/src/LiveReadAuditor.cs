@@ -46,13 +46,13 @@ public sealed class LiveReadAuditor
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         // A phrase is included only when its start falls inside the window, so speech that begins
         // before the window is left out. Phrases are kept in start order.
-        var clean = await db.TranscriptSegments.AsNoTracking()
+        var rows = await db.TranscriptSegments.AsNoTracking()
             .Where(x => x.AudioInputId == inputId && x.StartUtc >= fromUtc && x.StartUtc < toUtc)
             .OrderBy(x => x.StartUtc)
             .Select(x => new { x.StartUtc, x.EndUtc, x.Text })
             .ToListAsync(ct);
 
-        return clean.Select(x => new LiveReadPhrase(x.StartUtc, x.EndUtc, x.Text)).ToList();
+        return rows.Select(x => new LiveReadPhrase(x.StartUtc, x.EndUtc, x.Text)).ToList();
     }
 
     /// <summary>
@@ -124,7 +124,7 @@ public sealed class LiveReadAuditor
         // when it aired on time. NoRecording applies below 80% transcription coverage, for
         // example 0.75.
         var status = !real
-            ? transcribedFraction < 0.8 ? AuditStatus.NoRecording : AuditStatus.NotAired
+            ? transcribedFraction < AuditRules.MinRecordedFraction ? AuditStatus.NoRecording : AuditStatus.NotAired
             : !match!.IsComplete ? AuditStatus.Partial
             : Math.Abs(offset!.Value) <= toleranceSeconds ? AuditStatus.Aired : AuditStatus.OffSchedule;
 

@@ -69,7 +69,7 @@ public class SpotService
 		if (seconds < 1)
 			throw new InvalidDataException("O áudio tem menos de 1 segundo.");
 		if (seconds > MaxDurationSeconds)
-			throw new InvalidDataException($"O áudio tem mais de {MinLiveReadSeconds:0} minutos; spots devem ser curtos.");
+			throw new InvalidDataException($"O áudio tem mais de {MaxDurationSeconds / 60:0} minutos; spots devem ser curtos.");
 		return new SpotAudioInfo(sourcePath, Math.Round(seconds, 3), HashFile(sourcePath));
 	});
 

@@ -5,7 +5,6 @@ using JaltaBex.Core.Entities;
 using JaltaBex.Data;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using RecordingSlot = JaltaBex.Core.Entities.RecordingSlot;
 
 namespace JaltaBex.Matching.Alerts;
 
