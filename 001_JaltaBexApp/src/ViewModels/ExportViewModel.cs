@@ -207,9 +207,8 @@ public partial class ExportViewModel : ObservableObject, IPageLoad
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
-            var message = "Não foi possível conferir: " + ex.Message;
             IntegrityOk = false;
-            IntegrityResult = message;
+            IntegrityResult = "Não foi possível conferir: " + ex.Message;
         }
         finally { IsVerifying = false; }
     }
@@ -305,7 +304,7 @@ public partial class ExportViewModel : ObservableObject, IPageLoad
             var (peaks, sampled) = await _preview.WaveformAsync(input.Id, start, end, WaveBuckets, ct);
             if (ct.IsCancellationRequested) return;
             WavePeaks = peaks;
-            WaveCaption = sampled ? $"amostra: {120} minutos espalhados pelo período" : "";
+            WaveCaption = sampled ? $"amostra: {MediaPreviewService.SampledMinutes} minutos espalhados pelo período" : "";
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
@@ -426,13 +425,13 @@ public partial class ExportViewModel : ObservableObject, IPageLoad
         var path = Path.Combine(DestinationFolder, name);
 
         // Sobrescrever é destrutivo, então pergunta.
-        var willSave = ExportsVideo && File.Exists(Path.ChangeExtension(path, ".ts"))
+        var existingFile = ExportsVideo && File.Exists(Path.ChangeExtension(path, ".ts"))
             ? Path.ChangeExtension(path, ".ts")
             : File.Exists(path) ? name : null;
         // Overwriting is confirmed first. If the user says anything but Yes, the export stops and
         // nothing is written.
-        if (willSave is not null &&
-            MessageBox.Show($"\"{Path.GetFileName(willSave)}\" já existe. Substituir?",
+        if (existingFile is not null &&
+            MessageBox.Show($"\"{Path.GetFileName(existingFile)}\" já existe. Substituir?",
                 "Exportar mídia", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;
 

@@ -121,8 +121,7 @@ public partial class InputsViewModel : ObservableObject, IPageLoad, JaltaBex.App
         {
             // A null result means no H.264 encoder was found; the message is stored in the same
             // property so the hint shows it in place of an encoder name.
-            var e = await VideoDevices.DetectEncoderAsync();
-            VideoEncoder = e ?? "nenhum (placa de vídeo sem H.264)";
+            VideoEncoder = await VideoDevices.DetectEncoderAsync() ?? "nenhum (placa de vídeo sem H.264)";
         }
         catch (FileNotFoundException)
         {

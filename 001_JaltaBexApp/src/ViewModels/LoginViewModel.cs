@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace JaltaBex.App.ViewModels;
 
 /// <summary>
-/// Tela de login (1.0.8): entrar, trocar a própria senha (obrigatório na primeira entrada) e recuperar pelo código.
+/// Tela de login: entrar, trocar a própria senha (obrigatório na primeira entrada) e recuperar pelo código.
 /// O estado do cadeado vive no AccessSessionManager; aqui só o que a tela altera ou exibe.
 /// </summary>
 public partial class LoginViewModel : ObservableObject
@@ -61,7 +61,7 @@ public partial class LoginViewModel : ObservableObject
     public bool IsRecoverMode => Mode == LoginMode.Recover;
     public bool IsShowCodeMode => Mode == LoginMode.ShowRecoveryCode;
 
-    public string PasswordRule => $"Pelo menos {8} caracteres.";
+    public string PasswordRule => $"Pelo menos {PasswordHasher.MinimumLength} caracteres.";
 
     /// <summary>Verdadeiro enquanto o código de recuperação novo está na tela.</summary>
     public bool KeepVisible => Mode == LoginMode.ShowRecoveryCode;

@@ -237,9 +237,9 @@ public partial class MainViewModel : ObservableObject
         // NoSignal still counts as recording, while OutOfWindow is counted separately as out of
         // range.
         var active = recorders.Count(r => r.State is RecorderState.Recording or RecorderState.NoSignal);
-        var stopped = recorders.Count(r => r.State == RecorderState.OutOfWindow);
+        var outOfWindow = recorders.Count(r => r.State == RecorderState.OutOfWindow);
         RecordingStatus = recorders.Count == 0 ? "Nenhuma entrada ativa"
-            : $"{active} de {recorders.Count} gravando{(stopped > 0 ? $" · {stopped} fora da faixa" : "")}";
+            : $"{active} de {recorders.Count} gravando{(outOfWindow > 0 ? $" · {outOfWindow} fora da faixa" : "")}";
 
         var settings = await _settings.GetAsync();
         var free = StorageInfo.FreeBytes(settings.RecordingsRoot);

@@ -201,13 +201,13 @@ public partial class RecorderCardViewModel : ObservableObject
         }
         // Buffer sized for one 256×144 Bgr24 frame, 3 bytes per pixel: 110,592 bytes. It and the
         // bitmap below must agree on these dimensions.
-        _frameBytes ??= new byte[256 * 144 * 3];
+        _frameBytes ??= new byte[LiveVideoFeed.FrameBytes];
         // False means there is no frame newer than _lastFrame; the bitmap keeps showing the
         // previous image untouched.
         if (!feed.TryCopyLatest(_frameBytes, ref _lastFrame)) return;
-        _frame ??= new WriteableBitmap(256, 144, 96, 96, PixelFormats.Bgr24, null);
+        _frame ??= new WriteableBitmap(LiveVideoFeed.Width, LiveVideoFeed.Height, 96, 96, PixelFormats.Bgr24, null);
         // Stride is the width times 3 bytes, since Bgr24 rows here have no padding.
-        _frame.WritePixels(new Int32Rect(0, 0, 256, 144), _frameBytes, 256 * 3, 0);
+        _frame.WritePixels(new Int32Rect(0, 0, LiveVideoFeed.Width, LiveVideoFeed.Height), _frameBytes, LiveVideoFeed.Width * 3, 0);
         // Preview is assigned only the first time or after being cleared, so the binding is not
         // re-notified each frame; the in-place WritePixels already updates the shown image.
         if (!ReferenceEquals(Preview, _frame)) Preview = _frame;

@@ -8,7 +8,7 @@ using System.ComponentModel;
 namespace JaltaBex.App.ViewModels;
 
 // Uma linha da grade de spots: um spot do cliente (nomenclatura + anunciante).
-// "Cada cliente nomeia os commercials do jeito dele" (docs/plano-relatorios.md):
+// "Cada cliente nomeia os commercials do jeito dele":
 // o spot é a linha fiscal contratada, a faixa que bate no ar é só a evidência.
 public partial class SpotChoice(SpotOption spot) : ObservableObject
 {
@@ -76,11 +76,11 @@ public partial class ReportFilterViewModel : ObservableObject
 	public ObservableCollection<Option<int?>> InputOptions { get; }
 	public ObservableCollection<string> Advertisers { get; }
 
-	/// <summary>Entrada escolhida; null = as duas.</summary>
+	/// <summary>Entrada escolhida; null = todas.</summary>
 	public int? InputId => SelectedInput?.Value;
 
 	/// <summary>Entrada só quando uma foi escolhida. Com "Todas" fica null — a legenda
-	/// do app não herda a escolha em silêncio (docs/aprendizados.md, 24/05/2026).</summary>
+	/// do app não herda a escolha em silêncio.</summary>
 	public string? InputName => SelectedInput?.Value is not null ? SelectedInput.Text : null;
 
 	public string? Advertiser =>
@@ -94,8 +94,7 @@ public partial class ReportFilterViewModel : ObservableObject
 	/// Os spots escolhidos na grade: o que o cliente contratou e quer medir. Null
 	/// (grade sem marcação) = nenhum spot na conta, o relatório é corrida material
 	/// (faixas do catálogo, em qualquer fonte). Com marcação, a conta é só a do
-	/// que está marcado — entre as fontes que registram spot neste relatório
-	/// (`docs/plano-relatorios.md`).
+	/// que está marcado — entre as fontes que registram spot neste relatório.
 	/// </summary>
 	public IReadOnlyList<int>? SpotIds =>
 		_spots.Any(s => s.IsChecked) ? _spots.Where(s => s.IsChecked).Select(s => s.Spot.Id).ToList() : null;
@@ -259,7 +258,7 @@ public partial class ReportFilterViewModel : ObservableObject
 
 	/// <summary>
 	/// Só o período (datas fechadas, inclusivo dos dois lados), sem hora. Cômputo
-	/// de spots é por dia da exibição (`docs/aprendizados.md`): a hora do filtro
+	/// de spots é por dia da exibição: a hora do filtro
 	/// de emissões some aqui — o conjunto de spots do relatório é do dia inteiro.
 	/// </summary>
 	public string? TryGetPeriod(out DateOnly from, out DateOnly to)

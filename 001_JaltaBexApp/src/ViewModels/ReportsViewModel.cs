@@ -157,7 +157,7 @@ public partial class ReportsViewModel(
         }
     }
 
-    // ── Publicar por FTP (MVP) ──
+    // ── Publicar por FTP ──
     public IReadOnlyList<Option<RemoteProtocol>> Protocols { get; } =
     [
         new(RemoteProtocol.Ftps, "FTPS — FTP com criptografia (recomendado)"),

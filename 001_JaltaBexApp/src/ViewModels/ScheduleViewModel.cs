@@ -32,13 +32,14 @@ public class ScheduleRowViewModel
     public string InputName => Item.AudioInput?.Name ?? "";
     public string Tolerance => $"± {Item.ToleranceSeconds} s";
     /// <summary>
-    /// A slot is open only when it was extracted from a transcript rather than booked.
+    /// A slot is open only when it was found by scanning the recordings of an open period
+    /// (OpenScheduleScanner, fingerprint match) rather than booked.
     /// </summary>
     public bool IsOpen => Item.Source == ScheduleSource.Open;
 
     public string StatusLabel { get; }
 
-    /// ok / warn / error / info / neutral — decide a cor da pílula no XAML.
+    /// ok / warn / error / info / idle — decide a cor da pílula no XAML.
     public string StatusKind { get; }
     public string Detail { get; }
 
@@ -171,7 +172,7 @@ public partial class ScheduleViewModel : ObservableObject, IPageLoad
 	}
 
 	/// <summary>
-	/// Unknown kinds, including "neutral", sort last.
+	/// Kinds not listed, including "idle", sort last.
 	/// </summary>
 	private static int Order(string kind) => kind switch
 	{

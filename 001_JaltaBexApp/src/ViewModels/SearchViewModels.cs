@@ -63,7 +63,7 @@ public class SearchHitViewModel
 
 	/// <summary>O trecho sem os marcadores, para o painel lateral.</summary>
 	public string PlainText =>
-		Hit.Snippet.Replace("\u0002", "").Replace("\u0003", "");
+		Hit.Snippet.Replace(TranscriptSearchService.MarkStart.ToString(), "").Replace(TranscriptSearchService.MarkEnd.ToString(), "");
 
 	private static readonly CultureInfo _ptBr = CultureInfo.GetCultureInfo("pt-BR");
 }

@@ -173,8 +173,7 @@ public partial class SettingsViewModel : ObservableObject, IPageLoad, ITourHost
         {
             // Pasta inacessível, arquivo inválido ou erro do SQLite: a falha do backup vira
             // mensagem na tela em vez de erro não tratado do botão.
-            string message = "Não foi possível fazer o backup: " + ex.Message;
-            BackupStatus = message;
+            BackupStatus = "Não foi possível fazer o backup: " + ex.Message;
             BackupStatusIsError = true;
         }
         finally
@@ -526,7 +525,7 @@ public partial class SettingsViewModel : ObservableObject, IPageLoad, ITourHost
         if (!int.TryParse(RetentionDays, out int days)) return;
         // Retention below 30 days is raised to 30 for the estimate, matching the legal minimum in
         // RetentionHint.
-        days = Math.Max(days, 30);
+        days = Math.Max(days, RetentionPolicy.MinimumDays);
         List<AudioInput> enabled = (await inputs.GetAllAsync()).Where(i => i.ShouldRecord).ToList();
         long perDay = enabled.Sum(i => RecordingFormat.BytesPerDay(i.BitrateKbps));
         // Video retention is kept between 1 and the audio retention. For example, audio 90 with

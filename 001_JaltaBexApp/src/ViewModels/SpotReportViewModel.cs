@@ -56,9 +56,9 @@ public partial class SpotReportViewModel : ObservableObject
         }
         // Inclusive day count: a period from the 1st to the 31st of a month is 31 - 1 + 1 = 31
         // days, so the cap of 93 allows roughly three months.
-        if (until.DayNumber - from.DayNumber + 1 > 93)
+        if (until.DayNumber - from.DayNumber + 1 > SpotReportService.MaxDays)
         {
-            Error = $"O período máximo é de {93} dias.";
+            Error = $"O período máximo é de {SpotReportService.MaxDays} dias.";
             return;
         }
 

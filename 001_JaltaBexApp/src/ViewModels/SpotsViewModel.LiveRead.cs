@@ -64,7 +64,7 @@ public partial class SpotsViewModel
         OnPropertyChanged(nameof(IsRecorded));
         OnPropertyChanged(nameof(LiveReadWarning));
         // a tolerancia padrao acompanha o tipo enquanto nao foi mudada a mao
-        string recordedTolerance = 120.ToString(CultureInfo.InvariantCulture);
+        string recordedTolerance = AuditRules.DefaultToleranceSeconds.ToString(CultureInfo.InvariantCulture);
         string liveReadTolerance = 600.ToString(CultureInfo.InvariantCulture);
         if (value && Tolerance == recordedTolerance)
             Tolerance = liveReadTolerance;

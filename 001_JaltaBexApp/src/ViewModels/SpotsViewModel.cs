@@ -101,7 +101,7 @@ public partial class SpotsViewModel : ObservableObject, IPageLoad, JaltaBex.App.
     /// This uses the current culture, while OnIsLiveReadChanged compares against invariant strings;
     /// for an integer such as 120 both give the same text.
     /// </summary>
-    [ObservableProperty] private string _tolerance = 120.ToString();
+    [ObservableProperty] private string _tolerance = AuditRules.DefaultToleranceSeconds.ToString();
     [ObservableProperty] private string? _scheduleMessage;
     [ObservableProperty] private string? _scheduleError;
     [ObservableProperty] private string _scheduleTotals = "";
@@ -479,9 +479,9 @@ public partial class SpotsViewModel : ObservableObject, IPageLoad, JaltaBex.App.
     {
         // The accepted range is 10 to 600 seconds inclusive, read in pt-BR format.
         if (double.TryParse(LiveReadSeconds, NumberStyles.Number, PtBr, out var seconds)
-            && seconds is >= 10 and <= 600)
+            && seconds is >= SpotService.MinLiveReadSeconds and <= SpotService.MaxLiveReadSeconds)
             return seconds;
-        Error = $"Informe a duração aproximada do testemunhal, de {10d:0} a {600d:0} segundos.";
+        Error = $"Informe a duração aproximada do testemunhal, de {SpotService.MinLiveReadSeconds:0} a {SpotService.MaxLiveReadSeconds:0} segundos.";
         return null;
     }
 

@@ -127,8 +127,7 @@ public partial class StreamSourcesViewModel : ObservableObject
     private static readonly TimeSpan TestListen = TimeSpan.FromSeconds(6);
 
     /// <summary>Dica do campo de buffer.</summary>
-    public string BufferHint => $"Entre {2} e " +
-        $"{120} s. Maior = aguenta quedas mais longas da rede, " +
+    public string BufferHint => "Entre 2 e 120 s. Maior = aguenta quedas mais longas da rede, " +
         "mas a gravação fica mais atrasada em relação ao que chega. 10 s atende a maioria dos casos.";
 
     public async Task LoadAsync()

@@ -83,10 +83,10 @@ public partial class SystemResetViewModel : ObservableObject
 
         Error = null;
         Typed1 = Typed2 = null;
-        Code1 = ConfirmationCode.New(8);
+        Code1 = ConfirmationCode.New(SystemReset.CodeLength);
         do
         {
-            Code2 = ConfirmationCode.New(8);
+            Code2 = ConfirmationCode.New(SystemReset.CodeLength);
         } while (ConfirmationCode.Matches(Code1, Code2));
 
         _planReady = false;

@@ -56,9 +56,9 @@ public partial class TranscriptReportViewModel(
         var endDate = DateOnly.FromDateTime(to.AddMinutes(-1));
         // Days are counted inclusively, so the 1st through the 31st is 31 and passes, while 32
         // days are refused.
-        if (endDate.DayNumber - startDate.DayNumber + 1 > 31)
+        if (endDate.DayNumber - startDate.DayNumber + 1 > TranscriptReportRequest.MaxDays)
         {
-            Error = $"O período máximo é de {31} dias.";
+            Error = $"O período máximo é de {TranscriptReportRequest.MaxDays} dias.";
             return;
         }
         var request = new TranscriptReportRequest(startDate, endDate, Filter.InputId, Filter.Advertiser,

@@ -423,7 +423,7 @@ public partial class UsersViewModel : ObservableObject
     {
         var keys = Matrix.SelectMany(g => g.Items).Where(i => i.IsChecked).Select(i => i.Info.Key).ToList();
         // A null id tells SaveRoleAsync to create a profile instead of updating one.
-        var id = IsNewRole ? (int?)null : SelectedRole?.Id;
+        var id = IsNewRole ? null : SelectedRole?.Id;
         int savedId = 0;
         if (!await RunAsync(async () => savedId = await _access.SaveRoleAsync(Actor, id, RoleName, keys), "Perfil salvo."))
             return;
@@ -500,8 +500,8 @@ public partial class UsersViewModel : ObservableObject
     private async Task LoadEventsAsync()
     {
         Events.Clear();
-        // The event list is loaded with the argument 90.
-        foreach (var item in await _access.GetEventsAsync(90))
+        // The event list is loaded with AccessService.EventRetentionDays.
+        foreach (var item in await _access.GetEventsAsync(AccessService.EventRetentionDays))
         {
             Events.Add(new AccessEventRow(
                 item.WhenUtc.ToLocalTime().ToString("dd/MM HH:mm:ss"),
