@@ -549,8 +549,8 @@ public partial class App : System.Windows.Application
         license.Revoked += (_, text) => Dispatcher.BeginInvoke(() => _tray?.Notify("Licença retirada", text));
         license.TrialStarted += (_, text) => Dispatcher.BeginInvoke(() => _tray?.Notify("Avaliação gratuita de 15 dias", text));
 
-        var autoReport = _host!.Services.GetRequiredService<AutoReportService>();
-        autoReport.Failed += (_, text) => Dispatcher.BeginInvoke(() => _tray?.Notify("Relatório automático não foi enviado", text));
+        _host.Services.GetRequiredService<AutoReportService>()
+            .Failed += (_, text) => Dispatcher.BeginInvoke(() => _tray?.Notify("Relatório automático não foi enviado", text));
         _host.Services.GetRequiredService<FailureAlertService>()
             .Raised += (_, a) => Dispatcher.BeginInvoke(() => _tray?.Notify(
             a.Kind ==  AlertActionKind.Recover

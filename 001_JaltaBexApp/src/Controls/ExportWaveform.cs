@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using JaltaBex.Audio;
 
 namespace JaltaBex.App.Controls;
 
@@ -64,8 +65,9 @@ public sealed class ExportWaveform : TimelineTrack
             // bars repeat a value.
             var toPeak = Math.Max(fromPeak + 1, (i + 1) * peaks.Length / count);
 
-            // Starts below any real peak, so a bar whose range held no sample can be told apart.
-            var peak = -1f;
+            // Starts at Gap, below any real peak, so a bar whose range holds only gaps (no recorded
+            // audio) stays below zero and is drawn as a gap.
+            var peak = MediaPreviewService.Gap;
             for (var p = fromPeak; p < toPeak && p < peaks.Length; p++) peak = Math.Max(peak, peaks[p]);
 
             var x = i * (Bar + Space);

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
+using JaltaBex.Data;
 
 namespace JaltaBex.App.Controls;
 
@@ -41,7 +42,7 @@ public class HighlightTextBlock : TextBlock
         var marked = false;
         // U+0002 opens and U+0003 closes a marked span; every separator flips the state, so parts
         // alternate unmarked and marked, starting unmarked.
-        foreach (var part in text.Split('\u0002', '\u0003'))
+        foreach (var part in text.Split(TranscriptSearchService.MarkStart, TranscriptSearchService.MarkEnd))
         {
             // Empty parts, such as a mark at the very start, add no run but still flip the state.
             if (part.Length > 0)

@@ -49,8 +49,7 @@ public static class InputMask
         box.LostKeyboardFocus += OnLostFocus;
         // Só dígitos: sem composição de método de entrada.
         InputMethod.SetIsInputMethodEnabled(box, false);
-        var max = InputMasks.MaxDigits(kind);
-        if (max is int digits)
+        if (InputMasks.MaxDigits(kind) is int digits)
         {
             // The limit is the length of a fully formatted value, separators included, so all
             // digits still fit.

@@ -27,7 +27,7 @@ public sealed class ExportSeal(IDbContextFactory<AuditorDbContext> dbFactory, In
     /// (<c>Seal.VideoChain</c>, "AMVID1"). Devolve
     /// (lacre, segmentos com elo, segmentos do intervalo, segmentos de vídeo com elo,
     ///  segmentos de vídeo do intervalo, dias carimbados, dias provados).</summary>
-    public async Task<(string Path, int Sealed, int Segments, int VideoSealed, int VideoSegments, int Anchors, int Proofs)> WriteAsync(
+    public async Task<(string Path, int Sealed, int Segments, int VideoSealed, int VideoSegments, int Stamped, int Proofs)> WriteAsync(
         AudioInput input, DateTime startUtc, DateTime endUtc, string exportedMp3, CancellationToken ct = default,
         string? exportedVideo = null)
     {

@@ -80,8 +80,7 @@ public sealed class IntegrityVerifier
                     // Progress for the per-minute scan runs from 0 to 0.9. For example, the 50th
                     // of 100 minutes reports 0.45. The remaining 0.1 is reached only when the day
                     // checks finish.
-                    double value = segments.Count == 0 ? 1 : scanShare * (++done) / segments.Count;
-                    progress.Report(value);
+                    progress.Report(segments.Count == 0 ? 1 : scanShare * (++done) / segments.Count);
                 }
                 string label = segment.StartUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
                 if (segment.Sha256 == null || segment.ChainHash == null)
@@ -105,8 +104,8 @@ public sealed class IntegrityVerifier
                     expired++;
                     continue;
                 }
-                string text = Path.Combine(root, segment.RelativePath);
-                if (!File.Exists(text))
+                string path = Path.Combine(root, segment.RelativePath);
+                if (!File.Exists(path))
                 {
                     Problem(label + ": arquivo de gravação não encontrado (" + segment.RelativePath + ").");
                     continue;
@@ -114,7 +113,7 @@ public sealed class IntegrityVerifier
                 filesChecked++;
                 try
                 {
-                    if (Seal.FileSha256(text) != segment.Sha256)
+                    if (Seal.FileSha256(path) != segment.Sha256)
                         Problem(label + ": arquivo de gravação ALTERADO depois de gravado (" + segment.RelativePath + ").");
                 }
                 catch (IOException ex)
@@ -258,11 +257,10 @@ public sealed class IntegrityVerifier
         int unstamped = daysAnchored - stamped.Count - stampFailures;
         if (unstamped > 0)
             notes.Add($"{unstamped} dia(s) ainda sem carimbo de tempo (é pedido automaticamente).");
-        IntegrityReport result = new IntegrityReport(segments.Count, sealedCount, unsealed, filesChecked, expired, daysAnchored, daysPending, problems, notes)
+        return new IntegrityReport(segments.Count, sealedCount, unsealed, filesChecked, expired, daysAnchored, daysPending, problems, notes)
         {
             DaysStamped = stamped.Count
         };
-        return result;
     }
 
     public static async Task VerifyVideoAsync(AuditorDbContext db, string root, int inputId, DateTime fromUtc, DateTime toUtc, Action<string> problem, List<string> notes, CancellationToken ct)
@@ -290,10 +288,10 @@ public sealed class IntegrityVerifier
                 if (current.Sha256 != null && current.ChainHash != null)
                 {
                     sealedCount++;
-                    string text = current.StartUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+                    string label = current.StartUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
                     if (Seal.VideoChain(previous, current.AudioInputId, current.StartUtc, current.EndUtc, current.RelativePath, current.Sha256) != current.ChainHash)
                     {
-                        problem(text + ": registro do vídeo alterado (a corrente do vídeo não confere).");
+                        problem(label + ": registro do vídeo alterado (a corrente do vídeo não confere).");
                     }
                     previous = current.ChainHash;
                     if (current.Status != SegmentStatus.Available)
@@ -301,23 +299,23 @@ public sealed class IntegrityVerifier
                         expired++;
                         continue;
                     }
-                    string text2 = Path.Combine(root, current.RelativePath);
-                    if (!File.Exists(text2))
+                    string path = Path.Combine(root, current.RelativePath);
+                    if (!File.Exists(path))
                     {
-                        problem(text + ": arquivo de vídeo não encontrado (" + current.RelativePath + ").");
+                        problem(label + ": arquivo de vídeo não encontrado (" + current.RelativePath + ").");
                         continue;
                     }
                     filesChecked++;
                     try
                     {
-                        if (Seal.FileSha256(text2) != current.Sha256)
+                        if (Seal.FileSha256(path) != current.Sha256)
                         {
-                            problem(text + ": arquivo de vídeo ALTERADO depois de gravado (" + current.RelativePath + ").");
+                            problem(label + ": arquivo de vídeo ALTERADO depois de gravado (" + current.RelativePath + ").");
                         }
                     }
                     catch (IOException ex)
                     {
-                        problem(text + ": não foi possível ler o vídeo (" + ex.Message + ").");
+                        problem(label + ": não foi possível ler o vídeo (" + ex.Message + ").");
                     }
                 }
             }

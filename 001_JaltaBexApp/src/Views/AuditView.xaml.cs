@@ -18,7 +18,8 @@ public partial class AuditView : UserControl
     /// </summary>
     private void Filter_Checked(object sender, RoutedEventArgs e)
     {
-        // The filter-menu radios have DataContext = the AuditViewModel; the chosen tag selects the filter.
+        // Each filter-menu radio's Tag is its FilterOption, which selects the filter; the view's own
+        // DataContext is the AuditViewModel.
         if (sender is RadioButton { Tag: FilterOption filter } && DataContext is AuditViewModel viewModel)
         {
             viewModel.SelectedFilter = filter;

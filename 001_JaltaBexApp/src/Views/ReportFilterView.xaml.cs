@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace JaltaBex.App.Views;
 
-/// <summary>Filter forms for the two report-like screens (Reports and Reporting) — restricted to what the screen uses.</summary>
+/// <summary>Filter form shared by the three tabs of the Reports screen (audit, spot and transcript) — each tab shows only the fields it uses.</summary>
 public partial class ReportFilterView : UserControl
 {
     public ReportFilterView()
