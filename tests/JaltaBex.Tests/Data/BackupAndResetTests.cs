@@ -9,6 +9,11 @@ using Xunit;
 
 namespace JaltaBex.Tests.Data;
 
+/// <summary>O reset chama <c>SqliteConnection.ClearAllPools</c>, que fecha as conexões de todo o processo: estes testes rodam sozinhos.</summary>
+[CollectionDefinition(nameof(BackupAndResetTests), DisableParallelization = true)]
+public class BackupAndResetCollection { }
+
+[Collection(nameof(BackupAndResetTests))]
 public class BackupAndResetTests
 {
     [Fact]

@@ -64,8 +64,9 @@ public sealed class TestDb : IAsyncDisposable, IDisposable
 
     void Cleanup()
     {
-        // Conexões em pool prendem o arquivo; solta antes de apagar a pasta.
-        SqliteConnection.ClearAllPools();
+        // Conexões em pool prendem o arquivo; solta as deste banco antes de apagar a pasta. Só o pool deste:
+        // fechar as conexões dos testes paralelos faz o backup deles achar o banco travado.
+        using (var connection = new SqliteConnection(ConnectionString)) SqliteConnection.ClearPool(connection);
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }
